@@ -1,0 +1,9 @@
+namespace Cydatra.App.Clock
+{
+    public enum ClockRepairOutcome
+    {
+        RepairedByTimeService,
+        RepairedByNetworkDate,
+        Failed
+    }
+}

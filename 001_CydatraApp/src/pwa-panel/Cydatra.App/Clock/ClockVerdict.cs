@@ -1,0 +1,9 @@
+namespace Cydatra.App.Clock
+{
+    public enum ClockVerdict
+    {
+        Ok,
+        BeforeBuild,
+        WentBackwards
+    }
+}

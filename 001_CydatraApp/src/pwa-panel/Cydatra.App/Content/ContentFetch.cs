@@ -1,0 +1,4 @@
+namespace Cydatra.App.Content
+{
+    public enum ContentFetchStatus { Fresh, NotModified, Failed }
+}

@@ -1,0 +1,6 @@
+namespace Cydatra.Core
+{
+    public enum InstallerLaunch { Allow, SkipCooldown, AskHuman }
+    public enum AutostartRefreshOutcome { Skipped, Unavailable, Missing, Current, RewrittenViaApi, RewrittenViaSchtasks, Failed }
+    enum AutostartTaskState { Unavailable, Missing, Current, Stale }
+}

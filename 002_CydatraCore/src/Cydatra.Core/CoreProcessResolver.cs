@@ -1,0 +1,4 @@
+namespace Cydatra.Core
+{
+    enum DefaultAdapterDecision { NoActiveMatch, SafeUnique, OnLinkAmbiguous, KnownVpn, MultipleActive }
+}

@@ -1,0 +1,7 @@
+using System.Net.Sockets;
+using System.Threading;
+
+namespace Cydatra.Core
+{
+    public enum LocalPortWait { Open, ProcessGone, Timeout }
+}

@@ -1,0 +1,4 @@
+namespace Cydatra.Core
+{
+    public enum LocationLoad { None, Low, Mid, High }
+}

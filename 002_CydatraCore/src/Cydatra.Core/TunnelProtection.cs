@@ -1,0 +1,6 @@
+using System.Net.NetworkInformation;
+
+namespace Cydatra.Core
+{
+    public enum HealthTickVerdict { Ok, NodeFail, TunnelFail }
+}

@@ -1,0 +1,5 @@
+namespace Cydatra.Core
+{
+    public enum ProxyApplyResult { Applied, Reverted, Ignored, Unknown }
+    public enum ProxyBlockReason { None, PolicyLocked, Denied, SnapshotFailed, NotApplied }
+}

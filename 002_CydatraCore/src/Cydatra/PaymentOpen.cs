@@ -1,0 +1,4 @@
+namespace Cydatra.Core
+{
+    public enum PaymentOpenPlanKind { NoUrl, Attempts, NoUsableBrowser }
+}

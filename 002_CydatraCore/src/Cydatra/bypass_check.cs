@@ -1,0 +1,4 @@
+namespace Cydatra.Core
+{
+    public enum BrowserRecheckSource { Auto, Focus, AfterOpen }
+}

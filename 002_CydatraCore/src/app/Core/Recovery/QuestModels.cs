@@ -1,0 +1,19 @@
+namespace Cydatra.Core
+{
+    public enum QuestTextSize
+    {
+        None = 0,
+        Sm = 1,
+        Md = 2,
+        Lg = 3,
+        Xl = 4,
+    }
+
+    public enum QuestWeight
+    {
+        None = 0,
+        Normal = 1,
+        Medium = 2,
+        Bold = 3,
+    }
+}

@@ -1,0 +1,60 @@
+namespace Cydatra.Core
+{
+    public enum TunReuseDecision
+    {
+        Recreate = 0,
+        Reuse = 1,
+    }
+
+    public enum TunSessionState
+    {
+        None = 0,
+        Starting = 1,
+        IdleProven = 2,
+        Attached = 3,
+    }
+
+    public enum TunSuspectSource
+    {
+        ReuseAttachFailed = 0,
+        PowerResume = 1,
+        HealthCheckTcp = 2,
+        HealthCheckTunnel = 3,
+        NetworkChanged = 4,
+        ReconnectLoop = 5,
+        DetachLeftover = 6,
+        DetachUnverified = 7,
+    }
+
+    public enum TunnelBlockReason
+    {
+        None = 0,
+        NoAdminRights = 1,
+        MissingFiles = 2,
+        OutdatedClient = 3,
+        NoSha2Update = 4,
+        DriverInstallFailed = 5,
+        AdapterBusy = 6,
+        Unknown = 7,
+        NoDllSearchUpdate = 8,
+        RoutesFailed = 9,
+        OtherVpnActive = 10,
+        WrongBuildForThisWindows = 11,
+        AdapterTimeout = 12,
+        TunnelUnavailableOnThisWindows = 13,
+    }
+
+    public enum TunnelFixKind
+    {
+        Retry = 0,
+        Elevate = 1,
+        Download = 2,
+        WindowsUpdate = 3,
+        Reboot = 4,
+        SwitchMode = 5,
+        MainBuild = 6,
+        WindowsUpdatePanel = 7,
+        Recheck = 8,
+        OpenExtensions = 9,
+    }
+}
