@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Cydatra.App.Ui;
-using Cydatra.App.Ui.LineIcons;
+using static Cydatra.App.Ui.LineIcons;
 
 namespace Cydatra.App
 {

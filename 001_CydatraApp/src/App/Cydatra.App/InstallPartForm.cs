@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using Cydatra.App.Content;
 using Cydatra.App.Ui;
-using Cydatra.App.Ui.LineIcons;
+using static Cydatra.App.Ui.LineIcons;
 
 namespace Cydatra.App
 {

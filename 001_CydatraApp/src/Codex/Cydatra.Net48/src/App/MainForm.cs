@@ -15,7 +15,7 @@ namespace Cydatra.App{public sealed partial class MainForm:Form,IMessageFilter{[
 [ThreadStatic]static bool _resourceRetired;bool _shutdownStarted,_shutdownComplete;Task _shutdownTask;int? _hwidConnectIntentEpoch;
 BoundedTelemetryOutbox _telemetryOutbox;TelemetryOwnerCache _telemetryOwnerCache;int _telemetryBinding;bool _telemetryPolicyLoaded;
 bool _hasDesiredTelemetryBinding;bool _desiredTelemetrySuspended;string _desiredTelemetryToken,_desiredTelemetryScope;
-enum ChatActionPending{None,Comment,Reopen,Rate}ChatActionPending _chatActionPending;const int ChatActionWatchdogMs=240000;
+ChatActionPending _chatActionPending;const int ChatActionWatchdogMs=240000;
 const int WindowWidth=640;internal const int DefaultClientWidth=960;internal const int MinClientWidth=630;
 internal const int StageMaxWidth=680;internal const int StageMinWidth=400;internal const int StageSide=16;
 const int BaseWindowHeight=640;const int BaseSurfaceHeight=BaseWindowHeight-46;const int StageBottomPad=16;const int HeroSwitchTop=4;
@@ -125,7 +125,7 @@ const string TrialEndedNoticeBody="Выберите тариф — доступ 
 SupportGate _supportGate;volatile bool _billingScreenOpen;volatile bool _supportChatOpen;int _lastPaymentTick;
 long _expiresAtUtcTicks;
 const uint FlashwStop=0;const uint FlashwTray=0x2;const uint FlashwTimerNoFg=0xC;
-[StructLayout(LayoutKind.Sequential)]struct FlashInfo{public uint cbSize;public IntPtr hwnd;public uint dwFlags;public uint uCount;public uint dwTimeout;}
+
 [DllImport("user32.dll")]static extern bool FlashWindowEx(ref FlashInfo info);
 const string AuthRequiredCode="auth_required",BadSubUrlCode="bad_sub_url",SignedOutSignInText="Вы вышли из аккаунта — войдите, чтобы продолжить.",
 SignedOutConnectText="Вы вышли из аккаунта — войдите, чтобы подключиться.";
