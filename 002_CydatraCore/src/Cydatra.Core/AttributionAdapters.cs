@@ -5,8 +5,8 @@ namespace Cydatra.Core
     public enum AttributionAppEventOutcome { Disabled, Unsupported, NoIdentity, Deduplicated, Delivered, PermanentFailure, PendingRetry, StorageUnavailable }
     public enum AttributionBindOutcome { Disabled, NoIdentity, Bound, PermanentFailure, PendingRetry, StorageUnavailable }
     public enum AttributionFirstOpenOutcome { Disabled, Staged, Delivered, PermanentFailure, PendingRetry, StorageUnavailable, StorageMismatch }
-    enum AttributionDeliveryKind { Accepted, PermanentFailure, Retry }
-    enum AttributionEventDedup { OncePerInstall, OncePerUtcDay, OncePerUtcDayPerCampaign, PerOccurrence }
+    enum AttributionDeliveryKind { Accepted, PermanentFailure, Retry, Delivered = Accepted }
+    enum AttributionEventDedup { OncePerInstall, OncePerUtcDay, OncePerUtcDayPerCampaign, PerOccurrence, OncePerCampaign = OncePerInstall }
 
     public static class AttributionEventNames
     {

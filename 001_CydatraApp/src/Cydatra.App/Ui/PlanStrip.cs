@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using Cydatra.Core.Services;
+using Cydatra.Core;
 
 namespace Cydatra.App.Ui
 {

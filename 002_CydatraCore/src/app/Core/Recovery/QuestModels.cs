@@ -7,6 +7,11 @@ namespace Cydatra.Core
         Md = 2,
         Lg = 3,
         Xl = 4,
+        Normal = None,
+        Small = Sm,
+        Body = Md,
+        Heading = Lg,
+        Title = Xl,
     }
 
     public enum QuestWeight
@@ -15,5 +20,6 @@ namespace Cydatra.Core
         Normal = 1,
         Medium = 2,
         Bold = 3,
+        Regular = Normal,
     }
 }
