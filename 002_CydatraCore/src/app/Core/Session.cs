@@ -14,6 +14,10 @@ namespace Cydatra.Core
         PowerResume = 0,
         NetworkChanged = 1,
         HealthCheckFailed = 2,
+        // No outside event: the session is looked at as it stands.
+        None = 3,
+        // The background health check gave up on the session.
+        Background = HealthCheckFailed,
     }
 
     public enum SessionKind
@@ -21,6 +25,9 @@ namespace Cydatra.Core
         NotConnected = 0,
         BrowserOnly = 1,
         FullTunnel = 2,
+        None = NotConnected,
+        Proxy = BrowserOnly,
+        Tunnel = FullTunnel,
     }
 
     public enum VerifyVerdict

@@ -8,6 +8,7 @@ namespace Cydatra.Core
         Ordinary = 0,
         Critical = 1,
         Unknown = 2,
+        Standard = Ordinary,
     }
 
     public enum TelemetryDropReason

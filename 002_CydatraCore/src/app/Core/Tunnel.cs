@@ -56,5 +56,18 @@ namespace Cydatra.Core
         WindowsUpdatePanel = 7,
         Recheck = 8,
         OpenExtensions = 9,
+        // A proxy held by a browser policy: the fix is to lift the rule in the browser.
+        FixBrowserPolicy = 10,
+
+        // Other names of the same fixes.
+        None = Retry,
+        RestartElevated = Elevate,
+        DownloadInstaller = Download,
+        InstallUpdate = WindowsUpdate,
+        RebootNeeded = Reboot,
+        SwitchToFullTunnel = SwitchMode,
+        OpenDownload = MainBuild,
+        OpenSystemUpdate = WindowsUpdatePanel,
+        FixBrowserExtensions = OpenExtensions,
     }
 }

@@ -11,6 +11,7 @@ namespace Cydatra.Core
         NoManifest = 0,
         UpToDate = 1,
         Available = 2,
+        UpdateAvailable = Available,
     }
 
     public enum UpdateFilesWaitOutcome
