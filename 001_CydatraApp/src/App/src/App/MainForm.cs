@@ -5,7 +5,6 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Cydatra.App.Properties;
 using Cydatra.Core;
 
 namespace Cydatra.App
