@@ -4,7 +4,7 @@ namespace Cydatra.App
     internal enum MainModeSwitchAction { Ignore, SaveOnly, SaveAndReconnect }
     internal enum NoticeTone { Accent, Danger }
     internal enum ProfileDevicesState { Loading, Failed, Empty, List }
-    internal enum ProfileLayout { SignedIn, Guest }
+    internal enum ProfileLayout { SignedIn, Guest, SingleColumn = SignedIn, DevicesList = SignedIn }
     internal enum UriCommand { None, Show, PayReturn }
 
     internal enum SubscriptionDeniedCard
