@@ -5,7 +5,7 @@ namespace Cydatra.App
     internal enum NoticeTone { Accent, Danger }
     internal enum ProfileDevicesState { Loading, Failed, Empty, List }
     internal enum ProfileLayout { SignedIn, Guest }
-    internal enum UriCommand { None, Show, PayReturn }
+    internal enum UriCommand { None, Show, PayReturn, Connect, Disconnect, Unknown }
 
     internal enum SubscriptionDeniedCard
     {
