@@ -250,7 +250,7 @@ namespace Cydatra.App
             _retryButton.Visible = state == ConnectionState.Error;
             bool isDenied = state == ConnectionState.Error && _errorNeedsSubscription;
             bool hasFix = state == ConnectionState.Error && !isDenied
-                && _errorFix != null && _errorFix.Fix != DiagnosticFixKind.None;
+                && _errorFix != null && _errorFix.Fix != TunnelFixKind.None;
             // device-limit: фиксированный текст кнопки.
             bool isDeviceLimit = state == ConnectionState.Error && _errorDeviceLimit;
             bool isSupport = state == ConnectionState.Error && !isDeviceLimit && _errorSupport;

@@ -535,7 +535,7 @@ namespace Cydatra.App {
             MainModeSwitchAction action = MainModeSwitchPolicy.Decide(
                 _state == ConnectionState.Connecting || _state == ConnectionState.Disconnecting,
                 _state == ConnectionState.Connected, _activeMode, chosen);
-            if (action == MainModeSwitchAction.None) {
+            if (action == MainModeSwitchAction.Ignore) {
                 UpdateModeSwitch(); // mid-connection or same mode — restore the displayed state
                 return;
             }

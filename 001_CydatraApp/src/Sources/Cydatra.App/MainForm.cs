@@ -258,7 +258,7 @@ namespace Cydatra.App
                     if (attemptMode == ConnectionMode.Browser && _tunState != TunSessionState.NotRunning)
                         StopTunnel(TunStopReasonBrowserOnly);
                     IList<int> dialPorts = attemptMode == ConnectionMode.Full && plan != null ? CollectTorrentPorts() : null;
-                    PortPick ports = LocalPortProbe.Pick(_busyLocalPorts);
+                    LocalPorts ports = LocalPortProbe.Pick(_busyLocalPorts);
                     AppLog.Write(ports.LogLine());
                     _attemptDirectRules = BuildDirectRules(attemptMode, plan, bypass);
                     if (_attemptDirectRules.Active)
@@ -278,7 +278,7 @@ namespace Cydatra.App
                     if (!RunConnectOperation(epoch, () =>
                     {
                         _core.Start(AppPaths.CoreExePath, configJson, ports.Pair.Http);
-                        _sessionPorts = ports.Pair;
+                        _sessionPorts = ports;
                         _coveredTorrentPorts = coveredTorrentPorts;
                     })) return;
                     int spawnMs = Environment.TickCount - spawnStart;
