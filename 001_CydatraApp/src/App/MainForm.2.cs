@@ -87,6 +87,11 @@ namespace Cydatra.App
             FailOnUi(message, needsSubscription, fix, deviceLimit, null, false, SubscriptionDeniedCard.None);
         }
 
+        private void FailOnUi(string message, bool needsSubscription, bool deviceLimit, string headline, bool supportInstead, SubscriptionDeniedCard denialCard)
+        {
+            FailOnUi(message, needsSubscription, null, deviceLimit, headline, supportInstead, denialCard);
+        }
+
         // support: the error card offers contacting support instead of a retry.
         private void FailOnUi(string message, bool needsSubscription, TunnelDiagnosis fix, bool deviceLimit, string headline, bool support, SubscriptionDeniedCard card)
         {

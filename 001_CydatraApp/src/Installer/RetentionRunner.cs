@@ -394,7 +394,7 @@ namespace Cydatra.App
                 string failure = null;
                 try
                 {
-                    var created = _billing.PayWithOffer(token, payCode, autoRenew, offer, forceNew: false);
+                    var created = _billing.PayWithOffer(token, payCode, autoRenew, offer, useSavedMethod: false);
                     url = created == null ? null : created.ConfirmationUrl;
                     if (string.IsNullOrEmpty(url)) failure = "Сервер не дал страницу оплаты.";
                 }

@@ -206,7 +206,7 @@ namespace Cydatra.App.Content
             return RefreshAsync(bearerToken, true);
         }
 
-        public bool RefreshAsync(string bearerToken, bool force)
+        public bool RefreshAsync(string bearerToken = null, bool force = false)
         {
             if (_api == null) return false;
             lock (_sync)

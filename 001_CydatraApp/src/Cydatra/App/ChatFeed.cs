@@ -277,13 +277,13 @@ namespace Cydatra.App
                 {
                     int noteWidth = Math.Min(NoteMaxWidth, Math.Max(120, width - ActionPadX));
                     int innerWidth = Math.Max(40, noteWidth - NotePad * 2);
-                    int textHeight = TextRenderer.MeasureText(
+                    int noteTextHeight = TextRenderer.MeasureText(
                         row.Text, Brand.FontSmall, new Size(innerWidth, 4000),
                         WrapFlags).Height;
-                    int noteHeight = textHeight + NotePad * 2;
+                    int noteHeight = noteTextHeight + NotePad * 2;
                     row.Y = y;
                     row.Bubble = new Rectangle((width - noteWidth) / 2, y + NoteGap, noteWidth, noteHeight);
-                    row.TextRect = new Rectangle(row.Bubble.X + NotePad, row.Bubble.Y + NotePad, innerWidth, textHeight);
+                    row.TextRect = new Rectangle(row.Bubble.X + NotePad, row.Bubble.Y + NotePad, innerWidth, noteTextHeight);
                     row.Height = NoteGap + noteHeight;
                     y += row.Height;
                     continue;
