@@ -1,8 +1,10 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Management;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 
@@ -24,6 +26,15 @@ namespace Cydatra.Core
         private const int IdLength = 32;
 
         private static readonly object Sync = new object();
+
+        private static string _lastGatherReport = string.Empty;
+
+        /// <summary>Как добыт идентификатор при последнем выводе: источник и время, например
+        /// «source=machine_guid ms=14». Пусто, пока идентификатор брался только из файла.</summary>
+        public static string LastGatherReport
+        {
+            get { return Volatile.Read(ref _lastGatherReport) ?? string.Empty; }
+        }
 
         /// <summary>Сохранённый идентификатор или null, если его ещё нет или файл испорчен.</summary>
         public static string Load()
@@ -53,18 +64,27 @@ namespace Cydatra.Core
 
         private static string DeriveAndSave()
         {
-            string derived = Derive();
+            int started = Environment.TickCount;
+            string source;
+            string derived = Derive(out source);
+            string report = "source=" + source + " ms="
+                + Math.Max(0, Environment.TickCount - started).ToString(CultureInfo.InvariantCulture);
             lock (Sync)
             {
                 // Параллельный вызов мог успеть раньше: побеждает уже записанный.
                 string existing = LoadUnlocked();
-                if (existing != null) return existing;
+                if (existing != null)
+                {
+                    Volatile.Write(ref _lastGatherReport, report + " kept=file");
+                    return existing;
+                }
                 string path = CachePath();
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 string temp = path + ".tmp";
                 File.WriteAllText(temp, derived, Encoding.ASCII);
                 if (File.Exists(path)) File.Replace(temp, path, null);
                 else File.Move(temp, path);
+                Volatile.Write(ref _lastGatherReport, report);
                 return derived;
             }
         }
@@ -84,11 +104,20 @@ namespace Cydatra.Core
             }
         }
 
-        private static string Derive()
+        private static string Derive(out string sourceName)
         {
+            sourceName = "machine_guid";
             string source = ReadMachineGuid();
-            if (source == null) source = ReadBoardUuid();
-            if (source == null) return Guid.NewGuid().ToString("N");
+            if (source == null)
+            {
+                sourceName = "board_uuid";
+                source = ReadBoardUuid();
+            }
+            if (source == null)
+            {
+                sourceName = "random";
+                return Guid.NewGuid().ToString("N");
+            }
             using (SHA256 sha = SHA256.Create())
             {
                 byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(Salt + source.ToLowerInvariant()));
