@@ -65,7 +65,7 @@ namespace Cydatra.App
                     break;
                 case "location-switching":       // new choice confirming while connecting
                     ApplyDemoState("connecting");
-                    _loc.Select("nl", reconnect: false, confirmed: true);
+                    _loc.Select("nl", tunnelUp: false, connecting: true);
                     break;
                 case "location-dropped":         // chosen country missing from the catalog
                     _loc.Restore("se", locations);

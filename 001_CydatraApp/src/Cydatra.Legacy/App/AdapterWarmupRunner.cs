@@ -61,7 +61,7 @@ namespace Cydatra.App {
                 AppLog.Write("adapter_warmup env_fail " + ex.GetType().Name);
             }
             bool envComplete = env != null && env.Complete;
-            TunnelBlockReason gate = TunnelCapability.Evaluate(env).Reason;
+            TunnelBlockReason gate = TunnelCapability.Evaluate(env, TunnelBlockReason.None).Reason;
             AdapterWarmupOutcome pre = AdapterWarmup.Preflight(idle, tunExists, wintunExists,
                 envComplete ? env.DriverInstalled : null, env == null ? null : env.IsWindows7, gate,
                 out string preflightDetail);

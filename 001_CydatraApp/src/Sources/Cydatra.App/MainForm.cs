@@ -60,7 +60,7 @@ namespace Cydatra.App
                     {
                         SubscriptionCacheStore.Clear();
                         TrackSubEmptyOnce("account status: " + accountNow.Status);
-                        FailUnlessStale(epoch, SubscriptionEndedNote(), endedExpiredCard: true);
+                        FailUnlessStale(epoch, SubscriptionEndedNote(), needsSubscription: true);
                         NoteTrialBlock("me", false);
                         return;
                     }
@@ -187,7 +187,7 @@ namespace Cydatra.App
                     {
                         _proxyBlocked = false;
                         _proxyBlockReason = ProxyBlockReason.None;
-                        if (attempt == 1) SetStatus("Подключаем " + ServerLocations.Display(ServerLocations.Find(active)) + "...");
+                        if (attempt == 1) SetStatus("Подключаем " + ConnectTargetName(active) + "...");
                         else if (_locationById.Count == 0) TrySwitchList();
                         UpdateConnectUi();
                     });
@@ -228,7 +228,7 @@ namespace Cydatra.App
                                     AppLog.Write("verify_primary_preflight_skip " + probeDnsFail.GetType().Name);
                                 }
                                 List<string> resolved = _routes.ResolvePreparationAddresses(active.Host, probeHosts, ownedProbeIps);
-                                plan = RunConnectOperation(epoch, () => TunnelPlan.Prepare(active, resolved), null);
+                                plan = RunConnectOperation(epoch, () => _routes.Prepare(active.Host), null);
                                 if (plan == null) return;
                                 ownedProbeAllowed = OwnedProbeCanTraverseTunnel(plan, ownedProbeIps);
                                 if (!ownedProbeAllowed)
@@ -478,7 +478,7 @@ namespace Cydatra.App
                             + " mid-circle after " + failover.TriedCount.ToString(CultureInfo.InvariantCulture) + " node(s) — circle stopped");
                         SubscriptionCacheStore.Clear();
                         TrackSubEmptyOnce("account status (mid-circle): " + expiredAccount.Status);
-                        FailUnlessStale(epoch, SubscriptionEndedNote(), endedExpiredCard: true);
+                        FailUnlessStale(epoch, SubscriptionEndedNote(), needsSubscription: true);
                         NoteTrialBlock("mid_circle", false);
                         return;
                     }
@@ -535,7 +535,7 @@ namespace Cydatra.App
                 OnUi(() =>
                 {
                     _curConnectedMode = connectedMode;
-                    SetState("on");
+                    SetState(ConnectionState.Connected, "Подключено");
                     ApplySessionPorts();
                     _tunnelProblem = reason;
                     SetStatus(caveat == null ? StatusConnectedText(connectedMode) : ConnectedWithCaveatText(caveat), StatusPhase.Ok);

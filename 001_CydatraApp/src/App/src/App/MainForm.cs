@@ -81,7 +81,7 @@ namespace Cydatra.App
                 delegate(int timeoutMs)
                 {
                     if (!fullTunnel)
-                        return NetProbes.Http204ViaProxy("127.0.0.1:" + probe.ProxyPort, timeoutMs, allowPathFreshen: true);
+                        return NetProbes.Http204ViaProxy("127.0.0.1:" + probe.ProxyPort, timeoutMs, ownedProbeAllowed: true);
                     return NetProbes.Http204ViaTunnel(timeoutMs, probe.OwnedProbeAllowed);
                 });
 
@@ -412,7 +412,7 @@ namespace Cydatra.App
         {
             _teardownActive = true;
             CloseSelfHealWithoutSeries("cancelled", _connectEpoch, _activeMode, TunStopReasonShutdown);
-            AdvanceConnectEpoch(invalidateServerRevoke: true);
+            AdvanceConnectEpoch(terminal: true);
             UnsubscribeSystemSignals();
             StopTimers();
             DisposeTelegramForwarder();

@@ -197,7 +197,7 @@ if(InvokeRequired)cleanup.GetAwaiter().GetResult();else ObserveCleanup(cleanup);
 void DetachTunnel()
 {if(_connectionOperations.IsExecuting){DetachTunnelCore();return;}var cleanup=QueueCleanup(DetachTunnelCore);
 if(InvokeRequired)cleanup.GetAwaiter().GetResult();else ObserveCleanup(cleanup);}
-TunnelCleanupResult StopTunnel(string reason,bool fast,int gracefulMs)
+TunnelCleanupResult StopTunnel(string reason,bool fast=false,int gracefulMs=0)
 {if(_connectionOperations.IsExecuting)return StopTunnelCore(reason,fast,gracefulMs);
 var epoch=_resourceAttempt??_connectionOperations.Owner;
 var cleanup=_connectionOperations.RunAsync(epoch,()=>StopTunnelCore(reason,fast,gracefulMs),(TunnelCleanupResult)null,true);
