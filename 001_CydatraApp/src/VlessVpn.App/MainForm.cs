@@ -121,14 +121,18 @@ namespace Cydatra.App
             Connecting,
             Connected,
             Disconnecting,
-            Error
+            Error,
+            Idle = Disconnected
         }
 
         private enum PlansMode
         {
             Default,
             Renew,
-            Upgrade
+            Upgrade,
+            Card,
+            Subscribe = Default,
+            TariffOnly = Default
         }
 
         private struct FlashInfo

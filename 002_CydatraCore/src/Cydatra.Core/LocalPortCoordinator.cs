@@ -3,5 +3,5 @@ using System.Threading;
 
 namespace Cydatra.Core
 {
-    public enum LocalPortWait { Open, ProcessGone, Timeout }
+    public enum LocalPortWait { Open, ProcessGone, Timeout, Listening = Open }
 }

@@ -1,4 +1,4 @@
 namespace Cydatra.Core
 {
-    public enum LocationLoad { None, Low, Mid, High }
+    public enum LocationLoad { None, Low, Mid, High, Unknown = None }
 }

@@ -3,5 +3,5 @@ using System.Security.Cryptography;
 
 namespace Cydatra.Core
 {
-    public enum MeRefreshKind { Ok, Transient, Unauthorized, Failed }
+    public enum MeRefreshKind { Ok, Transient, Unauthorized, Failed, Refreshed = Ok, Success = Ok }
 }

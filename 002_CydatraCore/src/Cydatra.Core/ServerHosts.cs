@@ -4,8 +4,8 @@ using System.Security.Cryptography;
 
 namespace Cydatra.Core
 {
-    public enum PingQuality { Good, Ok, Poor }
-    public enum PingError { Timeout, Refused, Unreach, Reset, Dns, Other, Intercepted }
+    public enum PingQuality { Good, Ok, Poor, Fair = Ok }
+    public enum PingError { Timeout, Refused, Unreach, Reset, Dns, Other, Intercepted, NoReply = Timeout }
     public static class ProbeErrors
     {
         public const string ConnectTimeout = "connect_timeout"; public const string Refused = "refused";
@@ -23,11 +23,11 @@ namespace Cydatra.Core
         public const string Skip = "skip";
     }
     public enum Http5xxOrigin { Remote, LocalProxy, ProbeHost }
-    public enum CoreDialKind { None, Timeout, Refused, Reset, Tls }
-    public enum BrowserCheckSource { Session, Recheck, Startup }
-    public enum BrowserCheckWhy { Ok, NoBrowsers, NoProfiles, ReadFailed, Crashed }
-    public enum BrowserProxyVerdict { Unknown, Fine, Bypassing }
-    public enum BrowserProxyHolder { None, Extension, Policy, Unknown }
+    public enum CoreDialKind { None, Timeout, Refused, Reset, Tls, Unknown = None }
+    public enum BrowserCheckSource { Session, Recheck, Startup, Connect = Session }
+    public enum BrowserCheckWhy { Ok, NoBrowsers, NoProfiles, ReadFailed, Crashed, Error = Crashed, ScanFailed = Crashed }
+    public enum BrowserProxyVerdict { Unknown, Fine, Bypassing, Confirmed = Fine, Bypass = Bypassing }
+    public enum BrowserProxyHolder { None, Extension, Policy, Unknown, BrowserPolicy = Policy }
 
     public delegate IPAddress NodeAddressResolver(string host);
 }

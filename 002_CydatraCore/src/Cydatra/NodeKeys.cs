@@ -1,4 +1,4 @@
 namespace Cydatra.Core
 {
-    public enum KeySource { None, Server, Manual }
+    public enum KeySource { None, Server, Manual, Account = Server }
 }

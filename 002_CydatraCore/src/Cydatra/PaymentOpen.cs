@@ -1,4 +1,4 @@
 namespace Cydatra.Core
 {
-    public enum PaymentOpenPlanKind { NoUrl, Attempts, NoUsableBrowser }
+    public enum PaymentOpenPlanKind { NoUrl, Attempts, NoUsableBrowser, None = NoUsableBrowser, Skip = NoUsableBrowser }
 }

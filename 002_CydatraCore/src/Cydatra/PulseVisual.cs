@@ -1,4 +1,4 @@
 namespace Cydatra.Core
 {
-    public enum PulseState { Idle, Connecting, Connected }
+    public enum PulseState { Idle, Connecting, Connected, Disconnected = Idle }
 }

@@ -1,4 +1,4 @@
 namespace Cydatra.Core
 {
-    public enum BrowserRecheckSource { Auto, Focus, AfterOpen }
+    public enum BrowserRecheckSource { Auto, Focus, AfterOpen, Tick = Auto, WindowActivated = Focus }
 }

@@ -1,5 +1,5 @@
 namespace Cydatra.Core
 {
-    public enum CoreFailKind { Unknown, PortBusy, ConfigRejected, NotElevated, Crashed }
+    public enum CoreFailKind { Unknown, PortBusy, ConfigRejected, NotElevated, Crashed, None = Unknown, Panic = Crashed, CoreDied = Crashed }
 
 }

@@ -1,11 +1,11 @@
 namespace Cydatra.App
 {
     public enum LegalKind { Offer, Privacy }
-    internal enum MainModeSwitchAction { Ignore, SaveOnly, SaveAndReconnect }
+    internal enum MainModeSwitchAction { Ignore, SaveOnly, SaveAndReconnect, None = Ignore }
     internal enum NoticeTone { Accent, Danger }
     internal enum ProfileDevicesState { Loading, Failed, Empty, List }
-    internal enum ProfileLayout { SignedIn, Guest }
-    internal enum UriCommand { None, Show, PayReturn }
+    internal enum ProfileLayout { SignedIn, Guest, SingleColumn = SignedIn }
+    internal enum UriCommand { None, Show, PayReturn, Connect, Disconnect, Unknown = None }
 
     internal enum SubscriptionDeniedCard
     {

@@ -141,9 +141,10 @@ namespace Cydatra.Core
         /// <summary>
         /// The log tail the user asked to send (from the support chat): sanitized, repeats
         /// collapsed, chunked, sent through track regardless of the consent check and the loop
-        /// throttle. Returns the number of wire lines handed to track.
+        /// throttle. track returns true when it took the line. Returns the number of wire lines
+        /// track took.
         /// </summary>
-        public static int PublishManual(IList<string> lines, Action<string> track)
+        public static int PublishManual(IList<string> lines, Func<string, bool> track)
         {
             if (lines == null || track == null)
             {
@@ -166,8 +167,10 @@ namespace Cydatra.Core
                 {
                     try
                     {
-                        track(wire);
-                        sent++;
+                        if (track(wire))
+                        {
+                            sent++;
+                        }
                     }
                     catch (Exception)
                     {

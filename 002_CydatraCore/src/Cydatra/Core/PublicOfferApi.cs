@@ -1,4 +1,4 @@
 namespace Cydatra.Core
 {
-    public enum PublicOfferStatus { Ok, NotModified, Failed }
+    public enum PublicOfferStatus { Ok, NotModified, Failed, Live = Ok, TransportError = Failed }
 }

@@ -487,5 +487,5 @@ namespace Cydatra.Core
         }
     }
 
-    public enum ProcessExitKind { Crash, Planned, SessionEnd }
+    public enum ProcessExitKind { Crash, Planned, SessionEnd, Unexpected = Crash }
 }

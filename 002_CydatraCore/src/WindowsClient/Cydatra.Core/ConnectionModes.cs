@@ -14,7 +14,18 @@ namespace Cydatra.Core
         BrowserOnly = 0,
 
         /// <summary>All Windows traffic over the local SOCKS proxy.</summary>
-        FullTunnel = 1
+        FullTunnel = 1,
+
+        // Other names of the same two modes.
+        Full = FullTunnel,
+        FullVpn = FullTunnel,
+        Tunnel = FullTunnel,
+        Tun = FullTunnel,
+        Browser = BrowserOnly,
+        Browsers = BrowserOnly,
+        Proxy = BrowserOnly,
+        SystemProxy = BrowserOnly,
+        OnDemand = BrowserOnly
     }
 
     /// <summary>

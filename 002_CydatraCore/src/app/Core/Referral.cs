@@ -5,6 +5,8 @@ namespace Cydatra.Core
         Ok = 0,
         Rejected = 1,
         Unavailable = 2,
+        Declined = Rejected,
+        Unreachable = Unavailable,
     }
 
     public static class ReferralLimits

@@ -7,6 +7,8 @@ namespace Cydatra.Core
         Nothing = 0,
         Recheck = 1,
         Reconnect = 2,
+        None = Nothing,
+        RetestHealth = Recheck,
     }
 
     public enum ResumeTrigger
@@ -36,6 +38,13 @@ namespace Cydatra.Core
         NodeUnreachable = 1,
         ExitDead = 2,
         NoInternet = 3,
+        // The tunnel adapter itself is broken: the session goes back to the browser mode.
+        AdapterBroken = 4,
+        Success = Verified,
+        CoreDead = NodeUnreachable,
+        TunnelBroken = ExitDead,
+        TunnelDead = ExitDead,
+        InternetUnavailable = NoInternet,
     }
 
     public delegate int TcpConnectTimer(IPAddress target, int port, IPAddress source, int timeoutMs);

@@ -4,6 +4,9 @@ namespace Cydatra.Core
     {
         SubscriptionExpiring = 0,
         SubscriptionEnded = 1,
+        Expiring = SubscriptionExpiring,
+        Expiry = SubscriptionExpiring,
+        Expired = SubscriptionEnded,
     }
 
     public static class SubNoticeKinds
@@ -22,6 +25,7 @@ namespace Cydatra.Core
         NotAUrl = 2,
         BadScheme = 3,
         NoHost = 4,
+        Ok = None,
     }
 
     public enum SubscriptionAccessReason

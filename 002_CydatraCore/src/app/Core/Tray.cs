@@ -9,6 +9,8 @@ namespace Cydatra.Core
         TrialEnded = 4,
         SubscriptionExpiring = 5,
         SubscriptionEnded = 6,
+        ServiceExpiring = SubscriptionExpiring,
+        ServiceExpired = SubscriptionEnded,
     }
 
     public enum TrayNoticeTarget
@@ -18,5 +20,9 @@ namespace Cydatra.Core
         Offer = 2,
         Plans = 3,
         TrialPaywall = 4,
+        ToChat = Support,
+        ToOffer = Offer,
+        ToPlans = Plans,
+        ToPaywall = TrialPaywall,
     }
 }

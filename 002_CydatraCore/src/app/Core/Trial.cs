@@ -38,5 +38,7 @@ namespace Cydatra.Core
         Counted = 2,
         Deferred = 3,
         Unavailable = 4,
+        Covered = Counted,
+        Hold = Deferred,
     }
 }

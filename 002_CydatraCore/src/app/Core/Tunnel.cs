@@ -12,6 +12,13 @@ namespace Cydatra.Core
         Starting = 1,
         IdleProven = 2,
         Attached = 3,
+        // The session is tearing its tunnel down.
+        Disconnecting = 4,
+        // The capture is distrusted and is checked again before any reuse.
+        Suspected = 5,
+        NotRunning = None,
+        Idle = None,
+        Connected = Attached,
     }
 
     public enum TunSuspectSource
@@ -24,6 +31,9 @@ namespace Cydatra.Core
         ReconnectLoop = 5,
         DetachLeftover = 6,
         DetachUnverified = 7,
+        Reconnect = ReconnectLoop,
+        // Raised on wake from sleep.
+        Core = PowerResume,
     }
 
     public enum TunnelBlockReason
@@ -42,6 +52,26 @@ namespace Cydatra.Core
         WrongBuildForThisWindows = 11,
         AdapterTimeout = 12,
         TunnelUnavailableOnThisWindows = 13,
+        // Asked for by the proxy-refusal preview; no check produces it.
+        Assigned = 14,
+
+        // Other names of the same reasons.
+        NotElevated = NoAdminRights,
+        VersionSignatureMissing = MissingFiles,
+        WintunMissing = MissingFiles,
+        VersionOutdated = OutdatedClient,
+        NoSha2Support = NoSha2Update,
+        DriverMissing = DriverInstallFailed,
+        TunSessionBlocked = DriverInstallFailed,
+        CoreCrashed = Unknown,
+        ComponentNotRegistered = NoDllSearchUpdate,
+        RoutesRejected = RoutesFailed,
+        TrafficRoutingFailed = RoutesFailed,
+        OtherProxyInControl = OtherVpnActive,
+        VersionWrongBuild = WrongBuildForThisWindows,
+        HandshakeTimedOut = AdapterTimeout,
+        AdapterNeverUp = AdapterTimeout,
+        OsBelowWin10 = TunnelUnavailableOnThisWindows,
     }
 
     public enum TunnelFixKind

@@ -23,6 +23,9 @@ namespace Cydatra.Core
         Timeout = 4,
         InstallerGone = 5,
         Cancelled = 6,
+        // The wait ended because an update installer was started: the connect attempt stops.
+        InstallStarted = 7,
+        InstallerRunning = Pending,
     }
 
     public enum UpdateMenuAction
@@ -31,5 +34,6 @@ namespace Cydatra.Core
         Checking = 1,
         Update = 2,
         Downloading = 3,
+        Install = Update,
     }
 }

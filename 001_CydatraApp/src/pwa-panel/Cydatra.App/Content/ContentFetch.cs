@@ -1,4 +1,4 @@
 namespace Cydatra.App.Content
 {
-    public enum ContentFetchStatus { Fresh, NotModified, Failed }
+    public enum ContentFetchStatus { Fresh, NotModified, Failed, Ok = Fresh }
 }

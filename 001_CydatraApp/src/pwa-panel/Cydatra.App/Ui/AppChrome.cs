@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace Cydatra.App.Ui
 {
-    internal enum HeroNoticeTone { Info, Done, Warn }
+    internal enum HeroNoticeTone { Info, Done, Warn, Pending = Info, Broken = Warn }
 
     internal struct NoticeLayout {
         public Rectangle Badge, Title;

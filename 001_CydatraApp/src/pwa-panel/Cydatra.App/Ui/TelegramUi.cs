@@ -7,5 +7,5 @@ namespace Cydatra.App
 
 namespace Cydatra.App.Ui
 {
-    internal enum TgOutcomeTone { None, Success, Warn }
+    internal enum TgOutcomeTone { None, Success, Warn, Neutral = None, Positive = Success }
 }
