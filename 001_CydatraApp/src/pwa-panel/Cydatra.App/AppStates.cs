@@ -1,7 +1,7 @@
 namespace Cydatra.App
 {
     public enum LegalKind { Offer, Privacy }
-    internal enum MainModeSwitchAction { Ignore, SaveOnly, SaveAndReconnect }
+    internal enum MainModeSwitchAction { Ignore, SaveOnly, SaveAndReconnect, None = Ignore }
     internal enum NoticeTone { Accent, Danger }
     internal enum ProfileDevicesState { Loading, Failed, Empty, List }
     internal enum ProfileLayout { SignedIn, Guest, SingleColumn = SignedIn, DevicesList = SignedIn }
