@@ -277,7 +277,8 @@ namespace Cydatra.App
                     int spawnStart = Environment.TickCount;
                     if (!RunConnectOperation(epoch, () =>
                     {
-                        _core.Start(AppPaths.CoreExePath, configJson, ports.Pair.Http);
+                        File.WriteAllText(AppPaths.ConfigPath, configJson, new System.Text.UTF8Encoding(false));
+                        _core.Start(AppPaths.CoreExePath, AppPaths.ConfigPath, AppPaths.CoreLogPath, epoch);
                         _sessionPorts = ports;
                         _coveredTorrentPorts = coveredTorrentPorts;
                     })) return;

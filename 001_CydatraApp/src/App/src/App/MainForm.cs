@@ -422,8 +422,8 @@ namespace Cydatra.App
             _liveInstance = null;
             _trayIcon.Visible = false;
             _trayIcon.Dispose();
-            await QueueSessionCleanup(TunStopReasonShutdown, terminalCleanup: true,
-                settleLocks: true, catchupDelayMs: _tunState == TunSessionState.Disconnecting ? 4500 : 0).ConfigureAwait(false);
+            await QueueSessionCleanup(TunStopReasonShutdown, stopTunnel: true,
+                fast: false, gracefulMs: _tunState == TunSessionState.Disconnecting ? 4500 : 0).ConfigureAwait(false);
             try { TunProcess.KillOrphans(); } catch (Exception) { }
             if (_pulse != null) _pulse.Stop();
             await System.Threading.Tasks.Task.Run(delegate
