@@ -421,7 +421,7 @@ namespace Cydatra.App
                 _sideNav.SetLabel(SideNavItem.Site, FitMenuLabel(siteTitle, ServerDocForm.FallbackTitle("site")), true);
                 SetLabelTip(SideNavItem.Site, siteTitle);
             }
-            if (account == SideNavAccountMode.Profile)
+            if (account == SideNavAccountMode.Email)
             {
                 _sideNav.SetLabel(SideNavItem.Account, _accountEmail.Trim(), true);
                 _sideNav.SetMonogram(_accountEmail);
