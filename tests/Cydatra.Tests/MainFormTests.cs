@@ -1,0 +1,42 @@
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Cydatra.App;
+using Cydatra.App.Ui;
+using Cydatra.Core;
+using Xunit;
+
+namespace Cydatra.Tests
+{
+    public class MainFormTests
+    {
+        [Fact]
+        public void SideNavigationClickOpensItsSection()
+        {
+            using (var telemetry = new TelemetryClient("http://127.0.0.1:9", "0123456789abcdef0123456789abcdef", AppSettings.AppTag) { Enabled = false })
+            using (var form = new MainForm(telemetry, "0123456789abcdef0123456789abcdef"))
+            {
+                form.Show();
+                Application.DoEvents();
+                SideNavButton settings = Descendants(form).OfType<SideNavButton>().Single(b => b.Item == SideNavItem.Settings);
+
+                settings.PerformClickForTest();
+                Application.DoEvents();
+
+                var section = (Form)typeof(MainForm).GetField("_sectionForm", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                Assert.IsType<SettingsForm>(section);
+                form.Close();
+            }
+        }
+
+        private static System.Collections.Generic.IEnumerable<Control> Descendants(Control root)
+        {
+            foreach (Control child in root.Controls)
+            {
+                yield return child;
+                foreach (Control nested in Descendants(child))
+                    yield return nested;
+            }
+        }
+    }
+}

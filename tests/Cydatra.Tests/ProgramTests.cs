@@ -1,0 +1,65 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Cydatra.App;
+using Xunit;
+
+namespace Cydatra.Tests
+{
+    public class ProgramTests
+    {
+        [Fact]
+        public void HasArgumentIgnoresCaseAndSpaces()
+        {
+            Assert.True(Program.HasArgument(new[] { "x", "  --AutoStart " }, "--autostart"));
+            Assert.False(Program.HasArgument(new[] { "--autostart=1" }, "--autostart"));
+            Assert.False(Program.HasArgument(null, "--autostart"));
+        }
+
+        [Fact]
+        public void ReadPreviewModeTakesGalleryOrKind()
+        {
+            Assert.Equal(string.Empty, Program.ReadPreviewMode(new[] { "--ui-preview" }));
+            Assert.Equal("chat:trial", Program.ReadPreviewMode(new[] { "--UI-PREVIEW=Chat:Trial" }));
+            Assert.Null(Program.ReadPreviewMode(new[] { "--autostart" }));
+        }
+
+        [Fact]
+        public void ReadPreviewAreaChecksSizeAndDpi()
+        {
+            int dpi;
+            var area = Program.ReadPreviewArea(new[] { "--ui-preview-area=1280x800@144" }, out dpi);
+            Assert.Equal(new System.Drawing.Size(1280, 800), area.Value);
+            Assert.Equal(144, dpi);
+            Assert.Null(Program.ReadPreviewArea(new[] { "--ui-preview-area=600x800" }, out dpi));
+            Assert.Null(Program.ReadPreviewArea(new[] { "--ui-preview-area=1280x800@100" }, out dpi));
+            Assert.Equal(96, dpi);
+        }
+
+        [Fact]
+        public void RestoreNetworkWritesEachPhaseAndEndsWithoutWindow()
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Cydatra.exe");
+            string home = Path.Combine(Path.GetTempPath(), "cydatra-restore-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(home);
+            var start = new ProcessStartInfo("mono", "\"" + exe + "\" --restore-network")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            // Mono puts the local application data (where AppPaths keeps the log) under XDG_DATA_HOME.
+            start.EnvironmentVariables["XDG_DATA_HOME"] = home;
+            using (var process = Process.Start(start))
+            {
+                Assert.True(process.WaitForExit(30000));
+            }
+            string written = File.ReadAllText(Path.Combine(home, "Cydatra", "logs", "cydatra.log"));
+            Directory.Delete(home, true);
+            Assert.Contains("rollback_phase phase=instance_lock status=acquired", written);
+            Assert.Contains("rollback_phase phase=routes_dns", written);
+            Assert.Contains("rollback_phase phase=system_proxy", written);
+            Assert.Contains("rollback_phase phase=complete", written);
+        }
+    }
+}
