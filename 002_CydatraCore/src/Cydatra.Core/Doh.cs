@@ -290,6 +290,9 @@ namespace Cydatra.Core
         /// deadline. Errors bubble to Ask's per-provider catch.</summary>
         public static string Fetch(DohProvider provider, IPAddress source, string name, int timeoutMs)
         {
+            if (ApiHttp.BaseOverride != null)   // the override base answers DoH, over plain HTTP
+                return ApiHttp.FetchText("https://" + provider.TlsHost + provider.Path + "?name=" + name + "&type=A",
+                    "application/dns-json", timeoutMs, DohResolver.MaxResponseBytes);
             var watch = Stopwatch.StartNew();
             using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
             {

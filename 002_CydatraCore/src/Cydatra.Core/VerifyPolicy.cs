@@ -87,7 +87,7 @@ namespace Cydatra.Core
         {
             if (string.IsNullOrEmpty(url)) return;
             Uri parsed;
-            if (!Uri.TryCreate(url.Trim(), UriKind.Absolute, out parsed)) return;
+            if (!Uri.TryCreate(ApiHttp.Redirect(url.Trim()), UriKind.Absolute, out parsed)) return;
             if (parsed.Scheme != Uri.UriSchemeHttp && parsed.Scheme != Uri.UriSchemeHttps) return;
             string host = parsed.Host;
             if (string.IsNullOrEmpty(host)) return;

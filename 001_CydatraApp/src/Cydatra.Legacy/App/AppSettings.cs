@@ -46,6 +46,12 @@ namespace Cydatra.App {
             set { WriteString("DiagnosticTelemetryEpoch", value); }
         }
 
+        /// <summary>Базовый адрес вместо вшитых адресов бэкенда (ApiHttp.BaseOverride), например
+        /// http://127.0.0.1:8080 для подставного бэкенда; не задан — вшитые адреса.</summary>
+        public static string ApiBaseOverride {
+            get { return ReadString("ApiBaseOverride", null); }
+        }
+
         public static bool DiagnosticDebugAllowed {
             get { return ReadBool("DiagnosticDebugAllowed", true); }
             set { WriteBool("DiagnosticDebugAllowed", value); }

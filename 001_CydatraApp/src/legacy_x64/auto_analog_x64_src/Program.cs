@@ -41,6 +41,7 @@ namespace Cydatra.App {
             // Журнал Core идёт в журнал приложения.
             Cydatra.Core.CoreLog.SetSink(AppLog.Write, AppLog.Write);
             LogBuildPair();
+            try { Cydatra.Core.ApiHttp.BaseOverride = AppSettings.ApiBaseOverride; } catch (Exception) { }
 
             if (HasArgument(args, RestoreNetworkArgument)) {
                 RunNetworkRestore(HasArgument(args, AfterInstallArgument));

@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Net;
+using System.Text;
 using System.Threading;
 
 namespace Cydatra.Core
@@ -13,6 +15,10 @@ namespace Cydatra.Core
     /// остаётся в силе. GetResponse сообщает BackendEndpoints об успехе или серьёзном
     /// сбое хоста: два сбоя подряд переключают на резервный хост, а успех на резервном
     /// запускает пробу основного, которая закрывает переключение.
+    ///
+    /// BaseOverride (задаётся при запуске, до первого клиента) уводит все запросы
+    /// к бэкенду, пробы и DoH на один базовый адрес, например на подставной бэкенд
+    /// http://127.0.0.1:порт; без него всё идёт на вшитые адреса.
     /// </summary>
     public static class ApiHttp
     {
@@ -27,12 +33,96 @@ namespace Cydatra.Core
 
         private static int _confirming;
 
+        private static volatile Uri _baseOverride;
+
+        /// <summary>Базовый адрес вместо вшитых адресов бэкенда (http или https, с портом);
+        /// null или пустая строка — без подмены. Негодный адрес пишется в лог и не действует.</summary>
+        public static string BaseOverride
+        {
+            get
+            {
+                Uri value = _baseOverride;
+                return value == null ? null : value.AbsoluteUri.TrimEnd('/');
+            }
+            set
+            {
+                Uri parsed = null;
+                if (!string.IsNullOrEmpty(value) && (!Uri.TryCreate(value.Trim(), UriKind.Absolute, out parsed)
+                    || (parsed.Scheme != Uri.UriSchemeHttp && parsed.Scheme != Uri.UriSchemeHttps)))
+                {
+                    CoreLog.Write("api_base_override ignored: not an http(s) address");
+                    parsed = null;
+                }
+                _baseOverride = parsed;
+                if (parsed != null) CoreLog.Write("api_base_override " + parsed.GetLeftPart(UriPartial.Authority));
+            }
+        }
+
+        /// <summary>Адрес с учётом BaseOverride: у внешнего http(s)-адреса схема, хост и порт
+        /// меняются на базовые, путь и запрос остаются. Без подмены, локальный адрес и адрес,
+        /// уже указывающий на базовый, — как есть.</summary>
+        public static string Redirect(string url)
+        {
+            Uri via = _baseOverride;
+            Uri original;
+            if (via == null || string.IsNullOrEmpty(url) || !Uri.TryCreate(url, UriKind.Absolute, out original)) return url;
+            if (original.Scheme != Uri.UriSchemeHttp && original.Scheme != Uri.UriSchemeHttps) return url;
+            if (original.IsLoopback || string.Equals(original.Authority, via.Authority, StringComparison.OrdinalIgnoreCase)) return url;
+            return via.GetLeftPart(UriPartial.Path).TrimEnd('/') + original.PathAndQuery;
+        }
+
+        /// <summary>Порт прямого TCP-набора: набор хоста BaseOverride на https-порт бэкенда (443)
+        /// идёт на порт базового адреса. Прочие наборы — как есть.</summary>
+        public static int RedirectPort(string host, int port)
+        {
+            Uri via = _baseOverride;
+            if (via == null || port != 443 || via.Port == port) return port;
+            return string.Equals((host ?? string.Empty).Trim(), via.Host, StringComparison.OrdinalIgnoreCase) ? via.Port : port;
+        }
+
+        /// <summary>Лежит ли адрес на базовом адресе BaseOverride (false без подмены).</summary>
+        public static bool AtOverride(string url)
+        {
+            Uri via = _baseOverride;
+            Uri parsed;
+            return via != null && Uri.TryCreate(url, UriKind.Absolute, out parsed)
+                && string.Equals(parsed.Scheme, via.Scheme, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(parsed.Authority, via.Authority, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>Тело ответа 200 на GET (через CreateRequest, с подменой), не длиннее maxBytes;
+        /// иначе null. Для DoH при BaseOverride: подставной бэкенд отвечает по http.</summary>
+        public static string FetchText(string url, string accept, int timeoutMs, int maxBytes)
+        {
+            var request = CreateRequest(url);
+            request.Method = "GET";
+            request.Accept = accept;
+            request.Timeout = timeoutMs;
+            request.ReadWriteTimeout = timeoutMs;
+            request.AllowAutoRedirect = false;
+            request.KeepAlive = false;
+            using (var response = GetResponse(request))
+            using (var stream = response.GetResponseStream())
+            {
+                if (response.StatusCode != HttpStatusCode.OK || stream == null) return null;
+                var buffer = new MemoryStream();
+                var chunk = new byte[4096];
+                int read;
+                while ((read = stream.Read(chunk, 0, chunk.Length)) > 0)
+                {
+                    buffer.Write(chunk, 0, read);
+                    if (buffer.Length > maxBytes) return null;
+                }
+                return Encoding.UTF8.GetString(buffer.ToArray());
+            }
+        }
+
         /// <summary>Запрос к адресу: хост бэкенда заменяется на активный, наш локальный
         /// прокси обходится.</summary>
         public static HttpWebRequest CreateRequest(string url)
         {
             SecureTransport.Ensure();
-            string target = BackendEndpoints.Instance.RewriteUrl(url);
+            string target = Redirect(BackendEndpoints.Instance.RewriteUrl(url));
             var request = (HttpWebRequest)WebRequest.Create(target);
             KeepOffLocalProxy(request);
             string host = request.RequestUri.Host;
@@ -148,7 +238,7 @@ namespace Cydatra.Core
             try
             {
                 SecureTransport.Ensure();
-                var request = (HttpWebRequest)WebRequest.Create(BackendEndpoints.Instance.PrimaryProbeUrl);
+                var request = (HttpWebRequest)WebRequest.Create(Redirect(BackendEndpoints.Instance.PrimaryProbeUrl));
                 KeepOffLocalProxy(request);
                 request.Method = "GET";
                 request.Timeout = ProbeTimeoutMs;

@@ -15,7 +15,7 @@ namespace Cydatra.Core
             {
                 using (TcpClient client = new TcpClient())
                 {
-                    IAsyncResult connect = client.BeginConnect(host, port, null, null);
+                    IAsyncResult connect = client.BeginConnect(host, ApiHttp.RedirectPort(host, port), null, null);
                     if (!connect.AsyncWaitHandle.WaitOne(timeoutMs))
                         return ProbeOutcome.Failure("connect_timeout", timeoutMs);
                     client.EndConnect(connect);
@@ -145,7 +145,7 @@ namespace Cydatra.Core
             try
             {
                 SecureTransport.Ensure();
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ApiHttp.Redirect(url));
                 request.Proxy = proxy;
                 request.Method = "GET";
                 request.Timeout = timeoutMs;

@@ -80,6 +80,7 @@ namespace Cydatra.Core {
         /// </summary>
         public static bool IsTrustedDownloadUrl(string raw, string baseUrl, BackendEndpoints endpoints) {
             Uri url, backend;
+            if (ApiHttp.AtOverride(raw)) return true;   // BaseOverride стоит вместо бэкенда
             if (endpoints == null || !Uri.TryCreate(raw, UriKind.Absolute, out url)
                 || !Uri.TryCreate(baseUrl, UriKind.Absolute, out backend)) {
                 return false;
