@@ -6,6 +6,9 @@ using Cydatra.App.Ui;
 using Cydatra.Core;
 using Xunit;
 
+// Tests share the process-wide ApiHttp.BaseOverride, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Cydatra.Tests
 {
     public class MainFormTests
@@ -13,6 +16,8 @@ namespace Cydatra.Tests
         [Fact]
         public void SideNavigationClickOpensItsSection()
         {
+            // Nothing leaves this machine: every backend call goes to a closed local port.
+            ApiHttp.BaseOverride = "http://127.0.0.1:9";
             using (var telemetry = new TelemetryClient("http://127.0.0.1:9", "0123456789abcdef0123456789abcdef", AppSettings.AppTag) { Enabled = false })
             using (var form = new MainForm(telemetry, "0123456789abcdef0123456789abcdef"))
             {
