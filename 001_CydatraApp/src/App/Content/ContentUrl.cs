@@ -9,7 +9,7 @@ namespace Cydatra.App.Content {
     public static class ContentUrl {
         /// <summary>Exact public domains, including subdomains.</summary>
         public static readonly string[] AllowedHosts = {
-            "account.example", "account-mirror.example", "t.me",
+            "cydatra.example", "account.example", "account-mirror.example", "t.me",
             "apps.apple.com", "play.google.com",
         };
 

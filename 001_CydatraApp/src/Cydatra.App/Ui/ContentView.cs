@@ -434,6 +434,8 @@ internal sealed class ContentView : Control
 
     public static TextFormatFlags FlagsFor(string text, Font font, int width)
     {
+        // GDI keeps unwrapped text on its one line; other renderers wrap it at the rectangle's edge unless told SingleLine.
+        if (text != null && text.IndexOf('\n') < 0 && !NeedsWrap(text, font, width)) return NaturalFlags | TextFormatFlags.SingleLine;
         return NeedsWrap(text, font, width) ? WrapFlags : NaturalFlags;
     }
 

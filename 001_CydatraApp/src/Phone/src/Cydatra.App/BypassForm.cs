@@ -253,6 +253,7 @@ namespace Cydatra.App
                 SurfaceColor = Brand.Neutral,
                 BorderColor = Brand.BorderStrong,
                 ShowShadow = false,
+                ShadowSpread = 0,
                 Visible = false,
             };
             _content.Controls.Add(_reconnectCard);
