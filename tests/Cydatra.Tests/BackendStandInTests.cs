@@ -66,7 +66,7 @@ namespace Cydatra.Tests
 
         private static string FindServer()
         {
-            for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
+            for (var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(ProgramTests).Assembly.Location)); dir != null; dir = dir.Parent)
             {
                 string path = Path.Combine(dir.FullName, "stubs", "backend", "server.py");
                 if (File.Exists(path)) return path;

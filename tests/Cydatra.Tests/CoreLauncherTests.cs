@@ -17,7 +17,7 @@ namespace Cydatra.Tests
         [Fact]
         public void CoreStartedByXrayProcessCarriesTrafficThroughVless()
         {
-            string launcher = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, XrayProcess.CoreExeName);
+            string launcher = Path.Combine(Path.GetDirectoryName(typeof(ProgramTests).Assembly.Location), XrayProcess.CoreExeName);
             Assert.True(File.Exists(launcher), "the App build places the core beside its output");
             string dir = Path.Combine(Path.GetTempPath(), "cydatra-core-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
@@ -65,7 +65,7 @@ namespace Cydatra.Tests
 
         private static string ServerScript()
         {
-            for (string at = AppDomain.CurrentDomain.BaseDirectory; at != null; at = Path.GetDirectoryName(at))
+            for (string at = Path.GetDirectoryName(typeof(ProgramTests).Assembly.Location); at != null; at = Path.GetDirectoryName(at))
             {
                 string script = Path.Combine(at, "stubs", "backend", "server.py");
                 if (File.Exists(script)) return script;

@@ -1,5 +1,7 @@
 using System.Linq;
 using System.Reflection;
+using System.Net;
+using System.Threading;
 using System.Windows.Forms;
 using Cydatra.App;
 using Cydatra.App.Ui;
@@ -16,8 +18,8 @@ namespace Cydatra.Tests
         [Fact]
         public void SideNavigationClickOpensItsSection()
         {
-            // Nothing leaves this machine: every backend call goes to a closed local port.
-            ApiHttp.BaseOverride = "http://127.0.0.1:9";
+            // Nothing leaves this machine: every backend call goes to a local listener that is down for service.
+            ApiHttp.BaseOverride = ClosedBackend.Url;
             using (var telemetry = new TelemetryClient("http://127.0.0.1:9", "0123456789abcdef0123456789abcdef", AppSettings.AppTag) { Enabled = false })
             using (var form = new MainForm(telemetry, "0123456789abcdef0123456789abcdef"))
             {
@@ -31,6 +33,33 @@ namespace Cydatra.Tests
                 var section = (Form)typeof(MainForm).GetField("_sectionForm", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
                 Assert.IsType<SettingsForm>(section);
                 form.Close();
+            }
+        }
+
+        // Answers 503 to everything for the rest of the run, so the window's background requests end at once.
+        private static class ClosedBackend
+        {
+            internal static readonly string Url = Start();
+
+            private static string Start()
+            {
+                var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                probe.Start();
+                int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                var listener = new HttpListener();
+                listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                listener.Start();
+                new Thread(delegate()
+                {
+                    while (true)
+                    {
+                        HttpListenerContext context = listener.GetContext();
+                        context.Response.StatusCode = 503;
+                        context.Response.Close();
+                    }
+                }) { IsBackground = true }.Start();
+                return "http://127.0.0.1:" + port;
             }
         }
 

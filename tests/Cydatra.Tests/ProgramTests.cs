@@ -39,7 +39,7 @@ namespace Cydatra.Tests
         [Fact]
         public void RestoreNetworkWritesEachPhaseAndEndsWithoutWindow()
         {
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Cydatra.exe");
+            string exe = Path.Combine(Path.GetDirectoryName(typeof(ProgramTests).Assembly.Location), "Cydatra.exe");
             string home = Path.Combine(Path.GetTempPath(), "cydatra-restore-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(home);
             var start = new ProcessStartInfo("mono", "\"" + exe + "\" --restore-network")
