@@ -19,28 +19,24 @@ namespace Cydatra.Tests
         {
             string launcher = Path.Combine(Path.GetDirectoryName(typeof(ProgramTests).Assembly.Location), XrayProcess.CoreExeName);
             Assert.True(File.Exists(launcher), "the App build places the core beside its output");
-            string dir = Path.Combine(Path.GetTempPath(), "cydatra-core-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            int[] ports = FreePorts(4);
-            int backendPort = ports[0], vlessPort = ports[1];
+            int[] ports = StandIn.FreePorts(3);
+            int vlessPort = ports[0];
             string uuid = Guid.NewGuid().ToString();
-            var backend = Process.Start(new ProcessStartInfo("python3",
-                "\"" + ServerScript() + "\" --port " + backendPort + " --state \"" + Path.Combine(dir, "state") + "\""
-                + " --log \"" + Path.Combine(dir, "backend.log") + "\" --vless-host 127.0.0.1 --vless-port " + vlessPort
-                + " --vless-uuid " + uuid + " --start-v2ray") { UseShellExecute = false });
-            var core = new XrayProcess();
-            try
+            using (var standIn = new StandIn("--vless-host 127.0.0.1 --vless-port " + vlessPort + " --vless-uuid " + uuid + " --start-v2ray"))
+            using (var core = new XrayProcess())
             {
-                Assert.True(WaitForPort(backendPort) && WaitForPort(vlessPort), "stand-in backend and VLESS server listen");
+                string dir = standIn.Dir;
+                int backendPort = standIn.Port;
+                Assert.True(StandIn.WaitForPort(vlessPort), "the stand-in VLESS server listens");
                 VlessLink link = VlessLink.Parse("vless://" + uuid + "@127.0.0.1:" + vlessPort
                     + "?type=tcp&security=none&encryption=none#stand-in");
                 string configPath = Path.Combine(dir, "config.json");
                 File.WriteAllText(configPath, XrayConfigBuilder.BuildOnPorts(link, null, ConnectionMode.BrowserOnly,
-                    new LocalPortPair(ports[2], ports[3])));
+                    new LocalPortPair(ports[1], ports[2])));
 
                 core.Start(launcher, configPath, Path.Combine(dir, "cydatra-core.log"));
-                Assert.True(WaitForPort(ports[3]), "core HTTP inbound listens");
-                string page = FetchThroughHttpProxy(ports[3], "http://127.0.0.1:" + backendPort + "/stub/page");
+                Assert.True(StandIn.WaitForPort(ports[2]), "core HTTP inbound listens");
+                string page = FetchThroughHttpProxy(ports[2], "http://127.0.0.1:" + backendPort + "/stub/page");
                 Assert.StartsWith("HTTP/1.", page);
                 Assert.Contains(" 200 ", page.Substring(0, page.IndexOf('\n')));
                 Assert.Contains("Cydatra stand-in page: fetched through the tunnel.", page);
@@ -51,57 +47,6 @@ namespace Cydatra.Tests
                 Assert.False(core.IsRunning);
                 Assert.False(AnyProcessRuns(Path.Combine(dir, "config.v2ray.json")), "v2ray is gone with the core");
             }
-            finally
-            {
-                core.Dispose();
-                // SIGTERM: the backend stops its own v2ray on the way out.
-                using (Process term = Process.Start(new ProcessStartInfo("kill", "-TERM " + backend.Id) { UseShellExecute = false }))
-                    term.WaitForExit(5000);
-                if (!backend.WaitForExit(10000)) backend.Kill();
-                try { Directory.Delete(dir, true); }
-                catch (IOException) { }
-            }
-        }
-
-        private static string ServerScript()
-        {
-            for (string at = Path.GetDirectoryName(typeof(ProgramTests).Assembly.Location); at != null; at = Path.GetDirectoryName(at))
-            {
-                string script = Path.Combine(at, "stubs", "backend", "server.py");
-                if (File.Exists(script)) return script;
-            }
-            throw new FileNotFoundException("stubs/backend/server.py");
-        }
-
-        private static int[] FreePorts(int count)
-        {
-            var listeners = new TcpListener[count];
-            var ports = new int[count];
-            for (int i = 0; i < count; i++)
-            {
-                listeners[i] = new TcpListener(IPAddress.Loopback, 0);
-                listeners[i].Start();
-                ports[i] = ((IPEndPoint)listeners[i].LocalEndpoint).Port;
-            }
-            foreach (TcpListener listener in listeners) listener.Stop();
-            return ports;
-        }
-
-        private static bool WaitForPort(int port)
-        {
-            for (int i = 0; i < 150; i++)
-            {
-                try
-                {
-                    using (var client = new TcpClient())
-                    {
-                        client.Connect(IPAddress.Loopback, port);
-                        return true;
-                    }
-                }
-                catch (SocketException) { Thread.Sleep(100); }
-            }
-            return false;
         }
 
         /// <summary>Plain HTTP/1.1 through the proxy, as a browser pointed at the system proxy sends it.</summary>

@@ -33,6 +33,9 @@ namespace Cydatra.Tests
                 var section = (Form)typeof(MainForm).GetField("_sectionForm", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
                 Assert.IsType<SettingsForm>(section);
                 form.Close();
+                // The window's start-up requests (attribution, heartbeat) finish while the runtime is still up:
+                // Mono's HTTP stalls a request that is cut off by the runner's shutdown.
+                Thread.Sleep(3000);
             }
         }
 

@@ -54,7 +54,10 @@ namespace Cydatra.Core
                     parsed = null;
                 }
                 _baseOverride = parsed;
-                if (parsed != null) CoreLog.Write("api_base_override " + parsed.GetLeftPart(UriPartial.Authority));
+                if (parsed == null) return;
+                // Every client now talks to one host: the default two connections per host would queue them all.
+                ServicePointManager.FindServicePoint(parsed).ConnectionLimit = 64;
+                CoreLog.Write("api_base_override " + parsed.GetLeftPart(UriPartial.Authority));
             }
         }
 
