@@ -87,7 +87,7 @@ namespace Cydatra.App.Ui
             _actionFits = _buttonUsable && max * DesignHeight >= ActionMinWidth * height;
             if (_actionFits) action = scale(GapAction) + ActionWidth(height);
             Invalidate();
-            return Math.Min(max, cross + title + action);
+            return Math.Min(max, Math.Max(scale(MinDesignWidth), cross + title + action));
         }
 
         private int ActionWidth(int height)
