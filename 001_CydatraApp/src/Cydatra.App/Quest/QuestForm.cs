@@ -1875,6 +1875,7 @@ namespace Cydatra.App
         private void ApplyFromServer(QuestSnapshot snapshot)
         {
             _busy = false;
+            _resultLine.Text = string.Empty;
             _snapshot = snapshot;
             _loadError = null;
             if (snapshot != null && snapshot.Participation != null

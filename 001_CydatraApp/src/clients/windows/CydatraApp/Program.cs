@@ -137,7 +137,7 @@ namespace Cydatra.App
             info.CbSize = (uint)Marshal.SizeOf(typeof(FlashInfo));
             info.Hwnd = Handle;
             info.Flags = flags; // 0 = FLASHW_STOP
-            FlashWindowEx(ref info);
+            try { FlashWindowEx(ref info); } catch (DllNotFoundException) { } catch (EntryPointNotFoundException) { }
         }
 
         /// <summary>
