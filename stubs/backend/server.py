@@ -611,7 +611,10 @@ class Backend:
             price -= discount
         auto = bool(body.get("autoRenew")) and plan["autoRenewAvailable"]
         kind = "manual_renewal" if acc["paidCount"] else "subscription"
-        return self.create_payment(req, acc, body, kind, plan["code"], plan["title"], price, discount, auto,
+        # A plan's title is its family ("Личный"); the payment's line also names the term.
+        term = {1: "1 месяц", 3: "3 месяца", 6: "6 месяцев", 12: "12 месяцев"}.get(plan["months"])
+        title = plan["title"] + " · " + term if term else plan["title"]
+        return self.create_payment(req, acc, body, kind, plan["code"], title, price, discount, auto,
                                    campaign["campaignId"] if campaign else None, months=plan["months"])
 
     def topup(self, req):
