@@ -28,6 +28,7 @@ import os
 import re
 import secrets
 import signal
+import socket
 import subprocess
 import sys
 import threading
@@ -1686,9 +1687,17 @@ class Handler(BaseHTTPRequestHandler):
 
 def start_v2ray(state_dir, host, port, user_id):
     """Debian's v2ray as the VLESS server the subscription links point at."""
+    # A host name (the machine's own) may resolve to different addresses of this machine for the
+    # program and for v2ray (Mono answers the machine's name with its interface addresses, v2ray
+    # reads /etc/hosts): then the server listens on all of them.
+    try:
+        socket.inet_aton(host)
+        listen = "127.0.0.1"
+    except OSError:
+        listen = "0.0.0.0"
     config = {
         "log": {"loglevel": "warning"},
-        "inbounds": [{"listen": "127.0.0.1", "port": port, "protocol": "vless",
+        "inbounds": [{"listen": listen, "port": port, "protocol": "vless",
                       "settings": {"clients": [{"id": user_id}], "decryption": "none"},
                       "streamSettings": {"network": "tcp", "security": "none"}}],
         "outbounds": [{"protocol": "freedom", "settings": {}}],
@@ -1700,7 +1709,7 @@ def start_v2ray(state_dir, host, port, user_id):
     command = ["v2ray", "run", "-c", path] if version.startswith("V2Ray 5") else ["v2ray", "-config", path]
     out = open(os.path.join(state_dir, "v2ray-server.log"), "ab")
     process = subprocess.Popen(command, stdout=out, stderr=subprocess.STDOUT)
-    LOG.info("v2ray VLESS server on %s:%d (pid %d): %s", host, port, process.pid, " ".join(command))
+    LOG.info("v2ray VLESS server for %s on %s:%d (pid %d): %s", host, listen, port, process.pid, " ".join(command))
     return process
 
 
@@ -1713,7 +1722,7 @@ def main():
     parser.add_argument("--vless-host", default="127.0.0.1",
                         help="host written in the VLESS links (the app's subscription parser takes a "
                              "loopback or private IP literal for a placeholder link: give a host name "
-                             "that resolves to 127.0.0.1 for links the app should use)")
+                             "of this machine for links the app should use)")
     parser.add_argument("--vless-port", type=int, default=10443)
     parser.add_argument("--vless-uuid", help="VLESS user id (default: one kept in the state)")
     parser.add_argument("--start-v2ray", action="store_true", help="run v2ray as the VLESS server")
