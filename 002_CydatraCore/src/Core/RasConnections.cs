@@ -112,6 +112,11 @@ namespace Cydatra.Core
                 failed = oneEntry;
                 return names;
             }
+            catch (DllNotFoundException)
+            {
+                // No RAS on this system: there are no phonebook entries.
+                return new string[0];
+            }
             catch (Exception)
             {
                 failed = true;

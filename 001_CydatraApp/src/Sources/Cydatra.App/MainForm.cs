@@ -277,6 +277,7 @@ namespace Cydatra.App
                     int spawnStart = Environment.TickCount;
                     if (!RunConnectOperation(epoch, () =>
                     {
+                        if (_core.IsRunning) StopCore();
                         File.WriteAllText(AppPaths.ConfigPath, configJson, new System.Text.UTF8Encoding(false));
                         _core.Start(AppPaths.CoreExePath, AppPaths.ConfigPath, AppPaths.CoreLogPath, epoch);
                         _sessionPorts = ports;
