@@ -84,7 +84,7 @@ namespace Cydatra.Tests
                     Assert.True(new ContentStore(api).Apply(fresh.Body, fresh.ETag));
 
                     var reopened = new ContentStore(api);
-                    Assert.Equal("Cydatra на телефоне", reopened.Doc("phone").Title);
+                    Assert.Equal("VPN на телефон", reopened.Doc("phone").Title);
                     Assert.NotEmpty(reopened.Feed);
                     Assert.False(reopened.IsStale());
                     Assert.Equal(ContentFetchStatus.NotModified, api.Fetch(ContentStore.Slots, fresh.ETag, null).Status);
