@@ -1360,11 +1360,8 @@ class Backend:
 
     def update_release(self, req):
         q = req.query
+        # "version" is the client's own version (SignedUpdateChannel sends it): the answer is the newest release.
         release = self.latest_release(q.get("build"), q.get("arch"), q.get("channel"))
-        if q.get("version") and release:
-            release = next((r for r in self.d["releases"] if r["version"] == q["version"]
-                            and r["build"] == release["build"] and r["arch"] == release["arch"]
-                            and r["channel"] == release["channel"]), None)
         if release is None:
             raise ApiError(404, "no_release", "Релиза нет")
         doc = dict((k, release[k]) for k in ("seq", "build", "arch", "channel", "version", "issuedAt", "notAfter",
