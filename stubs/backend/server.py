@@ -1347,7 +1347,12 @@ class Backend:
         q = req.query
         release = self.latest_release(q.get("build"), q.get("arch"), q.get("channel"))
         if release is None:
-            return Reply(204, b"")
+            # Nothing published: the latest release is the one the client runs (its X-Ion-App "build/version").
+            version = (req.headers.get("X-Ion-App") or "").partition("/")[2]
+            if not version:
+                return Reply(204, b"")
+            return json_reply({"version": version, "url": None, "sha256": None, "mandatory": False, "notes": "",
+                               "releasedAt": None})
         return json_reply({"version": release["version"], "url": release.get("url"), "sha256": release.get("sha256"),
                            "mandatory": release["mandatory"], "notes": release["notes"],
                            "releasedAt": release["issuedAt"]})
@@ -1357,6 +1362,13 @@ class Backend:
         line["notAfter"] = iso(self.signer.key_time("line-1") + timedelta(days=365))
         return json_reply(self.signer.envelope("root", {"type": "cydatra.keycert", "epoch": 1, "keys": [line],
                                                         "revoked": []}))
+
+    def update_file(self, req):
+        path = os.path.join(self.store.dir, "releases", req.params["seq"])
+        if not os.path.exists(path):
+            raise ApiError(404, "no_file", "Файла нет")
+        with open(path, "rb") as f:
+            return Reply(200, f.read(), "application/octet-stream")
 
     def update_release(self, req):
         q = req.query
@@ -1491,6 +1503,14 @@ class Backend:
             "blobBase": body.get("blobBase", ""), "kind": body.get("kind", "installer"),
             "files": body.get("files", []), "delete": body.get("delete", []),
             "url": body.get("url"), "sha256": body.get("sha256")}
+        if body.get("content") is not None:
+            # The installer itself: kept in the state dir and served at /app/v1/update/file/<seq>.
+            data = str(body["content"]).encode("utf-8")
+            os.makedirs(os.path.join(self.store.dir, "releases"), exist_ok=True)
+            with open(os.path.join(self.store.dir, "releases", str(release["seq"])), "wb") as f:
+                f.write(data)
+            release["url"] = release["url"] or "%s/app/v1/update/file/%d" % (req.base, release["seq"])
+            release["sha256"] = release["sha256"] or hashlib.sha256(data).hexdigest()
         self.d["releases"].append(release)
         return json_reply(release)
 
@@ -1589,6 +1609,7 @@ ROUTES = [
     ("GET", r"/app/v1/update/manifest", "update_manifest"),
     ("GET", r"/app/v1/update/keys", "update_keys"),
     ("GET", r"/app/v1/update/release", "update_release"),
+    ("GET", r"/app/v1/update/file/(?P<seq>[0-9]+)", "update_file"),
     ("GET", r"/sub/(?P<token>[A-Za-z0-9_-]+)", "sub"),
     ("GET", r"(/app/v1)?/generate_204", "generate_204"),
     ("GET", r"/health", "health"),
