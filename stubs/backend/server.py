@@ -1353,7 +1353,10 @@ class Backend:
                 return Reply(204, b"")
             return json_reply({"version": version, "url": None, "sha256": None, "mandatory": False, "notes": "",
                                "releasedAt": None})
-        return json_reply({"version": release["version"], "url": release.get("url"), "sha256": release.get("sha256"),
+        url = release.get("url")
+        if not url and release.get("served"):
+            url = "%s/app/v1/update/file/%d" % (req.base, release["seq"])
+        return json_reply({"version": release["version"], "url": url, "sha256": release.get("sha256"),
                            "mandatory": release["mandatory"], "notes": release["notes"],
                            "releasedAt": release["issuedAt"]})
 
@@ -1509,7 +1512,7 @@ class Backend:
             os.makedirs(os.path.join(self.store.dir, "releases"), exist_ok=True)
             with open(os.path.join(self.store.dir, "releases", str(release["seq"])), "wb") as f:
                 f.write(data)
-            release["url"] = release["url"] or "%s/app/v1/update/file/%d" % (req.base, release["seq"])
+            release["served"] = True
             release["sha256"] = release["sha256"] or hashlib.sha256(data).hexdigest()
         self.d["releases"].append(release)
         return json_reply(release)
