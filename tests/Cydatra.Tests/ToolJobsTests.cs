@@ -115,7 +115,7 @@ namespace Cydatra.Tests
         }
 
         [Fact]
-        public void TrackedEventsReachTheBackend()
+        public void TrackedEventsReachTheBackendAndThePulseCarriesTheUpdateFlag()
         {
             using (var standIn = new StandIn())
             {
@@ -130,6 +130,24 @@ namespace Cydatra.Tests
                 string state = Path.Combine(standIn.Dir, "state", "state.json");
                 for (int i = 0; i < 50 && !StandIn.ReadShared(state).Contains("tool_jobs_probe"); i++) Thread.Sleep(100);
                 Assert.Contains("tool_jobs_probe", StandIn.ReadShared(state));
+
+                // A signed-in device's pulse hears of a newer build.
+                string device = Guid.NewGuid().ToString();
+                var auth = new AuthApi(AppSettings.ClientApiBaseUrl, device, AppSettings.AppTag, 10000);
+                string email = "pulse" + standIn.Port + "@mail.ru";
+                auth.Register(null, email, "correct-horse-9");
+                string token = auth.VerifyEmail(standIn.ReadCode(email)).ClientToken;
+                standIn.Post("/stub/update/release", "{\"version\":\"9.9.9\",\"build\":\"legacy\"}");
+                HeartbeatUpdateFlag flag = null;
+                var pulse = new HeartbeatClient(standIn.BaseUrl, AppSettings.AppTag, () => new PulseSnapshot())
+                {
+                    DeviceId = device,
+                    Enabled = true,
+                    OnUpdateFlag = f => flag = f
+                };
+                pulse.SetClientToken(token);
+                pulse.Beat(false);
+                Assert.Equal("9.9.9", flag == null ? null : flag.Version);
             }
         }
 
