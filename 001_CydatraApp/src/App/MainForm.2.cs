@@ -817,7 +817,7 @@ namespace Cydatra.App
             _windowShown = true;
             ShowNetworkRestoreFailureOnce();
             StartAttribution();
-            if (_pulse != null) _pulse.Start();
+            if (_pulse != null && !_pulse.IsArmed) _pulse.Start();
             // A command delivered with this launch is consumed once here.
             UriCommand launchCommand = PendingCommand;
             PendingCommand = UriCommand.None;

@@ -508,7 +508,7 @@ namespace Cydatra.App
                     string report = DeviceId.LastGatherReport;
                     AppLog.Write(report.Length > 0 ? "hwid_ready " + report : "hwid_ready");
                     RefreshAccountAsync();
-                    if (_pulse != null) _pulse.Start();
+                    if (_pulse != null && !_pulse.IsArmed) _pulse.Start();
                     foreach (Action callback in waiting)
                         callback();
                 }));
