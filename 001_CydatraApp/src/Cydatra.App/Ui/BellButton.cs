@@ -9,17 +9,16 @@ namespace Cydatra.App.Ui
     // The notices bell on the main screen: a bell in a thin ring. With nothing unread the ring and
     // the bell are grey; unread notices turn them accent and hang a badge with the count on the
     // ring; a critical unread notice turns the accent into the danger colour.
-    internal sealed class BellButton : Control
+    internal sealed class BellButton : PressableControl
     {
         internal const int DesignSize = 26;
         private const int BadgeSize = 13;
 
         private int _count;
         private bool _critical;
-        private bool _hover;
-        private bool _pressed;
 
         public BellButton()
+            : base(true)
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint
                      | ControlStyles.OptimizedDoubleBuffer, true);
@@ -66,72 +65,10 @@ namespace Cydatra.App.Ui
             get { return new Size(DesignSize, DesignSize); }
         }
 
-        protected override void OnMouseEnter(EventArgs e)
-        {
-            base.OnMouseEnter(e);
-            _hover = true;
-            Invalidate();
-        }
-
-        protected override void OnMouseLeave(EventArgs e)
-        {
-            base.OnMouseLeave(e);
-            _hover = false;
-            _pressed = false;
-            Invalidate();
-        }
-
-        protected override void OnMouseDown(MouseEventArgs e)
-        {
-            base.OnMouseDown(e);
-            if (e.Button != MouseButtons.Left || !Enabled) return;
-            _pressed = true;
-            Invalidate();
-        }
-
-        protected override void OnMouseUp(MouseEventArgs e)
-        {
-            base.OnMouseUp(e);
-            if (!_pressed) return;
-            _pressed = false;
-            Invalidate();
-        }
-
-        protected override void OnKeyDown(KeyEventArgs e)
-        {
-            base.OnKeyDown(e);
-            if (e.Handled || !Enabled) return;
-            if (e.KeyCode == Keys.Space || e.KeyCode == Keys.Return)
-            {
-                e.Handled = true;
-                e.SuppressKeyPress = true;
-                OnClick(EventArgs.Empty);
-            }
-        }
-
         protected override bool IsInputKey(Keys keyData)
         {
             if (keyData == Keys.Return) return true;
             return base.IsInputKey(keyData);
-        }
-
-        protected override void OnEnabledChanged(EventArgs e)
-        {
-            base.OnEnabledChanged(e);
-            Cursor = Enabled ? Cursors.Hand : Cursors.Default;
-            Invalidate();
-        }
-
-        protected override void OnGotFocus(EventArgs e)
-        {
-            base.OnGotFocus(e);
-            Invalidate();
-        }
-
-        protected override void OnLostFocus(EventArgs e)
-        {
-            base.OnLostFocus(e);
-            Invalidate();
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -148,15 +85,15 @@ namespace Cydatra.App.Ui
 
             bool unread = _count > 0;
             Color tone = _critical && unread ? Brand.Danger : Brand.Accent;
-            Color ringColor = unread ? tone : _hover ? Brand.BorderStrong : Brand.Border;
-            Color ink = unread ? tone : _hover ? Brand.Text : Brand.TextMuted;
+            Color ringColor = unread ? tone : Hover ? Brand.BorderStrong : Brand.Border;
+            Color ink = unread ? tone : Hover ? Brand.Text : Brand.TextMuted;
             if (!Enabled)
             {
                 ringColor = ControlShapes.Faded(ringColor, BackColor);
                 ink = Brand.TextFaint;
             }
 
-            Color fill = _pressed ? Brand.Track : _hover ? ControlShapes.Mix(BackColor, Brand.Track, 0.6f) : BackColor;
+            Color fill = Pressed ? Brand.Track : Hover ? ControlShapes.Mix(BackColor, Brand.Track, 0.6f) : BackColor;
             if (Enabled && fill != BackColor)
             {
                 using (SolidBrush brush = new SolidBrush(fill))

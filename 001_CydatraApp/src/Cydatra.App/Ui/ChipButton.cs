@@ -7,17 +7,16 @@ namespace Cydatra.App.Ui
     // A pill button for a ready-made set (the bypass presets): a plus before the title while the
     // set is not in the list, an accent pill with a check once it is (Applied). The glyph slot is
     // always reserved, so the chip keeps its width when Applied changes.
-    internal sealed class ChipButton : Control
+    internal sealed class ChipButton : PressableControl
     {
         private const int PadX = 12;
         private const int GlyphSize = 10;
         private const int GlyphGap = 6;
 
         private bool _applied;
-        private bool _hover;
-        private bool _pressed;
 
         public ChipButton()
+            : base(true)
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint
                      | ControlStyles.OptimizedDoubleBuffer, true);
@@ -68,68 +67,6 @@ namespace Cydatra.App.Ui
             Invalidate();
         }
 
-        protected override void OnMouseEnter(EventArgs e)
-        {
-            base.OnMouseEnter(e);
-            _hover = true;
-            Invalidate();
-        }
-
-        protected override void OnMouseLeave(EventArgs e)
-        {
-            base.OnMouseLeave(e);
-            _hover = false;
-            _pressed = false;
-            Invalidate();
-        }
-
-        protected override void OnMouseDown(MouseEventArgs e)
-        {
-            base.OnMouseDown(e);
-            if (e.Button != MouseButtons.Left || !Enabled) return;
-            _pressed = true;
-            Invalidate();
-        }
-
-        protected override void OnMouseUp(MouseEventArgs e)
-        {
-            base.OnMouseUp(e);
-            if (!_pressed) return;
-            _pressed = false;
-            Invalidate();
-        }
-
-        protected override void OnKeyDown(KeyEventArgs e)
-        {
-            base.OnKeyDown(e);
-            if (e.Handled || !Enabled) return;
-            if (e.KeyCode == Keys.Space || e.KeyCode == Keys.Return)
-            {
-                e.Handled = true;
-                e.SuppressKeyPress = true;
-                OnClick(EventArgs.Empty);
-            }
-        }
-
-        protected override void OnEnabledChanged(EventArgs e)
-        {
-            base.OnEnabledChanged(e);
-            Cursor = Enabled ? Cursors.Hand : Cursors.Default;
-            Invalidate();
-        }
-
-        protected override void OnGotFocus(EventArgs e)
-        {
-            base.OnGotFocus(e);
-            Invalidate();
-        }
-
-        protected override void OnLostFocus(EventArgs e)
-        {
-            base.OnLostFocus(e);
-            Invalidate();
-        }
-
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
@@ -142,15 +79,15 @@ namespace Cydatra.App.Ui
             Color fill, border, ink;
             if (_applied)
             {
-                fill = _pressed ? ControlShapes.Mix(Brand.AccentSoft, Brand.Accent, 0.2f)
-                    : _hover ? ControlShapes.Mix(Brand.AccentSoft, Brand.Accent, 0.1f) : Brand.AccentSoft;
+                fill = Pressed ? ControlShapes.Mix(Brand.AccentSoft, Brand.Accent, 0.2f)
+                    : Hover ? ControlShapes.Mix(Brand.AccentSoft, Brand.Accent, 0.1f) : Brand.AccentSoft;
                 border = Brand.Accent;
                 ink = Brand.Accent;
             }
             else
             {
-                fill = _pressed ? Brand.Track : _hover ? ControlShapes.Mix(Brand.Surface, Brand.Track, 0.5f) : Brand.Surface;
-                border = _hover ? Brand.BorderStrong : Brand.Border;
+                fill = Pressed ? Brand.Track : Hover ? ControlShapes.Mix(Brand.Surface, Brand.Track, 0.5f) : Brand.Surface;
+                border = Hover ? Brand.BorderStrong : Brand.Border;
                 ink = Brand.Text;
             }
             if (!Enabled)

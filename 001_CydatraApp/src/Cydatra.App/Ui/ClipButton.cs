@@ -6,14 +6,12 @@ using System.Windows.Forms;
 namespace Cydatra.App.Ui
 {
     // The chat composer's attach button: a paper clip in a round hover target.
-    internal sealed class ClipButton : Control
+    internal sealed class ClipButton : PressableControl
     {
         private const int GlyphSize = 18;
 
-        private bool _hover;
-        private bool _pressed;
-
         public ClipButton()
+            : base(false)
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint
                      | ControlStyles.OptimizedDoubleBuffer, true);
@@ -27,71 +25,14 @@ namespace Cydatra.App.Ui
             Size = new Size(34, 34);
         }
 
-        protected override void OnMouseEnter(EventArgs e)
-        {
-            base.OnMouseEnter(e);
-            _hover = true;
-            Invalidate();
-        }
-
-        protected override void OnMouseLeave(EventArgs e)
-        {
-            base.OnMouseLeave(e);
-            _hover = false;
-            _pressed = false;
-            Invalidate();
-        }
-
-        protected override void OnMouseDown(MouseEventArgs e)
-        {
-            base.OnMouseDown(e);
-            if (e.Button != MouseButtons.Left || !Enabled) return;
-            _pressed = true;
-            Invalidate();
-        }
-
-        protected override void OnMouseUp(MouseEventArgs e)
-        {
-            base.OnMouseUp(e);
-            if (!_pressed) return;
-            _pressed = false;
-            Invalidate();
-        }
-
-        protected override void OnKeyDown(KeyEventArgs e)
-        {
-            base.OnKeyDown(e);
-            if (e.Handled || !Enabled) return;
-            if (e.KeyCode == Keys.Space)
-            {
-                e.Handled = true;
-                e.SuppressKeyPress = true;
-                OnClick(EventArgs.Empty);
-            }
-        }
-
         protected override void OnEnabledChanged(EventArgs e)
         {
             base.OnEnabledChanged(e);
-            Cursor = Enabled ? Cursors.Hand : Cursors.Default;
             if (!Enabled)
             {
-                _hover = false;
-                _pressed = false;
+                Hover = false;
+                Pressed = false;
             }
-            Invalidate();
-        }
-
-        protected override void OnGotFocus(EventArgs e)
-        {
-            base.OnGotFocus(e);
-            Invalidate();
-        }
-
-        protected override void OnLostFocus(EventArgs e)
-        {
-            base.OnLostFocus(e);
-            Invalidate();
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -102,9 +43,9 @@ namespace Cydatra.App.Ui
             if (Width <= 4 || Height <= 4) return;
 
             RectangleF target = ControlShapes.Square(new RectangleF(0.5f, 0.5f, Width - 1f, Height - 1f));
-            if (Enabled && (_hover || _pressed))
+            if (Enabled && (Hover || Pressed))
             {
-                using (SolidBrush brush = new SolidBrush(_pressed ? Brand.Track : ControlShapes.Mix(BackColor, Brand.Track, 0.6f)))
+                using (SolidBrush brush = new SolidBrush(Pressed ? Brand.Track : ControlShapes.Mix(BackColor, Brand.Track, 0.6f)))
                 {
                     g.FillEllipse(brush, target);
                 }
@@ -119,7 +60,7 @@ namespace Cydatra.App.Ui
 
             float size = Math.Min(target.Width * 0.62f, Dpi.Scale(this, GlyphSize));
             RectangleF box = new RectangleF(target.X + (target.Width - size) / 2f, target.Y + (target.Height - size) / 2f, size, size);
-            Color ink = !Enabled ? Brand.TextFaint : _hover || _pressed ? Brand.Text : Brand.TextMuted;
+            Color ink = !Enabled ? Brand.TextFaint : Hover || Pressed ? Brand.Text : Brand.TextMuted;
             DrawClip(g, box, ink, Math.Max(1.4f, size / 11f));
         }
 

@@ -10,7 +10,7 @@ namespace Cydatra.App.Ui
     // the track; connected — a thick closed accent ring around an accent disc; disconnecting — a
     // grey arc running the other way; error — a broken (dashed) danger ring. Alarm paints the
     // disconnected dial in the danger colour (the account needs attention before connecting).
-    internal sealed class ConnectDial : Control
+    internal sealed class ConnectDial : PressableControl
     {
         internal const int DesignSize = 176;
         internal const int RingInset = 3;
@@ -22,12 +22,11 @@ namespace Cydatra.App.Ui
 
         private UiConnectionState _state = UiConnectionState.Disconnected;
         private bool _alarm;
-        private bool _hover;
-        private bool _pressed;
         private Timer _spin;
         private readonly int _spinStart = Environment.TickCount;
 
         public ConnectDial()
+            : base(true)
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint
                      | ControlStyles.OptimizedDoubleBuffer, true);
@@ -124,43 +123,12 @@ namespace Cydatra.App.Ui
             SyncSpin();
         }
 
-        protected override void OnMouseEnter(EventArgs e)
-        {
-            base.OnMouseEnter(e);
-            _hover = true;
-            Invalidate();
-        }
-
-        protected override void OnMouseLeave(EventArgs e)
-        {
-            base.OnMouseLeave(e);
-            _hover = false;
-            _pressed = false;
-            Invalidate();
-        }
-
         protected override void OnMouseMove(MouseEventArgs e)
         {
             base.OnMouseMove(e);
             bool inside = DiscHit(e.Location);
             Cursor c = Enabled && inside ? Cursors.Hand : Cursors.Default;
             if (Cursor != c) Cursor = c;
-        }
-
-        protected override void OnMouseDown(MouseEventArgs e)
-        {
-            base.OnMouseDown(e);
-            if (e.Button != MouseButtons.Left || !Enabled || !DiscHit(e.Location)) return;
-            _pressed = true;
-            Invalidate();
-        }
-
-        protected override void OnMouseUp(MouseEventArgs e)
-        {
-            base.OnMouseUp(e);
-            if (!_pressed) return;
-            _pressed = false;
-            Invalidate();
         }
 
         // Only the round button clicks, not the corners of its square.
@@ -182,18 +150,6 @@ namespace Cydatra.App.Ui
             return dx * dx + dy * dy <= r * r;
         }
 
-        protected override void OnKeyDown(KeyEventArgs e)
-        {
-            base.OnKeyDown(e);
-            if (e.Handled || !Enabled) return;
-            if (e.KeyCode == Keys.Space || e.KeyCode == Keys.Return)
-            {
-                e.Handled = true;
-                e.SuppressKeyPress = true;
-                OnClick(EventArgs.Empty);
-            }
-        }
-
         protected override bool IsInputKey(Keys keyData)
         {
             if (keyData == Keys.Return) return true;
@@ -203,24 +159,18 @@ namespace Cydatra.App.Ui
         protected override void OnEnabledChanged(EventArgs e)
         {
             base.OnEnabledChanged(e);
-            if (!Enabled)
-            {
-                _pressed = false;
-                Cursor = Cursors.Default;
-            }
-            Invalidate();
+            if (!Enabled) Pressed = false;
         }
 
-        protected override void OnGotFocus(EventArgs e)
+        // Enabling leaves the cursor to OnMouseMove, which shows the hand over the disc only.
+        protected override void UpdateEnabledCursor()
         {
-            base.OnGotFocus(e);
-            Invalidate();
+            if (!Enabled) Cursor = Cursors.Default;
         }
 
-        protected override void OnLostFocus(EventArgs e)
+        protected override bool CanPressAt(Point location)
         {
-            base.OnLostFocus(e);
-            Invalidate();
+            return DiscHit(location);
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -235,7 +185,7 @@ namespace Cydatra.App.Ui
             RectangleF square = ControlShapes.Square(new RectangleF(0f, 0f, Width, Height));
             float inset = RingInset * s;
             RectangleF outer = RectangleF.Inflate(square, -inset, -inset);
-            bool live = Enabled && (_hover || _pressed);
+            bool live = Enabled && (Hover || Pressed);
 
             Color accent = _alarm && _state == UiConnectionState.Disconnected ? Brand.Danger : Brand.Accent;
             float track = Math.Max(2f, TrackWidth * s);
@@ -303,7 +253,7 @@ namespace Cydatra.App.Ui
             // The disc: white with a soft shadow, accent once connected; a press sinks it a little.
             float gap = DiscGap * s + track;
             RectangleF disc = RectangleF.Inflate(outer, -gap, -gap);
-            if (_pressed) disc = RectangleF.Inflate(disc, -2f * s, -2f * s);
+            if (Pressed) disc = RectangleF.Inflate(disc, -2f * s, -2f * s);
             bool connected = _state == UiConnectionState.Connected;
             Color discColor = connected
                 ? (live ? ControlShapes.Mix(Brand.Accent, Color.Black, 0.08f) : Brand.Accent)

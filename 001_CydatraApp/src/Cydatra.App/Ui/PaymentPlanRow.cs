@@ -9,7 +9,7 @@ namespace Cydatra.App
     // mark, the term (MonthsText) with an optional line under it (SubText), and on the right the
     // price with the struck-through full price before it. The row raises Click; the owner keeps
     // the one Selected row in step.
-    internal sealed class PaymentPlanRow : Control
+    internal sealed class PaymentPlanRow : PressableControl
     {
         private const int PadX = 14;
         private const int Radio = 18;
@@ -23,10 +23,9 @@ namespace Cydatra.App
         private string _fullPrice = string.Empty;
         private string _sub = string.Empty;
         private bool _selected;
-        private bool _hover;
-        private bool _pressed;
 
         public PaymentPlanRow()
+            : base(false)
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint
                      | ControlStyles.OptimizedDoubleBuffer, true);
@@ -94,68 +93,6 @@ namespace Cydatra.App
             Invalidate();
         }
 
-        protected override void OnMouseEnter(EventArgs e)
-        {
-            base.OnMouseEnter(e);
-            _hover = true;
-            Invalidate();
-        }
-
-        protected override void OnMouseLeave(EventArgs e)
-        {
-            base.OnMouseLeave(e);
-            _hover = false;
-            _pressed = false;
-            Invalidate();
-        }
-
-        protected override void OnMouseDown(MouseEventArgs e)
-        {
-            base.OnMouseDown(e);
-            if (e.Button != MouseButtons.Left || !Enabled) return;
-            _pressed = true;
-            Invalidate();
-        }
-
-        protected override void OnMouseUp(MouseEventArgs e)
-        {
-            base.OnMouseUp(e);
-            if (!_pressed) return;
-            _pressed = false;
-            Invalidate();
-        }
-
-        protected override void OnKeyDown(KeyEventArgs e)
-        {
-            base.OnKeyDown(e);
-            if (e.Handled || !Enabled) return;
-            if (e.KeyCode == Keys.Space)
-            {
-                e.Handled = true;
-                e.SuppressKeyPress = true;
-                OnClick(EventArgs.Empty);
-            }
-        }
-
-        protected override void OnEnabledChanged(EventArgs e)
-        {
-            base.OnEnabledChanged(e);
-            Cursor = Enabled ? Cursors.Hand : Cursors.Default;
-            Invalidate();
-        }
-
-        protected override void OnGotFocus(EventArgs e)
-        {
-            base.OnGotFocus(e);
-            Invalidate();
-        }
-
-        protected override void OnLostFocus(EventArgs e)
-        {
-            base.OnLostFocus(e);
-            Invalidate();
-        }
-
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
@@ -166,9 +103,9 @@ namespace Cydatra.App
             float radius = Dpi.Scale(this, Radius);
             RectangleF frame = new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f);
             Color fill = _selected ? ControlShapes.Mix(Brand.Surface, Brand.AccentSoft, 0.6f)
-                : _pressed ? Brand.Track
-                : _hover ? ControlShapes.Mix(Brand.Surface, Brand.Track, 0.45f) : Brand.Surface;
-            Color border = _selected ? Brand.Accent : _hover ? Brand.BorderStrong : Brand.Border;
+                : Pressed ? Brand.Track
+                : Hover ? ControlShapes.Mix(Brand.Surface, Brand.Track, 0.45f) : Brand.Surface;
+            Color border = _selected ? Brand.Accent : Hover ? Brand.BorderStrong : Brand.Border;
             if (!Enabled)
             {
                 fill = ControlShapes.Faded(fill, BackColor);
