@@ -192,8 +192,8 @@ namespace Cydatra.App.Ui
                 RectangleF chip = _chips[i];
                 RectangleF pill = new RectangleF(chip.X + 0.5f, chip.Y + 0.5f, chip.Width - 1f, chip.Height - 1f);
                 bool hover = Enabled && i == _hover;
-                ControlShapes.Fill(g, pill, pill.Height / 2f, Brand.Surface);
-                ControlShapes.Stroke(g, pill, pill.Height / 2f, hover ? Brand.BorderStrong : Brand.Border, 1f);
+                Brand.FillRounded(g, pill, pill.Height / 2f, Brand.Surface);
+                Brand.StrokeRounded(g, pill, pill.Height / 2f, hover ? Brand.BorderStrong : Brand.Border, 1f);
 
                 RectangleF x = CrossBounds(chip);
                 Rectangle text = new Rectangle((int)(chip.X + textLeft), (int)chip.Y,
@@ -204,7 +204,7 @@ namespace Cydatra.App.Ui
                 bool crossHot = hover && _hoverCross;
                 if (crossHot)
                 {
-                    using (SolidBrush brush = new SolidBrush(i == _pressed ? Brand.Track : ControlShapes.Mix(Brand.Surface, Brand.Track, 0.7f)))
+                    using (SolidBrush brush = new SolidBrush(i == _pressed ? Brand.Track : Brand.Mix(Brand.Surface, Brand.Track, 0.7f)))
                     {
                         g.FillEllipse(brush, x);
                     }

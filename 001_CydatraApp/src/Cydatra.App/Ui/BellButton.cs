@@ -93,7 +93,7 @@ namespace Cydatra.App.Ui
                 ink = Brand.TextFaint;
             }
 
-            Color fill = Pressed ? Brand.Track : Hover ? ControlShapes.Mix(BackColor, Brand.Track, 0.6f) : BackColor;
+            Color fill = Pressed ? Brand.Track : Hover ? Brand.Mix(BackColor, Brand.Track, 0.6f) : BackColor;
             if (Enabled && fill != BackColor)
             {
                 using (SolidBrush brush = new SolidBrush(fill))
@@ -160,8 +160,8 @@ namespace Cydatra.App.Ui
             float right = Math.Min(Width, ring.Right + 1f);
             RectangleF badge = new RectangleF(right - width, 0f, width, height);
 
-            ControlShapes.Fill(g, RectangleF.Inflate(badge, 1f * scale, 1f * scale), height / 2f + scale, BackColor);
-            ControlShapes.Fill(g, badge, height / 2f, tone);
+            Brand.FillRounded(g, RectangleF.Inflate(badge, 1f * scale, 1f * scale), height / 2f + scale, BackColor);
+            Brand.FillRounded(g, badge, height / 2f, tone);
             TextRenderer.DrawText(g, text, font, Rectangle.Round(badge), Color.White,
                 ControlShapes.SingleLine | TextFormatFlags.HorizontalCenter);
         }

@@ -79,14 +79,14 @@ namespace Cydatra.App.Ui
             Color fill, border, ink;
             if (_applied)
             {
-                fill = Pressed ? ControlShapes.Mix(Brand.AccentSoft, Brand.Accent, 0.2f)
-                    : Hover ? ControlShapes.Mix(Brand.AccentSoft, Brand.Accent, 0.1f) : Brand.AccentSoft;
+                fill = Pressed ? Brand.Mix(Brand.AccentSoft, Brand.Accent, 0.2f)
+                    : Hover ? Brand.Mix(Brand.AccentSoft, Brand.Accent, 0.1f) : Brand.AccentSoft;
                 border = Brand.Accent;
                 ink = Brand.Accent;
             }
             else
             {
-                fill = Pressed ? Brand.Track : Hover ? ControlShapes.Mix(Brand.Surface, Brand.Track, 0.5f) : Brand.Surface;
+                fill = Pressed ? Brand.Track : Hover ? Brand.Mix(Brand.Surface, Brand.Track, 0.5f) : Brand.Surface;
                 border = Hover ? Brand.BorderStrong : Brand.Border;
                 ink = Brand.Text;
             }
@@ -96,8 +96,8 @@ namespace Cydatra.App.Ui
                 border = ControlShapes.Faded(border, BackColor);
                 ink = Brand.TextFaint;
             }
-            ControlShapes.Fill(g, pill, radius, fill);
-            ControlShapes.Stroke(g, pill, radius, border, 1f);
+            Brand.FillRounded(g, pill, radius, fill);
+            Brand.StrokeRounded(g, pill, radius, border, 1f);
 
             float pad = Dpi.Scale(this, PadX);
             float glyph = Dpi.Scale(this, GlyphSize);

@@ -45,7 +45,7 @@ namespace Cydatra.App.Ui
             RectangleF target = ControlShapes.Square(new RectangleF(0.5f, 0.5f, Width - 1f, Height - 1f));
             if (Enabled && (Hover || Pressed))
             {
-                using (SolidBrush brush = new SolidBrush(Pressed ? Brand.Track : ControlShapes.Mix(BackColor, Brand.Track, 0.6f)))
+                using (SolidBrush brush = new SolidBrush(Pressed ? Brand.Track : Brand.Mix(BackColor, Brand.Track, 0.6f)))
                 {
                     g.FillEllipse(brush, target);
                 }

@@ -245,11 +245,11 @@ namespace Cydatra.App.Ui
                 RectangleF cell = new RectangleF(0.5f + i * (cellW + gap), 0.5f, cellW, cellH);
                 bool filled = i < _digits.Length;
                 bool current = focused && i == active;
-                Color fill = Enabled ? Brand.Surface : ControlShapes.Mix(Brand.Surface, Brand.Track, 0.5f);
+                Color fill = Enabled ? Brand.Surface : Brand.Mix(Brand.Surface, Brand.Track, 0.5f);
                 Color border = current ? Brand.Accent : filled ? Brand.BorderStrong : Brand.Border;
                 if (!Enabled) border = ControlShapes.Faded(border, BackColor);
-                ControlShapes.Fill(g, cell, radius, fill);
-                ControlShapes.Stroke(g, cell, radius, border, current ? Math.Max(1.5f, 2f * scale) : 1f);
+                Brand.FillRounded(g, cell, radius, fill);
+                Brand.StrokeRounded(g, cell, radius, border, current ? Math.Max(1.5f, 2f * scale) : 1f);
 
                 if (filled)
                 {

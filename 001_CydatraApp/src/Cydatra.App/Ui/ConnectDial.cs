@@ -256,9 +256,9 @@ namespace Cydatra.App.Ui
             if (Pressed) disc = RectangleF.Inflate(disc, -2f * s, -2f * s);
             bool connected = _state == UiConnectionState.Connected;
             Color discColor = connected
-                ? (live ? ControlShapes.Mix(Brand.Accent, Color.Black, 0.08f) : Brand.Accent)
-                : (live ? ControlShapes.Mix(Brand.Surface, Brand.AccentSoft, 0.5f) : Brand.Surface);
-            if (!Enabled) discColor = ControlShapes.Mix(discColor, BackColor, 0.35f);
+                ? (live ? Brand.Mix(Brand.Accent, Color.Black, 0.08f) : Brand.Accent)
+                : (live ? Brand.Mix(Brand.Surface, Brand.AccentSoft, 0.5f) : Brand.Surface);
+            if (!Enabled) discColor = Brand.Mix(discColor, BackColor, 0.35f);
             DrawShadow(g, disc, s);
             using (SolidBrush brush = new SolidBrush(discColor))
             {
@@ -281,7 +281,7 @@ namespace Cydatra.App.Ui
                 case UiConnectionState.Error: glyph = Brand.Danger; break;
                 default: glyph = _alarm ? Brand.Danger : live ? Brand.Accent : Brand.TextMuted; break;
             }
-            if (!Enabled) glyph = ControlShapes.Mix(glyph, discColor, 0.4f);
+            if (!Enabled) glyph = Brand.Mix(glyph, discColor, 0.4f);
             float power = disc.Width * 0.34f;
             DrawPower(g, new RectangleF(disc.X + (disc.Width - power) / 2f, disc.Y + (disc.Height - power) / 2f, power, power),
                 glyph, Math.Max(2f, 7f * s));

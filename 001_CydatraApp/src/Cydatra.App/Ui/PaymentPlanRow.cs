@@ -102,17 +102,17 @@ namespace Cydatra.App
 
             float radius = Dpi.Scale(this, Radius);
             RectangleF frame = new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f);
-            Color fill = _selected ? ControlShapes.Mix(Brand.Surface, Brand.AccentSoft, 0.6f)
+            Color fill = _selected ? Brand.Mix(Brand.Surface, Brand.AccentSoft, 0.6f)
                 : Pressed ? Brand.Track
-                : Hover ? ControlShapes.Mix(Brand.Surface, Brand.Track, 0.45f) : Brand.Surface;
+                : Hover ? Brand.Mix(Brand.Surface, Brand.Track, 0.45f) : Brand.Surface;
             Color border = _selected ? Brand.Accent : Hover ? Brand.BorderStrong : Brand.Border;
             if (!Enabled)
             {
                 fill = ControlShapes.Faded(fill, BackColor);
                 border = ControlShapes.Faded(border, BackColor);
             }
-            ControlShapes.Fill(g, frame, radius, fill);
-            ControlShapes.Stroke(g, frame, radius, border, _selected ? Math.Max(1.5f, Dpi.Scale(this, 2) * 0.85f) : 1f);
+            Brand.FillRounded(g, frame, radius, fill);
+            Brand.StrokeRounded(g, frame, radius, border, _selected ? Math.Max(1.5f, Dpi.Scale(this, 2) * 0.85f) : 1f);
 
             // The radio mark.
             float pad = Dpi.Scale(this, PadX);

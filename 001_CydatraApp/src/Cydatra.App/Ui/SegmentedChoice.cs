@@ -220,11 +220,11 @@ namespace Cydatra.App.Ui
             RectangleF track = TrackBounds;
             float radius = Math.Min(Dpi.Scale(this, TrackRadius), track.Height / 2f);
             Color trackColor = _quiet ? Brand.Track : Brand.Surface;
-            if (!Enabled) trackColor = ControlShapes.Mix(trackColor, BackColor, 0.35f);
-            ControlShapes.Fill(g, track, radius, trackColor);
+            if (!Enabled) trackColor = Brand.Mix(trackColor, BackColor, 0.35f);
+            Brand.FillRounded(g, track, radius, trackColor);
             if (!_quiet)
             {
-                ControlShapes.Stroke(g, track, radius, Brand.Border, 1f);
+                Brand.StrokeRounded(g, track, radius, Brand.Border, 1f);
             }
 
             float inset = Dpi.Scale(this, TrackInset);
@@ -241,22 +241,22 @@ namespace Cydatra.App.Ui
                     if (_quiet && Enabled)
                     {
                         using (SolidBrush shade = new SolidBrush(Color.FromArgb(22, 0, 0, 0)))
-                        using (System.Drawing.Drawing2D.GraphicsPath shadow = ControlShapes.Rounded(
+                        using (System.Drawing.Drawing2D.GraphicsPath shadow = Brand.RoundedRect(
                                    new RectangleF(segment.X, segment.Y + 1f, segment.Width, segment.Height), innerRadius))
                         {
                             g.FillPath(shade, shadow);
                         }
                     }
-                    ControlShapes.Fill(g, segment, innerRadius, fill);
+                    Brand.FillRounded(g, segment, innerRadius, fill);
                     textColor = _quiet ? Brand.Text : Color.White;
                 }
                 else
                 {
                     if (Enabled && (i == _hover || i == _pressed))
                     {
-                        Color hoverFill = ControlShapes.Mix(trackColor, _quiet ? Brand.Surface : Brand.Track,
+                        Color hoverFill = Brand.Mix(trackColor, _quiet ? Brand.Surface : Brand.Track,
                             i == _pressed ? 0.8f : 0.5f);
-                        ControlShapes.Fill(g, segment, innerRadius, hoverFill);
+                        Brand.FillRounded(g, segment, innerRadius, hoverFill);
                     }
                     textColor = i == _hover && Enabled ? Brand.Text : Brand.TextMuted;
                 }

@@ -158,7 +158,7 @@ namespace Cydatra.App.Ui
             {
                 float cx = slot * i + slot / 2f;
                 RectangleF disc = new RectangleF(cx - icon / 2f, y, icon, icon);
-                Color tone = _active ? Colors[i] : ControlShapes.Mix(ControlShapes.Mix(Colors[i], Brand.TextFaint, 0.6f), BackColor, 0.35f);
+                Color tone = _active ? Colors[i] : Brand.Mix(Brand.Mix(Colors[i], Brand.TextFaint, 0.6f), BackColor, 0.35f);
                 using (GraphicsPath path = BadgePath(i, disc))
                 using (SolidBrush brush = new SolidBrush(tone))
                 {
@@ -305,7 +305,7 @@ namespace Cydatra.App.Ui
 
         private static void AddRounded(GraphicsPath path, RectangleF rect, float radius)
         {
-            using (GraphicsPath rounded = ControlShapes.Rounded(rect, radius))
+            using (GraphicsPath rounded = Brand.RoundedRect(rect, radius))
             {
                 path.AddPath(rounded, false);
             }

@@ -216,8 +216,8 @@ namespace Cydatra.App.Ui
                     bool hover = Enabled && i == _hoverRow;
                     if (hover)
                     {
-                        ControlShapes.Fill(g, RectangleF.Inflate(row, -1f, -1f), radius,
-                            ControlShapes.Mix(BackColor, Brand.Track, 0.55f));
+                        Brand.FillRounded(g, RectangleF.Inflate(row, -1f, -1f), radius,
+                            Brand.Mix(BackColor, Brand.Track, 0.55f));
                     }
                     else if (i > 0 && i - 1 != _hoverRow)
                     {
@@ -237,7 +237,7 @@ namespace Cydatra.App.Ui
                     if (crossHot)
                     {
                         using (SolidBrush brush = new SolidBrush(i == _pressedRow ? Brand.Track
-                                   : ControlShapes.Mix(Brand.Track, BackColor, 0.2f)))
+                                   : Brand.Mix(Brand.Track, BackColor, 0.2f)))
                         {
                             g.FillEllipse(brush, x);
                         }

@@ -172,16 +172,16 @@ namespace Cydatra.App.Ui
             float trackH = DesignHeight * scale - 1f;
             RectangleF track = new RectangleF((Width - trackW) / 2f, (Height - trackH) / 2f, trackW, trackH);
 
-            Color off = _hover && Enabled ? ControlShapes.Mix(Brand.Track, Brand.TextFaint, 0.25f) : Brand.Track;
-            Color on = _hover && Enabled ? ControlShapes.Mix(Brand.Accent, Color.Black, 0.08f) : Brand.Accent;
-            Color fill = ControlShapes.Mix(off, on, _knob);
+            Color off = _hover && Enabled ? Brand.Mix(Brand.Track, Brand.TextFaint, 0.25f) : Brand.Track;
+            Color on = _hover && Enabled ? Brand.Mix(Brand.Accent, Color.Black, 0.08f) : Brand.Accent;
+            Color fill = Brand.Mix(off, on, _knob);
             Color knobColor = Color.White;
             if (!Enabled)
             {
                 fill = ControlShapes.Faded(fill, BackColor);
-                knobColor = ControlShapes.Mix(Color.White, BackColor, 0.3f);
+                knobColor = Brand.Mix(Color.White, BackColor, 0.3f);
             }
-            ControlShapes.Fill(g, track, track.Height / 2f, fill);
+            Brand.FillRounded(g, track, track.Height / 2f, fill);
 
             float inset = KnobInset * scale;
             float knobSize = track.Height - inset * 2f;
