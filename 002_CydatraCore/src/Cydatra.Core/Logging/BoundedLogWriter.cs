@@ -18,6 +18,7 @@ namespace Cydatra.Core
     {
         private const int SharedQueueBytes = 1048576;
         private const int SharedQueueLines = 1024;
+        private const int ExitFlushMs = 2000;
 
         private static readonly Encoding FileEncoding = new UTF8Encoding(false, false);
         private static readonly object SharedSync = new object();
@@ -48,6 +49,8 @@ namespace Cydatra.Core
             _keepFiles = Math.Max(0, keepFiles);
             _maxQueueBytes = Math.Max(4096, maxQueueBytes);
             _maxQueueLines = Math.Max(1, maxQueueLines);
+            // The writer thread is a background one: what it still holds is written before the process ends.
+            AppDomain.CurrentDomain.ProcessExit += delegate { Flush(ExitFlushMs); };
         }
 
         /// <summary>One writer per file for the whole process, so several runs and pipes
