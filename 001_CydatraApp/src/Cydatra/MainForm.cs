@@ -39,7 +39,8 @@ namespace Cydatra.App
                 if (next > 0)
                 {
                     attempts++;
-                    string host = Core.BackendEndpoints.Instance.ActiveHost;
+                    string host = Core.ApiHttp.BaseOverride != null
+                        ? new Uri(Core.ApiHttp.BaseOverride).Host : Core.BackendEndpoints.Instance.ActiveHost;
                     if (Core.NetProbes.ResolveName(host, next).Ok)
                     {
                         if (announced)
