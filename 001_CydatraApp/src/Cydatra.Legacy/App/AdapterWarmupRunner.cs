@@ -142,6 +142,8 @@ namespace Cydatra.App {
                 }
                 AppLog.Write("adapter_warmup hard_limit exit=" + code.ToString(CultureInfo.InvariantCulture));
                 Environment.Exit(code);
+            } catch (ThreadAbortException) {
+                // Mono aborts background threads at exit: not a failure, the outcome's code stands.
             } catch (Exception) {
                 Environment.Exit(2);
             }
