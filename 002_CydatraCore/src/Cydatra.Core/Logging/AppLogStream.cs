@@ -227,7 +227,8 @@ namespace Cydatra.Core
         /// A line fit for telemetry: one line, no control characters, and none of the user's
         /// personal data or secrets — proxy links, URL paths and credentials, e-mail addresses,
         /// tokens and passwords, the user's folder name, public IP addresses and reserve hosts
-        /// become markers. Private, loopback and link-local addresses stay. Never null.
+        /// become markers. Private, loopback and link-local addresses stay. Never null. Spaces stay
+        /// (a caller's ": "); spaces and line breaks alone are a caller's separator and stay as given.
         /// </summary>
         public static string SanitizeForWire(string text)
         {
@@ -247,10 +248,10 @@ namespace Cydatra.Core
                     sb.Append(c);
                 }
             }
-            string value = sb.ToString().Trim();
-            if (value.Length == 0)
+            string value = sb.ToString();
+            if (value.Trim().Length == 0)
             {
-                return value;
+                return text;
             }
             value = ProxyLink.Replace(value, m => m.Groups[1].Value + "://<link>");
             value = UrlMasker.StripUrlPaths(value);
