@@ -249,6 +249,7 @@ namespace Cydatra.App
                 case PlanStripKind.E3:
                     return model.StatusClosed ? model.Title : "Нужна подписка";
                 case PlanStripKind.S1:
+                case PlanStripKind.E1:
                 case PlanStripKind.E2:
                     return model.Title;
                 default:
