@@ -629,6 +629,7 @@ namespace Cydatra.App
             base.OnActivated(e);
             TryBrowserExtRecheck(BrowserRecheckSource.WindowActivated);
             MaybePromptBroadcast();
+            RecheckTelegramPresence();
             if (_demo || (!HasOutstandingPayment && !_paymentSettle.ScreenConfirmed(Environment.TickCount))) return;
             DateTime now = DateTime.UtcNow;
             if (now - _lastActivationCheckUtc < TimeSpan.FromSeconds(3)) return;
