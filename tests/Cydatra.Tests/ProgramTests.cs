@@ -39,10 +39,40 @@ namespace Cydatra.Tests
         [Fact]
         public void RestoreNetworkWritesEachPhaseAndEndsWithoutWindow()
         {
+            string written = RunStartMode("--restore-network", out _);
+            Assert.Contains("rollback_phase phase=instance_lock status=acquired", written);
+            Assert.Contains("rollback_phase phase=routes_dns", written);
+            Assert.Contains("rollback_phase phase=system_proxy", written);
+            Assert.Contains("rollback_phase phase=complete", written);
+        }
+
+        [Fact]
+        public void PrepareAdapterExitsWithItsOutcome()
+        {
+            // No tunnel files beside the program here: the outcome is no_files, and Mono's abort of
+            // the watchdog thread at exit must not turn it into a failure.
+            RunStartMode("--prepare-adapter", out int exitCode);
+            Assert.Equal(Cydatra.Core.AdapterWarmup.ExitCodeFor(Cydatra.Core.AdapterWarmupOutcome.NoFiles), exitCode);
+        }
+
+        [Fact]
+        public void CrashReportKeepsHeadlineAndStackApart()
+        {
+            Exception error;
+            try { throw new InvalidOperationException("boom"); }
+            catch (InvalidOperationException ex) { error = ex; }
+            string[] lines = CrashReportFormatter.Format(error).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal("System.InvalidOperationException: boom", lines[0]);
+            Assert.Contains("at Cydatra.Tests.ProgramTests." + nameof(CrashReportKeepsHeadlineAndStackApart), lines[1]);
+        }
+
+        // Runs Cydatra.exe in a start mode with a data folder of its own; returns its log.
+        private static string RunStartMode(string argument, out int exitCode)
+        {
             string exe = Path.Combine(Path.GetDirectoryName(typeof(ProgramTests).Assembly.Location), "Cydatra.exe");
-            string home = Path.Combine(Path.GetTempPath(), "cydatra-restore-" + Guid.NewGuid().ToString("N"));
+            string home = Path.Combine(Path.GetTempPath(), "cydatra-start-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(home);
-            var start = new ProcessStartInfo("mono", "\"" + exe + "\" --restore-network")
+            var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + argument)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -53,13 +83,11 @@ namespace Cydatra.Tests
             using (var process = Process.Start(start))
             {
                 Assert.True(process.WaitForExit(30000));
+                exitCode = process.ExitCode;
             }
             string written = File.ReadAllText(Path.Combine(home, "Cydatra", "logs", "cydatra.log"));
             Directory.Delete(home, true);
-            Assert.Contains("rollback_phase phase=instance_lock status=acquired", written);
-            Assert.Contains("rollback_phase phase=routes_dns", written);
-            Assert.Contains("rollback_phase phase=system_proxy", written);
-            Assert.Contains("rollback_phase phase=complete", written);
+            return written;
         }
     }
 }
