@@ -586,7 +586,7 @@ class Backend:
         acc = self.session(req)
         enabled = bool(req.json().get("enabled"))
         if enabled and not acc["methods"]:
-            raise ApiError(409, "no_saved_method", "Нет сохранённого способа оплаты")
+            raise ApiError(409, "no_card", "Нет сохранённого способа оплаты")
         acc["autoRenew"] = enabled
         self.store.touch()
         return json_reply({"autoRenew": enabled})
