@@ -571,7 +571,7 @@ namespace Cydatra.App
 
         /// <summary>
         /// The cure page's «Скачать и восстановить»: takes the current release's installer, checks it and
-        /// starts it. Null once the installer is on its way; otherwise the reason. Background thread only.
+        /// starts it. Null once the installer has started; otherwise the reason. Background thread only.
         /// </summary>
         private string RepairWithInstaller()
         {
@@ -612,13 +612,13 @@ namespace Cydatra.App
                 return failure;
             }
             string readyPath = path;
-            OnUi(delegate
+            bool started = (bool)Invoke((Func<bool>)delegate
             {
                 _updateDownloadingVersion = null;
                 UpdateNoticeBadge();
-                LaunchUpdateInstaller(readyPath, version, "repair");
+                return LaunchUpdateInstaller(readyPath, version, "repair");
             });
-            return null;
+            return started ? null : "Не удалось запустить установщик обновления. Скачайте Cydatra с сайта и установите поверх.";
         }
 
         // ---------- the log for support ----------
