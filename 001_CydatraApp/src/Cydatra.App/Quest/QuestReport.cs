@@ -19,7 +19,7 @@ namespace Cydatra.App
         /// <summary>
         /// Ошибки полей по ключам; пустой словарь — отчёт можно отправлять.
         /// Обязательное поле не может быть пустым, длина не больше предела поля,
-        /// поле-ссылка — адрес http(s) целиком.
+        /// поле-ссылка — адрес https целиком.
         /// </summary>
         public static Dictionary<string, string> Check(IList<QuestField> fields, IDictionary<string, string> values)
         {
@@ -53,7 +53,7 @@ namespace Cydatra.App
                     errors[field.Key] = TooLong;
                     continue;
                 }
-                if (field.Kind == QuestFieldKind.Url && !IsHttpUrl(value))
+                if (field.Kind == QuestFieldKind.Url && !IsHttpsUrl(value))
                 {
                     errors[field.Key] = InvalidUrl;
                 }
@@ -84,8 +84,8 @@ namespace Cydatra.App
             return "Проверьте это поле.";
         }
 
-        /// <summary>Абсолютный адрес http или https с хостом, в котором есть точка, без пробелов.</summary>
-        private static bool IsHttpUrl(string value)
+        /// <summary>Абсолютный адрес https с хостом, в котором есть точка, без пробелов.</summary>
+        private static bool IsHttpsUrl(string value)
         {
             foreach (char c in value)
             {
@@ -99,8 +99,7 @@ namespace Cydatra.App
             {
                 return false;
             }
-            if (!string.Equals(uri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)
-                && !string.Equals(uri.Scheme, Uri.UriSchemeHttp, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(uri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
