@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
@@ -15,9 +14,8 @@ namespace Cydatra.App
     /// <summary>
     /// Журнал программы: последние строки <see cref="AppPaths.AppLogPath"/> (вместе с концом
     /// предыдущего файла, если журнал только что переехал в «.1»), самые свежие внизу.
-    /// Журнал можно скопировать или сохранить в файл для поддержки — в копии ключи, ссылки,
-    /// адреса и почта скрыты тем же фильтром, что и у отправки в телеметрию, — и открыть
-    /// канал поддержки, если программа уже знает его адрес.
+    /// Журнал можно скопировать для поддержки — в копии ключи, ссылки, адреса и почта скрыты
+    /// тем же фильтром, что и у отправки в телеметрию.
     /// </summary>
     public sealed class LogsForm : Form
     {
@@ -36,8 +34,6 @@ namespace Cydatra.App
         /// <summary>Длинная строка на экране обрезается; в копию она идёт целиком.</summary>
         private const int MaxShownLineChars = 2000;
 
-        private const string SupportFileName = "cydatra-log-for-support.txt";
-
         private const string AboutText =
             "Что программа делала по шагам и на чём споткнулась. Поддержке журнал нужен, чтобы разобраться в поломке.";
         private const string LoadingText = "Читаем журнал…";
@@ -49,18 +45,13 @@ namespace Cydatra.App
         private Card _headerCard;
         private Label _about;
         private FlatButton _copyButton;
-        private FlatButton _saveButton;
         private FlatButton _refreshButton;
         private Label _result;
-        private Label _contactsCaption;
-        private LinkText _telegramLink;
-        private LinkText _emailLink;
         private Card _logCard;
         private LogLinesView _lines;
 
         private List<string> _tail;
         private bool _loading;
-        private SupportContacts _contacts;
 
         public LogsForm()
         {
@@ -108,10 +99,6 @@ namespace Cydatra.App
             _copyButton.Click += delegate { CopyForSupport(); };
             _headerCard.Controls.Add(_copyButton);
 
-            _saveButton = MakeButton("Сохранить в файл", FlatButtonKind.Secondary);
-            _saveButton.Click += delegate { SaveForSupport(); };
-            _headerCard.Controls.Add(_saveButton);
-
             _refreshButton = MakeButton("Обновить", FlatButtonKind.Secondary);
             _refreshButton.Click += delegate { BeginLoad(); };
             _headerCard.Controls.Add(_refreshButton);
@@ -120,18 +107,6 @@ namespace Cydatra.App
             _result.Visible = false;
             _headerCard.Controls.Add(_result);
 
-            _contactsCaption = Caption("Куда прислать:", new Rectangle(CardInset, 0, 110, 18), Brand.FontSmall, Brand.TextMuted);
-            _contactsCaption.TextAlign = ContentAlignment.MiddleLeft;
-            _headerCard.Controls.Add(_contactsCaption);
-
-            _telegramLink = new LinkText { AutoEllipsis = true, BackColor = Color.White, Visible = false };
-            _telegramLink.Click += delegate { OpenContact(_contacts == null ? null : _contacts.Telegram); };
-            _headerCard.Controls.Add(_telegramLink);
-
-            _emailLink = new LinkText { AutoEllipsis = true, BackColor = Color.White, Visible = false };
-            _emailLink.Click += delegate { OpenContact(_contacts == null ? null : _contacts.Email); };
-            _headerCard.Controls.Add(_emailLink);
-
             _logCard = new Card { Location = new Point(Pad, 0), Width = cardWidth, Height = 120 };
             _scroll.Content.Controls.Add(_logCard);
 
@@ -139,8 +114,6 @@ namespace Cydatra.App
             _lines.SetMessage(LoadingText);
             _logCard.Controls.Add(_lines);
 
-            _contacts = LoadCachedContacts();
-            ApplyContacts();
             LayoutContent();
         }
 
@@ -168,12 +141,6 @@ namespace Cydatra.App
             return Math.Max(S(100), textWidth + S(32));
         }
 
-        private int TextWidth(string text, Font font)
-        {
-            return Dpi.ToLayout(this, TextRenderer.MeasureText(text ?? string.Empty, font, new Size(int.MaxValue, int.MaxValue),
-                TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding).Width);
-        }
-
         private void LayoutContent()
         {
             int cardWidth = _headerCard.Width;
@@ -184,7 +151,7 @@ namespace Cydatra.App
             int y = S(CardInset) + _about.Height + S(12);
 
             int x = S(CardInset);
-            foreach (FlatButton button in new[] { _copyButton, _saveButton, _refreshButton })
+            foreach (FlatButton button in new[] { _copyButton, _refreshButton })
             {
                 int width = Math.Min(ButtonWidthFor(button), inner);
                 if (x > S(CardInset) && x + width > S(CardInset) + inner)
@@ -204,28 +171,6 @@ namespace Cydatra.App
                 int height = Math.Max(S(18), ContentView.MeasureTextFor(this, _result.Text, Brand.FontSmall, inner));
                 _result.SetBounds(S(CardInset), y + S(10), inner, height);
                 y += S(10) + height;
-            }
-
-            bool hasContacts = _telegramLink.Visible || _emailLink.Visible;
-            _contactsCaption.Visible = hasContacts;
-            if (hasContacts)
-            {
-                int lineTop = y + S(10);
-                int captionWidth = TextWidth(_contactsCaption.Text, _contactsCaption.Font) + S(6);
-                _contactsCaption.SetBounds(S(CardInset), lineTop, captionWidth, S(18));
-                int left = S(CardInset) + captionWidth + S(4);
-                int right = S(CardInset) + inner;
-                foreach (LinkText link in new[] { _telegramLink, _emailLink })
-                {
-                    if (!link.Visible)
-                    {
-                        continue;
-                    }
-                    int width = Math.Min(TextWidth(link.Text, link.Font) + S(4), Math.Max(S(40), right - left));
-                    link.SetBounds(left, lineTop, width, S(18));
-                    left += width + S(14);
-                }
-                y = lineTop + S(18);
             }
 
             _headerCard.Height = y + S(CardInset);
@@ -311,7 +256,6 @@ namespace Cydatra.App
         {
             bool hasLines = _tail != null && _tail.Count > 0;
             _copyButton.Enabled = enabled && hasLines;
-            _saveButton.Enabled = enabled && hasLines;
             _refreshButton.Enabled = enabled;
         }
 
@@ -418,7 +362,7 @@ namespace Cydatra.App
         private static string SupportText(List<string> tail)
         {
             var text = new StringBuilder(tail.Count * 96 + 256);
-            text.Append("Cydatra ").Append(AppVersion()).Append("\r\n");
+            text.Append("Cydatra ").Append(AppSettings.AppVersion).Append("\r\n");
             text.Append("Windows ").Append(OsVersion()).Append("\r\n");
             text.Append("Журнал на ").Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:sszzz", CultureInfo.InvariantCulture))
                 .Append(", строк: ").Append(tail.Count.ToString(CultureInfo.InvariantCulture)).Append("\r\n\r\n");
@@ -427,19 +371,6 @@ namespace Cydatra.App
                 text.Append(AppLogStream.SanitizeForWire(line)).Append("\r\n");
             }
             return text.ToString();
-        }
-
-        private static string AppVersion()
-        {
-            try
-            {
-                Version version = typeof(LogsForm).Assembly.GetName().Version;
-                return version == null ? "?" : version.ToString();
-            }
-            catch (Exception)
-            {
-                return "?";
-            }
         }
 
         private static string OsVersion()
@@ -470,48 +401,8 @@ namespace Cydatra.App
             catch (Exception ex)
             {
                 AppLog.Write("logs_view_copy_fail " + ex.GetType().Name);
-                ShowResult("Не удалось скопировать — буфер обмена занят другой программой. Попробуйте ещё раз "
-                    + "или сохраните журнал в файл.", Brand.Danger);
+                ShowResult("Не удалось скопировать — буфер обмена занят другой программой. Попробуйте ещё раз.", Brand.Danger);
             }
-        }
-
-        /// <summary>
-        /// Копия для поддержки — файлом в папке журналов; папка открывается с выделенным файлом,
-        /// чтобы его было легко приложить к письму или сообщению.
-        /// </summary>
-        private void SaveForSupport()
-        {
-            if (_tail == null || _tail.Count == 0)
-            {
-                return;
-            }
-            string path;
-            try
-            {
-                path = Path.Combine(AppPaths.LogsDir, SupportFileName);
-                File.WriteAllText(path, SupportText(_tail), new UTF8Encoding(true));
-                AppLog.Write("logs_view_saved lines=" + _tail.Count.ToString(CultureInfo.InvariantCulture));
-            }
-            catch (Exception ex)
-            {
-                AppLog.Write("logs_view_save_fail " + ex.GetType().Name + ": " + ex.Message);
-                ShowResult("Не удалось сохранить файл. Нажмите «Скопировать» и вставьте текст в письмо поддержке.", Brand.Danger);
-                return;
-            }
-
-            bool shown = false;
-            try
-            {
-                Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + path + "\"") { UseShellExecute = false });
-                shown = true;
-            }
-            catch (Exception ex)
-            {
-                AppLog.Write("logs_view_reveal_fail " + ex.GetType().Name);
-            }
-            ShowResult(shown
-                ? "Файл сохранён и выделен в открытой папке — приложите его к письму или сообщению в поддержку."
-                : "Файл сохранён: " + path + " — приложите его к письму или сообщению в поддержку.", Brand.Success);
         }
 
         private void ShowResult(string text, Color color)
@@ -519,55 +410,6 @@ namespace Cydatra.App
             _result.ForeColor = color;
             _result.Text = text ?? string.Empty;
             LayoutContent();
-        }
-
-        // ---------- каналы поддержки ----------
-
-        private static SupportContacts LoadCachedContacts()
-        {
-            try
-            {
-                return SupportContacts.Parse(AppSettings.SupportContactsCache);
-            }
-            catch (Exception)
-            {
-                return null;
-            }
-        }
-
-        private void ApplyContacts()
-        {
-            SupportContactLink telegram = _contacts == null ? null : _contacts.Telegram;
-            SupportContactLink email = _contacts == null ? null : _contacts.Email;
-            _telegramLink.Text = ContactCaption("Telegram", telegram);
-            _telegramLink.Visible = telegram != null && SupportContacts.IsOpenableSupportUrl(telegram.Url);
-            _emailLink.Text = ContactCaption("Почта", email);
-            _emailLink.Visible = email != null && SupportContacts.IsOpenableSupportUrl(email.Url);
-        }
-
-        private static string ContactCaption(string channel, SupportContactLink link)
-        {
-            if (link == null)
-            {
-                return channel;
-            }
-            return string.IsNullOrEmpty(link.Label) ? channel : channel + " " + link.Label;
-        }
-
-        private void OpenContact(SupportContactLink link)
-        {
-            if (link == null || !SupportContacts.IsOpenableSupportUrl(link.Url))
-            {
-                return;
-            }
-            try
-            {
-                Process.Start(link.Url);
-            }
-            catch (Exception ex)
-            {
-                AppLog.Write("support_contact_open_fail " + ex.GetType().Name);
-            }
         }
 
         // ---------- служебное ----------
@@ -643,8 +485,8 @@ namespace Cydatra.App
         }
 
         /// <summary>
-        /// Строки журнала моноширинным шрифтом, с переносом длинных строк; строки со сбоями —
-        /// красным. Вместо строк может стоять одна серая фраза (чтение, пусто, ошибка).
+        /// Строки журнала моноширинным шрифтом, с переносом длинных строк.
+        /// Вместо строк может стоять одна серая фраза (чтение, пусто, ошибка).
         /// </summary>
         private sealed class LogLinesView : Control
         {
@@ -745,15 +587,6 @@ namespace Cydatra.App
                 return _height;
             }
 
-            private static bool LooksLikeFailure(string line)
-            {
-                return line.IndexOf("_fail", StringComparison.OrdinalIgnoreCase) >= 0
-                    || line.IndexOf(" fail", StringComparison.OrdinalIgnoreCase) >= 0
-                    || line.IndexOf("error", StringComparison.OrdinalIgnoreCase) >= 0
-                    || line.IndexOf("exception", StringComparison.OrdinalIgnoreCase) >= 0
-                    || line.IndexOf("crash", StringComparison.OrdinalIgnoreCase) >= 0;
-            }
-
             protected override void OnPaint(PaintEventArgs e)
             {
                 Graphics g = e.Graphics;
@@ -781,9 +614,8 @@ namespace Cydatra.App
                     {
                         continue;
                     }
-                    Color color = LooksLikeFailure(_lines[i]) ? Brand.Danger : Brand.Text;
                     // Высота с запасом на межстрочный зазор: иначе нижний ряд пикселей (подчёркивания) обрезается.
-                    TextRenderer.DrawText(g, _lines[i], MonoFont, new Rectangle(0, top, Width, height + LineGap), color, Flags);
+                    TextRenderer.DrawText(g, _lines[i], MonoFont, new Rectangle(0, top, Width, height + LineGap), Brand.Text, Flags);
                 }
             }
         }
