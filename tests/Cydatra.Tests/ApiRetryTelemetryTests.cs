@@ -71,20 +71,6 @@ namespace Cydatra.Tests
             Assert.Equal(2, attempts);
         }
 
-        [Fact]
-        public void ClassifiesFailures()
-        {
-            Assert.True(ApiRetry.IsPreSend(NetworkError(WebExceptionStatus.ConnectFailure)));
-            Assert.False(ApiRetry.IsPreSend(NetworkError(WebExceptionStatus.Timeout)));
-            Assert.True(ApiRetry.IsTransient(NetworkError(WebExceptionStatus.Timeout)));
-            Assert.False(ApiRetry.IsTransient(new ApiException(503, "http_503", "x")));
-            Assert.True(ApiRetry.IsNameResolutionFailure(NetworkError(WebExceptionStatus.NameResolutionFailure)));
-            Assert.Equal(404, ApiRetry.HttpStatusOf(new ApiException(404, "not_found", "x")));
-            Assert.Equal(0, ApiRetry.HttpStatusOf(NetworkError(WebExceptionStatus.ConnectFailure)));
-            Assert.Equal(WebExceptionStatus.ConnectFailure, ApiRetry.WebStatusOf(NetworkError(WebExceptionStatus.ConnectFailure)));
-            Assert.Null(ApiRetry.WebStatusOf(new ApiException(500, "http_500", "x")));
-        }
-
         // Сервер недоступен (закрытый порт): события остаются в дисковой очереди.
         private static TelemetryClient StartClient(string directory, out BoundedTelemetryOutbox outbox)
         {

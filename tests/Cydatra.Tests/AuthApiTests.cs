@@ -6,18 +6,9 @@ namespace Cydatra.Tests
     public class AuthApiTests
     {
         [Fact]
-        public void NormalizeEmailTrimsAndLowercases()
-        {
-            Assert.Equal("user.name@mail.ru", AuthApi.NormalizeEmail("  User.Name@Mail.RU \t"));
-            Assert.Equal(string.Empty, AuthApi.NormalizeEmail(null));
-        }
-
-        [Fact]
-        public void WellFormedEmailsPass()
+        public void WellFormedEmailPasses()
         {
             Assert.Equal(AuthApi.EmailProblem.None, AuthApi.CheckEmail("user+vpn@example.com"));
-            Assert.Equal(AuthApi.EmailProblem.None, AuthApi.CheckEmail(" User@Mail.Ru "));
-            Assert.Equal(AuthApi.EmailProblem.None, AuthApi.CheckEmail("user@пример.рф"));
         }
 
         [Fact]

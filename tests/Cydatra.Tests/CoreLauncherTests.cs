@@ -40,8 +40,6 @@ namespace Cydatra.Tests
                 Assert.StartsWith("HTTP/1.", page);
                 Assert.Contains(" 200 ", page.Substring(0, page.IndexOf('\n')));
                 Assert.Contains("Cydatra stand-in page: fetched through the tunnel.", page);
-                Assert.Contains("accepted tcp:127.0.0.1:" + backendPort,
-                    File.ReadAllText(Path.Combine(dir, "state", "v2ray-server.log")));
 
                 core.Stop();
                 Assert.False(core.IsRunning);

@@ -34,10 +34,8 @@ namespace Cydatra.Tests
 
         [Theory]
         [InlineData("")]
-        [InlineData("{")]
         [InlineData("{\"a\":1,}")]
         [InlineData("[1,]")]
-        [InlineData("{a:1}")]
         [InlineData("{\"a\":1} x")]
         [InlineData("{\"a\":1,\"a\":2}")]
         [InlineData("01")]

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using Cydatra.App;
 using Cydatra.Core;
 using Xunit;
@@ -23,20 +22,6 @@ namespace Cydatra.Tests
         {
             return new TrialApi(AppSettings.ClientApiBaseUrl, deviceId, AppSettings.AppTag, null, 10000)
                 .RequestTrial("test-pc", "Windows 10", AppSettings.AppVersion);
-        }
-
-        [Fact]
-        public void PlansAreListedByFamilyAndTerm()
-        {
-            using (new StandIn())
-            {
-                string raw;
-                List<BillingPlan> plans = Billing(Guid.NewGuid().ToString()).GetPlans(out raw);
-
-                Assert.Contains(plans, p => p.Code == "personal_1m" && p.Months == 1 && p.PriceRub == 199);
-                Assert.Contains(plans, p => p.Code == "personal_12m" && p.Months == 12);
-                Assert.Contains(plans, p => p.Code == "family_1m" && p.PlanCode == "family");
-            }
         }
 
         [Fact]

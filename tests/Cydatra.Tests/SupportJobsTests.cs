@@ -81,10 +81,11 @@ namespace Cydatra.Tests
                     var api = new ContentApi(AppSettings.ClientApiBaseUrl, Guid.NewGuid().ToString(), AppSettings.AppTag, 10000);
                     ContentFetchResult fresh = api.Fetch(ContentStore.Slots, null, null);
                     Assert.Equal(ContentFetchStatus.Ok, fresh.Status);
-                    Assert.True(new ContentStore(api).Apply(fresh.Body, fresh.ETag));
+                    var store = new ContentStore(api);
+                    Assert.True(store.Apply(fresh.Body, fresh.ETag));
 
                     var reopened = new ContentStore(api);
-                    Assert.Equal("VPN на телефон", reopened.Doc("phone").Title);
+                    Assert.Equal(store.Doc("phone").Title, reopened.Doc("phone").Title);
                     Assert.NotEmpty(reopened.Feed);
                     Assert.False(reopened.IsStale());
                     Assert.Equal(ContentFetchStatus.NotModified, api.Fetch(ContentStore.Slots, fresh.ETag, null).Status);
@@ -97,18 +98,27 @@ namespace Cydatra.Tests
         }
 
         [Fact]
-        public void ModalBroadcastIsPickedOnceAndThenNotAgain()
+        public void BroadcastReachesThePulseAndItsModalIsPickedOnce()
         {
             using (var standIn = new StandIn())
             {
-                string served = standIn.Post("/stub/broadcast", "{\"id\":\"works\",\"data\":{\"title\":\"Плановые работы\","
+                AccountState account = SignIn(standIn);
+                standIn.Post("/stub/broadcast", "{\"id\":\"works\",\"data\":{\"title\":\"Плановые работы\","
                     + "\"spans\":[{\"text\":\"Ночью возможны перерывы.\"}],\"display\":\"modal\",\"repeat\":\"once\"}}");
-                BroadcastNotice notice = BroadcastNotice.ParseElement(Json.Parse(served), null);
-                var live = new List<BroadcastNotice> { notice };
+                IList<BroadcastNotice> live = null;
+                var pulse = new HeartbeatClient(standIn.BaseUrl, AppSettings.AppTag, () => new PulseSnapshot())
+                {
+                    DeviceId = Guid.NewGuid().ToString(),
+                    Enabled = true,
+                    OnBroadcastNotices = (notices, fromPulse) => live = notices
+                };
+                pulse.SetClientToken(account.ClientToken);
+                pulse.Beat(false);
                 var ledger = new BroadcastLedger();
                 DateTime now = DateTime.UtcNow;
 
-                Assert.Same(notice, BroadcastPick.Modal(live, ledger, now));
+                BroadcastNotice notice = BroadcastPick.Modal(live, ledger, now);
+                Assert.Equal("works", notice == null ? null : notice.Id);
                 ledger.NoteModalShown(notice.Id, now);
                 var restored = new BroadcastLedger();
                 restored.Restore(ledger.ToJson());

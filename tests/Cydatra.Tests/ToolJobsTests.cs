@@ -35,8 +35,10 @@ namespace Cydatra.Tests
         [Fact]
         public void BypassSitesAddedAndRemovedAreKeptAndReachTheCoreConfig()
         {
-            string path = Path.Combine(AppPaths.DataDir, "bypass", "rules.json");
-            string saved = File.Exists(path) ? File.ReadAllText(path) : null;
+            // Mono puts the local application data (where AppPaths keeps the list) under XDG_DATA_HOME.
+            string home = Path.Combine(Path.GetTempPath(), "cydatra-bypass-" + Guid.NewGuid().ToString("N"));
+            string xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
             try
             {
                 BypassRules rules = BypassRules.Default.WithAdded("https://www.Example.org/path").WithAdded("vk.com");
@@ -52,8 +54,8 @@ namespace Cydatra.Tests
             }
             finally
             {
-                if (saved == null) File.Delete(path);
-                else File.WriteAllText(path, saved);
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", xdg);
+                if (Directory.Exists(home)) Directory.Delete(home, true);
             }
         }
 
