@@ -29,6 +29,7 @@ namespace Cydatra.App
         private const string UpdateInstallerArguments = "/SILENT /SP- /SUPPRESSMSGBOXES /NORESTART";
 
         private const string UpdateNetworkFailureText = "Не удалось скачать обновление — проверьте интернет и повторите.";
+        private const string UpdateInstallerStartFailText = "Не удалось запустить установщик обновления. Скачайте Cydatra с сайта и установите поверх.";
 
         // One log send at a time; 1 while a send runs.
         private int _supportLogBusy;
@@ -548,7 +549,7 @@ namespace Cydatra.App
                 }
                 UpdateNoticeBadge();
                 TrackUpdateDownloadFailure(version, source, "installer_start: " + ex.GetType().Name);
-                ShowUpdateError("Не удалось запустить установщик обновления. Скачайте Cydatra с сайта и установите поверх.");
+                ShowUpdateError(UpdateInstallerStartFailText);
                 return false;
             }
             AppLog.Write("update_installer_started version=" + version + " source=" + (source ?? "-")
@@ -618,7 +619,7 @@ namespace Cydatra.App
                 UpdateNoticeBadge();
                 return LaunchUpdateInstaller(readyPath, version, "repair");
             });
-            return started ? null : "Не удалось запустить установщик обновления. Скачайте Cydatra с сайта и установите поверх.";
+            return started ? null : UpdateInstallerStartFailText;
         }
 
         // ---------- the log for support ----------

@@ -121,7 +121,7 @@ namespace Cydatra.App
         }
 
         /// <summary>
-        /// Что рисуется: пометка о копии (если это копия), заголовок документа и его текстовые блоки.
+        /// Что рисуется: пометка о копии (если это копия) и текстовые блоки документа (заголовок окна — в полосе сверху).
         /// </summary>
         private static List<ContentBlock> BlocksOf(ContentDoc doc, bool local)
         {
@@ -134,16 +134,6 @@ namespace Cydatra.App
                     Id = "local_copy",
                     Tone = "warn",
                     Text = LegalTexts.LocalCopyNote,
-                });
-            }
-            if (doc != null && !string.IsNullOrEmpty(doc.Title) && doc.Title.Trim().Length > 0)
-            {
-                blocks.Add(new ContentBlock
-                {
-                    Kind = ContentBlockKind.Title,
-                    Id = "doc_title",
-                    Level = 1,
-                    Text = doc.Title.Trim(),
                 });
             }
             if (doc != null && doc.Blocks != null)
