@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Net;
@@ -36,6 +38,47 @@ namespace Cydatra.Tests
                 // The window's start-up requests (attribution, heartbeat) finish while the runtime is still up:
                 // Mono's HTTP stalls a request that is cut off by the runner's shutdown.
                 Thread.Sleep(3000);
+            }
+        }
+
+        [Fact]
+        public void ATokenObtainedWithTheWindowOpenReachesTheHeartbeatAndTheQuestTab()
+        {
+            // A data folder of its own: no stored token, so the window starts without an account.
+            string data = Path.Combine(Path.GetTempPath(), "cydatra-data-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            AppSettings.QuestTab = false;
+            try
+            {
+                string device = Guid.NewGuid().ToString("N");
+                using (var standIn = new StandIn())
+                using (var telemetry = new TelemetryClient(standIn.BaseUrl, device, AppSettings.AppTag))
+                using (var form = new MainForm(telemetry, device))
+                {
+                    form.Show();
+                    // What the support chat's first message does: the account is made while the window is open.
+                    var ensure = typeof(MainForm).GetMethod("EnsureClientToken", BindingFlags.Instance | BindingFlags.NonPublic);
+                    new Thread(delegate() { try { ensure.Invoke(form, null); } catch (TargetInvocationException) { } }).Start();
+                    for (int i = 0; i < 400 && !(StandIn.ReadShared(standIn.LogPath).Contains("POST /app/v1/heartbeat")
+                        && Descendants(form).OfType<SideNavButton>().Any(b => b.Item == SideNavItem.Quest)); i++)
+                    {
+                        Application.DoEvents();
+                        Thread.Sleep(50);
+                    }
+
+                    Assert.Contains("POST /app/v1/trial", StandIn.ReadShared(standIn.LogPath));
+                    Assert.Contains("POST /app/v1/heartbeat", StandIn.ReadShared(standIn.LogPath));
+                    Assert.Contains(Descendants(form).OfType<SideNavButton>(), b => b.Item == SideNavItem.Quest);
+                    form.Close();
+                    Thread.Sleep(3000);
+                }
+            }
+            finally
+            {
+                AppSettings.QuestTab = false;
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+                try { Directory.Delete(data, true); }
+                catch (IOException) { }
             }
         }
 

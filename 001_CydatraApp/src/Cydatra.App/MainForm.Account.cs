@@ -390,6 +390,7 @@ namespace Cydatra.App
                 if (pulse != null) pulse.SetClientToken(token);
                 BindTelemetryAccount(token, account);
                 QueueAttributionBind(token);
+                OnUi(delegate { QueueQuestFetch("trial", true); });
             }
             ShowTrialBadge(account, -1);
             return ServerSubUrlOrNull(account.SubUrl);

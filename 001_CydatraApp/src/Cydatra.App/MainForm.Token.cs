@@ -131,6 +131,12 @@ namespace Cydatra.App
                 }
                 AppLog.Write("client_token_acquire: new session token"
                     + (created.TrialGranted == false ? " (no trial: " + (created.TrialReason ?? "-") + ")" : string.Empty));
+                // The new token goes where one read at start goes: the /me refresh hands it to the
+                // heartbeat and the telemetry owner; attribution and the quest list follow.
+                SuspendTelemetryOwner();
+                QueueAttributionBind(fresh);
+                RefreshAccountAsync();
+                OnUi(delegate { QueueQuestFetch("token", true); });
                 return fresh;
             }
         }
