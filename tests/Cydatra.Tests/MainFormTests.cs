@@ -20,7 +20,7 @@ namespace Cydatra.Tests
         [Fact]
         public void SideNavigationClickOpensItsSection()
         {
-            // Nothing leaves this machine: every backend call goes to a local listener that is down for service.
+            // Nothing leaves this machine: every backend call goes to a local listener that refuses it.
             ApiHttp.BaseOverride = ClosedBackend.Url;
             using (var telemetry = new TelemetryClient("http://127.0.0.1:9", "0123456789abcdef0123456789abcdef", AppSettings.AppTag) { Enabled = false })
             using (var form = new MainForm(telemetry, "0123456789abcdef0123456789abcdef"))
@@ -34,10 +34,7 @@ namespace Cydatra.Tests
 
                 var section = (Form)typeof(MainForm).GetField("_sectionForm", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
                 Assert.IsType<SettingsForm>(section);
-                form.Close();
-                // The window's start-up requests (attribution, heartbeat) finish while the runtime is still up:
-                // Mono's HTTP stalls a request that is cut off by the runner's shutdown.
-                Thread.Sleep(3000);
+                Exit(form);
             }
         }
 
@@ -69,8 +66,7 @@ namespace Cydatra.Tests
                     Assert.Contains("POST /app/v1/trial", StandIn.ReadShared(standIn.LogPath));
                     Assert.Contains("POST /app/v1/heartbeat", StandIn.ReadShared(standIn.LogPath));
                     Assert.Contains(Descendants(form).OfType<SideNavButton>(), b => b.Item == SideNavItem.Quest);
-                    form.Close();
-                    Thread.Sleep(3000);
+                    Exit(form);
                 }
             }
             finally
@@ -82,7 +78,21 @@ namespace Cydatra.Tests
             }
         }
 
-        // Answers 503 to everything for the rest of the run, so the window's background requests end at once.
+        // The program's «Выход»: its shutdown stops the heartbeat and the timers. A window only closed would go on
+        // sending for the rest of the run, and Mono cannot end the runner while one of its requests waits on the
+        // thread pool that the shutdown has already stopped.
+        private static void Exit(MainForm form)
+        {
+            typeof(MainForm).GetMethod("ExitApp", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
+            for (int i = 0; i < 200 && !form.IsDisposed; i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(50);
+            }
+        }
+
+        // Answers 404 to everything for the rest of the run: a refusal that the window's background requests take
+        // as final (on a 503 attribution retries for minutes), so they end at once.
         private static class ClosedBackend
         {
             internal static readonly string Url = Start();
@@ -101,7 +111,7 @@ namespace Cydatra.Tests
                     while (true)
                     {
                         HttpListenerContext context = listener.GetContext();
-                        context.Response.StatusCode = 503;
+                        context.Response.StatusCode = 404;
                         context.Response.Close();
                     }
                 }) { IsBackground = true }.Start();
