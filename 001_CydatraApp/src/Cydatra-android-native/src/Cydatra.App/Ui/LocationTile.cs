@@ -148,7 +148,7 @@ namespace Cydatra.App.Ui
             int subH = hasSub ? subFont.Height : 0;
             int blockHeight = titleH + (hasSub ? Scale(2, h) + subH : 0);
             int y = (h - blockHeight) / 2;
-            int titleWidth = Math.Min(textRight, Measure(Text, titleFont));
+            int titleWidth = Math.Max(0, Math.Min(textRight - (string.IsNullOrEmpty(Pill) ? 0 : PillWidth(h) + Scale(PillGap, h)), Measure(Text, titleFont)));
 
             TextRenderer.DrawText(g, Text ?? string.Empty, titleFont,
                 new Rectangle(left, y, Math.Max(0, titleWidth), titleH),
