@@ -211,7 +211,7 @@ namespace Cydatra.App
                     DateTime parsed;
                     if (!string.IsNullOrEmpty(raw) && DateTime.TryParse(raw,
                             CultureInfo.InvariantCulture,
-                            DateTimeStyles.AdjustToUniversal | DateTimeStyles.RoundtripKind, out parsed))
+                            DateTimeStyles.RoundtripKind, out parsed))
                         _offerNoticeShownAt = parsed.ToUniversalTime();
                 }
                 catch (Exception) { _offerNoticeShownAt = null; }
