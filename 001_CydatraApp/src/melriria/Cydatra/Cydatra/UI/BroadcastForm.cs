@@ -230,7 +230,7 @@ namespace Cydatra.App
 			_closeButton.Location = new Point(right - _closeButton.Width, y);
 			y += _closeButton.Height + GapButtons;
 
-			ClientSize = new Size(WindowWidth, System.Math.Min(D(MaxWindowHeight), y));
+			ClientSize = new Size(WindowWidth, System.Math.Min(MaxWindowHeight, y));
 		}
 
 		protected override void OnPaint(PaintEventArgs e)
