@@ -59,7 +59,7 @@ namespace Cydatra.Core
             "SW56", "SONET", "FRAMERELAY", "x25", "pad",
         };
 
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 4)]
         struct RasConn
         {
             public int dwSize;
