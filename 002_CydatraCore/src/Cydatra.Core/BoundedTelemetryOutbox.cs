@@ -113,11 +113,11 @@ namespace Cydatra.Core {
                     bool preserveLoss = same && !invalidate && Json.GetString(state, "debug_generation") == debugGeneration;
                     if (!preserveLoss) _dropCounts.Clear();
                     _debugEpoch = debugEpoch;
-                    if (string.IsNullOrEmpty(generation) || string.IsNullOrEmpty(debugGeneration)) return false;
+                    if (string.IsNullOrEmpty(generation) || string.IsNullOrEmpty(debugGeneration)) { _configured = false; return false; }
                     DateTime pause = DateTime.MinValue;
                     if (same) DateTime.TryParse(Json.GetString(state, "pause"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out pause);
                     if (pause > _now().AddDays(1)) pause = _now().AddDays(1);
-                    if (!WriteState(owner, generation, debugGeneration, enabled, debugAllowed, pause)) return false;
+                    if (!WriteState(owner, generation, debugGeneration, enabled, debugAllowed, pause)) { _configured = false; return false; }
                     _owner = owner; _generation = generation; _debugGeneration = debugGeneration;
                     _enabled = enabled; _debugAllowed = debugAllowed; _pause = pause; _configured = true;
                     Reload(preserveLoss);
