@@ -177,12 +177,12 @@ namespace Cydatra.Core
             string rest = trimmed.Length > marker.Length ? trimmed.Substring(marker.Length).Trim() : string.Empty;
 
             int cut = rest.IndexOf(':');
-            if (cut <= 0)
+            if (cut == 0)
             {
                 return wire;
             }
 
-            string title = Sanitize(rest.Substring(0, cut));
+            string title = Sanitize(cut < 0 ? rest : rest.Substring(0, cut));
             return title.Length == 0 ? wire : wire + ":" + title;
         }
 
