@@ -151,6 +151,7 @@ namespace Cydatra.Core
                     _debugAllowed = value;
                     if (!value) DropQueuedDebugLog();
                 }
+                Observe(ReconfigureStorageAsync());
             }
         }
 
