@@ -56,7 +56,7 @@ namespace Cydatra.Core
         public static AdapterWarmupOutcome ClassifyWait(bool adapterUp, bool processAlive)
         {
             if (adapterUp) return AdapterWarmupOutcome.Ok;
-            return processAlive ? AdapterWarmupOutcome.Timeout : AdapterWarmupOutcome.ProcessDied;
+            return processAlive ? AdapterWarmupOutcome.Timeout : AdapterWarmupOutcome.Died;
         }
 
         /// <summary>Process exit code the installer sees for each outcome.</summary>
