@@ -78,6 +78,7 @@ namespace Cydatra.Core
             {
                 capped.Clear();
                 var headRoom = headChars;
+                var headEnd = 0;
                 for (var i = 0; i < lines.Count && i < maxInputLines && headRoom > 0; i++)
                 {
                     var line = lines[i];
@@ -86,11 +87,12 @@ namespace Cydatra.Core
                     var take = Math.Min(headRoom, line.Length);
                     capped.Add(take == line.Length ? line : line.Substring(0, take));
                     headRoom -= take;
+                    headEnd = i + 1;
                 }
                 var tail = new List<string>();
                 var tailRoom = headChars;
                 for (var i = lines.Count - 1; i >= 0
-                         && i >= lines.Count - maxInputLines && tailRoom > 0; i--)
+                         && i >= Math.Max(headEnd, lines.Count - maxInputLines) && tailRoom > 0; i--)
                 {
                     var line = lines[i];
                     if (string.IsNullOrEmpty(line))
