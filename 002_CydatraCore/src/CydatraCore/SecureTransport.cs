@@ -269,6 +269,11 @@ namespace Cydatra.Core
                 return false;
             }
 
+            if ((CollectStatus(systemChain) & X509ChainStatusFlags.Revoked) != 0)
+            {
+                return false;
+            }
+
             X509Chain chain = null;
             try
             {
