@@ -28,7 +28,36 @@ namespace Cydatra.Core {
                 return leftPrerelease ? -1 : 1; // релиз старше любой пред-версии
             }
 
-            return string.CompareOrdinal(left.Prerelease, right.Prerelease);
+            return ComparePrerelease(left.Prerelease, right.Prerelease);
+        }
+
+        private static int ComparePrerelease(string x, string y) {
+            int i = 0, j = 0;
+            while (i < x.Length && j < y.Length) {
+                bool dx = x[i] >= '0' && x[i] <= '9';
+                bool dy = y[j] >= '0' && y[j] <= '9';
+                if (dx && dy) {
+                    int si = i, sj = j;
+                    while (i < x.Length && x[i] >= '0' && x[i] <= '9') i++;
+                    while (j < y.Length && y[j] >= '0' && y[j] <= '9') j++;
+                    string nx = x.Substring(si, i - si).TrimStart('0');
+                    string ny = y.Substring(sj, j - sj).TrimStart('0');
+                    if (nx.Length != ny.Length) {
+                        return nx.Length.CompareTo(ny.Length);
+                    }
+                    int c = string.CompareOrdinal(nx, ny);
+                    if (c != 0) {
+                        return c;
+                    }
+                } else {
+                    if (x[i] != y[j]) {
+                        return x[i].CompareTo(y[j]);
+                    }
+                    i++;
+                    j++;
+                }
+            }
+            return (x.Length - i).CompareTo(y.Length - j);
         }
 
         public static string FileSha256(string path) {
