@@ -327,6 +327,9 @@ namespace Cydatra.Core
                 case WebExceptionStatus.TrustFailure:
                 case WebExceptionStatus.SecureChannelFailure: return ReasonTls;
                 case WebExceptionStatus.ConnectFailure: return ConnectFailureReason(web);
+                case WebExceptionStatus.Timeout: return ReasonTimeout;
+                case WebExceptionStatus.ReceiveFailure:
+                case WebExceptionStatus.ConnectionClosed: return ReasonReset;
                 default: return null;
             }
         }
