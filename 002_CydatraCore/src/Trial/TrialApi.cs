@@ -363,6 +363,10 @@ namespace Cydatra.Core
                     throw ToApiException(response);
                 }
             }
+            catch (IOException ioex)
+            {
+                throw new ApiException(0, "network_error", ioex.Message, ioex, 0, -1, null);
+            }
         }
 
         /// <summary>Разбор тела ошибки: { "code", "detail", "context": { retry_after_s, attempts_left, suggestion } }.</summary>
