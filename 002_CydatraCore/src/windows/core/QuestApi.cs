@@ -789,9 +789,20 @@ namespace Cydatra.Core
                 request.ContentType = "application/json";
                 var bytes = Encoding.UTF8.GetBytes(jsonBody);
                 request.ContentLength = bytes.Length;
-                using (var stream = request.GetRequestStream())
+                try
                 {
-                    stream.Write(bytes, 0, bytes.Length);
+                    using (var stream = request.GetRequestStream())
+                    {
+                        stream.Write(bytes, 0, bytes.Length);
+                    }
+                }
+                catch (WebException webEx)
+                {
+                    throw new QuestApiException(0, "network_error", null, null, null, webEx);
+                }
+                catch (IOException ioEx)
+                {
+                    throw new QuestApiException(0, "network_error", null, null, null, ioEx);
                 }
             }
             else if (method != "GET")
