@@ -153,6 +153,10 @@ namespace Cydatra.App
                     throw TrialApi.ParseError(status, raw);
                 }
             }
+            catch (IOException ex)
+            {
+                throw new ApiException(0, "network_error", ex.Message, ex);
+            }
         }
 
         private static byte[] ReadBody(HttpWebResponse response)

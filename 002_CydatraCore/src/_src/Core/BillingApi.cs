@@ -1214,6 +1214,10 @@ namespace Cydatra.Core
                     throw ToApiException(status, raw);
                 }
             }
+            catch (IOException ex)
+            {
+                throw new ApiException(0, "network_error", ex.Message, ex);
+            }
         }
 
         internal static ApiException ToApiException(int status, string body)
