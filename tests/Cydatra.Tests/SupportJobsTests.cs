@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Cydatra.App;
 using Cydatra.App.Content;
+using Cydatra.App.Ui;
 using Cydatra.Core;
 using Xunit;
 
@@ -104,7 +106,7 @@ namespace Cydatra.Tests
             {
                 AccountState account = SignIn(standIn);
                 standIn.Post("/stub/broadcast", "{\"id\":\"works\",\"data\":{\"title\":\"Плановые работы\","
-                    + "\"spans\":[{\"text\":\"Ночью возможны перерывы.\"}],\"display\":\"modal\",\"repeat\":\"once\"}}");
+                    + "\"spans\":[{\"text\":\"" + string.Concat(Enumerable.Repeat("Пункт\\n", 66)) + "\"}],\"display\":\"modal\",\"repeat\":\"once\"}}");
                 IList<BroadcastNotice> live = null;
                 var pulse = new HeartbeatClient(standIn.BaseUrl, AppSettings.AppTag, () => new PulseSnapshot())
                 {
@@ -119,6 +121,10 @@ namespace Cydatra.Tests
 
                 BroadcastNotice notice = BroadcastPick.Modal(live, ledger, now);
                 Assert.Equal("works", notice == null ? null : notice.Id);
+                // A long message at 150 % scaling: the window stops at its height cap in layout points.
+                using (Dpi.SimulateDpi(144))
+                using (BroadcastForm modal = BroadcastForm.AtLaunch(notice, false))
+                    Assert.Equal(672, modal.ClientSize.Height);
                 ledger.NoteModalShown(notice.Id, now);
                 var restored = new BroadcastLedger();
                 restored.Restore(ledger.ToJson());

@@ -150,6 +150,8 @@ namespace Cydatra.Tests
                 pulse.SetClientToken(token);
                 pulse.Beat(false);
                 Assert.Equal("9.9.9", flag == null ? null : flag.Version);
+                // A pre-release build is told of a later pre-release of the same version.
+                Assert.Equal(UpdateCheckOutcome.UpdateAvailable, UpdateNoticePolicy.Classify("1.5.0-beta.2", "1.5.0-beta.10"));
             }
         }
 
