@@ -17,15 +17,15 @@ namespace Cydatra.Core
         /// <summary>The /v1/bypass response body cap (256 KiB).</summary>
         public const int MaxResponseBytes = 256 * 1024;
 
-        /// <summary>§9.1: server-dictated refresh cadence default and clamp (6 h default).</summary>
+        /// <summary>Server-dictated refresh cadence default and clamp (6 h default).</summary>
         public const int TtlDefaultS = 6 * 3600;
         public const int TtlMinS = 15 * 60;
         public const int TtlMaxS = 24 * 3600;
 
-        /// <summary>§10.7: publish-script version cap (≤ 64 chars, longer truncated).</summary>
+        /// <summary>Publish-script version cap (≤ 64 chars, longer truncated).</summary>
         public const int MaxVersionLength = 64;
 
-        /// <summary>§7.5 field limit (32 chars).</summary>
+        /// <summary>Telemetry field limit (32 chars).</summary>
         public const int TelemetryVersionLength = 32;
         public const string NoVersion = "none";
 
@@ -33,7 +33,7 @@ namespace Cydatra.Core
         public const string MatchSuffix = "suffix";
         public const string MatchExact = "exact";
 
-        /// <summary>§19.2 grouping buckets.</summary>
+        /// <summary>Category grouping buckets.</summary>
         public const string CategoryBank = "bank";
         public const string CategoryGov = "gov";
         public const string CategoryPayment = "payment";
@@ -46,7 +46,7 @@ namespace Cydatra.Core
 
         private readonly ReadOnlyCollection<BypassEntry> _entries;   // validated, de-duplicated
         private readonly ReadOnlyCollection<string> _sites;          // cleaned + distinct, server order
-        private readonly ReadOnlyCollection<string> _keep;           // §19.4 cleaned keep overrides
+        private readonly ReadOnlyCollection<string> _keep;           // cleaned keep overrides
         private readonly ReadOnlyCollection<string> _apps;           // cleaned served app names
 
         private BypassList(
@@ -71,10 +71,10 @@ namespace Cydatra.Core
             AppsRejected = appsRejected < 0 ? 0 : appsRejected;
         }
 
-        /// <summary>§10.7 publish-script version (trimmed, ≤ 64 chars).</summary>
+        /// <summary>Publish-script version (trimmed, ≤ 64 chars).</summary>
         public string ListVersion { get; private set; }
 
-        /// <summary>§9.1 server-dictated refresh TTL in seconds, already clamped.</summary>
+        /// <summary>Server-dictated refresh TTL in seconds, already clamped.</summary>
         public int TtlSeconds { get; private set; }
 
         /// <summary>Validated, de-duplicated entries.</summary>
@@ -83,7 +83,7 @@ namespace Cydatra.Core
         /// <summary>Cleaned, de-duplicated site strings in server order.</summary>
         public IList<string> Sites { get { return _sites; } }
 
-        /// <summary>§19.4 keep overrides (cleaned).</summary>
+        /// <summary>Keep overrides (cleaned).</summary>
         public IList<string> Keep { get { return _keep; } }
 
         /// <summary>
@@ -184,7 +184,7 @@ namespace Cydatra.Core
         }
 
         /// <summary>
-        /// §19.4 keep: an array of {domain} objects → cleaned keep list (invalid
+        /// Keep: an array of {domain} objects → cleaned keep list (invalid
         /// entries skipped). Absent array ⇒ empty list.
         /// </summary>
         private static List<string> ParseKeep(Dictionary<string, object> obj)
@@ -209,7 +209,7 @@ namespace Cydatra.Core
             return keep;
         }
 
-        /// <summary>§9.1 clamp: values outside the range snap to the nearest bound.</summary>
+        /// <summary>TTL clamp: values outside the range snap to the nearest bound.</summary>
         public static int ClampTtl(int ttlSeconds)
         {
             if (ttlSeconds < TtlMinS) return TtlMinS;
@@ -259,7 +259,7 @@ namespace Cydatra.Core
         }
 
         /// <summary>
-        /// Registered sites grouped by §19.2 category, in fixed KnownCategories order,
+        /// Registered sites grouped by category, in fixed KnownCategories order,
         /// empty groups omitted, original server order inside each group.
         /// </summary>
         public IList<KeyValuePair<string, IList<string>>> SitesByCategory()
@@ -276,7 +276,7 @@ namespace Cydatra.Core
         }
 
         /// <summary>
-        /// §7.5 wire form: keeps only ASCII letters, digits, '_' and '-', at most 32 chars
+        /// Telemetry wire form: keeps only ASCII letters, digits, '_' and '-', at most 32 chars
         /// ("publish-2026-06-01" → "publish-2026-06-01"); empty ⇒ "none".
         /// </summary>
         public static string TelemetryVersion(string listVersion)

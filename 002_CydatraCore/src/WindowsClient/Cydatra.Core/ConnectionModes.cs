@@ -35,7 +35,7 @@ namespace Cydatra.Core
     public static class ConnectionModes
     {
         /// <summary>The default: used for no stored value and for unreadable/empty/unknown
-        /// values (#171-C1).</summary>
+        /// values.</summary>
         public const ConnectionMode Default = ConnectionMode.FullTunnel;
 
         // Wire/file keys — NEVER alter; clients persist the raw word so an
@@ -43,7 +43,7 @@ namespace Cydatra.Core
         private const string FullTunnelKey = "full";
         private const string BrowserOnlyKey = "browser";
 
-        /// <summary>Russian UI title (#171-C5: human-readable choice).</summary>
+        /// <summary>Russian UI title (a human-readable choice).</summary>
         public static string Title(ConnectionMode mode)
         {
             return mode == ConnectionMode.FullTunnel ? "Весь трафик" : "Только браузер";
@@ -68,7 +68,7 @@ namespace Cydatra.Core
 
         /// <summary>
         /// Inverse of Serialize, case-insensitive and trimmed: empty or unknown input
-        /// resolves to the default (FullTunnel; #171-C1).
+        /// resolves to the default (FullTunnel).
         /// </summary>
         public static ConnectionMode Parse(string raw)
         {
