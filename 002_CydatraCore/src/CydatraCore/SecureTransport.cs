@@ -609,18 +609,18 @@ namespace Cydatra.Core
             diagnosis ?? "Соединение оборвалось: " + ex.Message, detail.ToString());
     }
 
-    string summary2;
+    string summary;
     if (!systemOk) {
         if (!pinnedOk) {
-            summary2 = diagnosis ?? "Не удалось проверить сертификат сервера.";
+            summary = diagnosis ?? "Не удалось проверить сертификат сервера.";
         } else {
-            summary2 = "Соединение защищено. " + (diagnosis ?? string.Empty);
+            summary = "Соединение защищено. " + (diagnosis ?? string.Empty);
         }
     } else {
-        summary2 = "Соединение защищено, Windows доверяет сертификату сама.";
+        summary = "Соединение защищено, Windows доверяет сертификату сама.";
     }
 
-    return new TrustProbe(systemOk || pinnedOk, pinnedOk, SystemHasIsrgRoot(), summary2, detail.ToString());
+    return new TrustProbe(systemOk || pinnedOk, pinnedOk, SystemHasIsrgRoot(), summary, detail.ToString());
         }
     }
 
