@@ -10,12 +10,12 @@ namespace Cydatra.Core {
  public const int Win32SharingViolation=32;
  public const int WindowStationShuttingDown=unchecked((int)0xC000026B);
 
- public static bool IsLostChance(int? exitCode){
+ public static bool IsShutdownExit(int? exitCode){
  return exitCode!=null&&exitCode.Value==WindowStationShuttingDown;
  }
 
  public static string ExitCause(int? exitCode){
- if(!IsLostChance(exitCode))return string.Empty;
+ if(!IsShutdownExit(exitCode))return string.Empty;
  return "shutdown";
  }
 
@@ -37,7 +37,7 @@ namespace Cydatra.Core {
  }
 
  public static string ExitText(int? exitCode,bool silent){
- if(IsLostChance(exitCode))return"Обновление не установилось: Windows завершала работу. Попробуйте снова после включения компьютера.";
+ if(IsShutdownExit(exitCode))return"Обновление не установилось: Windows завершала работу. Попробуйте снова после включения компьютера.";
  if(silent&&exitCode!=null&&exitCode.Value==Win32AccessDenied)return"Установка не завершилась — вероятно, файл занят антивирусом или другой программой. Попробуйте ещё раз.";
  if(exitCode==null)return"Установщик не завершил работу за отведённое время. Перезапустите Cydatra и попробуйте снова.";
  int code=exitCode.Value;
