@@ -526,7 +526,7 @@ namespace Cydatra.Core
 
             try
             {
-                using (var response = (HttpWebResponse)ApiHttp.GetResponse(req))
+                using (var response = ApiHttp.GetResponse(req))
                 {
                     status = (int)response.StatusCode;
                     return ReadBody(response);
