@@ -1183,13 +1183,12 @@ namespace Cydatra.Core
                 }
                 using (var response = ApiHttp.GetResponse(request))
                 {
-                    var ok = new HttpResult
+                    return new HttpResult
                     {
                         StatusCode = (int)response.StatusCode,
                         Body = ReadBody(response),
                         ETag = response.Headers["ETag"],
                     };
-                    return ok;
                 }
             }
             catch (WebException ex)
