@@ -748,7 +748,7 @@ namespace Cydatra.Core
                     : (fromPulse ? (CoreLogMode?)CoreLogMode.Redacted : null);
                 int? rate = obj.TryGetValue("coreLogRate", out object rateO) && rateO != null
                     ? CoreLogLevers.ParseRate(rateO)
-                    : (fromPulse ? 120 : (int?)null);
+                    : (fromPulse ? CoreLogLevers.RateDefault : (int?)null);
                 if (mode != null || rate != null)
                 {
                     try { if (OnCoreLogLevers != null) OnCoreLogLevers(mode, rate); }

@@ -459,7 +459,7 @@ namespace Cydatra.Core
         private int _pendingHeldBack;
 
         public CoreLogRateLimiter()
-            : this(120)
+            : this(CoreLogLevers.RateDefault)
         {
         }
 
