@@ -30,7 +30,7 @@ namespace Cydatra.App
         internal const string IphoneHint = "Приложение из App Store";
         internal const string AndroidTitle = "Android";
         internal const string AndroidHint = "Cydatra с нашего сайта";
-        // #32 — ТВ stays on screen.
+        // ТВ stays on screen.
         internal const string TvTitle = "Телевизор";
         internal const string TvHint = "Пока в разработке";
         internal const string SecondPcTitle = "Второй компьютер";
@@ -121,7 +121,7 @@ namespace Cydatra.App
             };
             _scroll.Content.Controls.Add(_card);
 
-            // #16 — "Выберите устройство" heads the cards.
+            // "Выберите устройство" heads the cards.
             _pickHeading = Heading(PickTitle, CardInset, CardInset, InnerWidth());
             _card.Controls.Add(_pickHeading);
 
@@ -200,7 +200,7 @@ namespace Cydatra.App
             int gap = S(TileGap);
             int perRow = PerRow(_tiles.Count, InnerWidth(), TileGap, MinTile);
             int tileW = (innerW - gap * (perRow - 1)) / perRow;
-            // #21 — a tile squeezed this narrow lets its text press on the
+            // A tile squeezed this narrow lets its text press on the
             // badge, so it stacks; on a wide row it stays side by side.
             bool stacked = (InnerWidth() - TileGap * (perRow - 1)) / perRow < TileMinWide;
             int tileH = S(stacked ? TileHeightListed : TileHeight);

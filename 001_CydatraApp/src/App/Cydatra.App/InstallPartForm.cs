@@ -18,7 +18,7 @@ namespace Cydatra.App
         private const int CardInset = 22;
         private const int MaxWindowHeight = 672;
 
-        // ТВ is shown but cannot be used yet (#32): the text says the
+        // ТВ is shown but cannot be used yet: the text says the
         // instructions are still being written and that an update will
         // bring them.
         internal const string TvTitle = "Телевизор";
@@ -29,7 +29,7 @@ namespace Cydatra.App
             "Установка на ТВ приедет сюда с обновлением — приложение " +
             "предложит его само, искать ничего не нужно.";
 
-        // "Второй компьютер" — empty acceptance (#16), then it takes what the
+        // "Второй компьютер" — empty acceptance, then it takes what the
         // server sends under device2.
         internal const string PcTitle = "Второй компьютер";
         internal const string PcLead =
@@ -40,7 +40,7 @@ namespace Cydatra.App
             "Установите её и нажмите «Уже покупали? Войти»";
         internal const string PcStepDone =
             "Войдите по своей почте — подписка подтянется сама";
-        // No email, no entry into this section (#16): a dead link behind a
+        // No email, no entry into this section: a dead link behind a
         // normal screen was the reported fault.
         internal const string PcNeedEmail =
             "Войти на втором компьютере можно по почте — сначала привяжите её в Профиле";
@@ -73,7 +73,7 @@ namespace Cydatra.App
         {
             _part = part;
             _store = store;
-            // Only the second computer needs an email of its own (#16):
+            // Only the second computer needs an email of its own:
             // on ТВ and on the first computer the purchase follows the account.
             _needsEmail = needsEmail && part == Part.SecondPc;
             Build();
@@ -95,11 +95,11 @@ namespace Cydatra.App
 
         internal Part ShownPart { get { return _part; } }
         // Shown only when the server actually sent something under device2
-        // (#16 — "Подробнее" on a screen with nothing to open was a dead end).
+        // ("Подробнее" on a screen with nothing to open was a dead end).
         internal bool MoreShown { get { return _part == Part.SecondPc && HasSecondDeviceDoc(); } }
         internal bool NeedEmailShown { get { return _needsEmail; } }
 
-        // The fixed steps of the empty device2 acceptance (#16).
+        // The fixed steps of the empty device2 acceptance.
         internal static List<string> PcSteps()
         {
             return new List<string> { PcStepSite, PcStepSignIn, PcStepDone };
@@ -202,8 +202,8 @@ namespace Cydatra.App
 
             if (_part == Part.Tv)
             {
-                // "Телевизор" is shown but cannot be used yet; #32 asks for an
-                // explicit sentence that an update for it will arrive.
+                // "Телевизор" is shown but cannot be used yet; an explicit
+                // sentence says that an update for it will arrive.
                 _leadRow.Glyph = Glyph.Tv;
                 _leadRow.Title = TvWip;
                 _leadRow.TitleFont = Brand.FontBodySemibold;
@@ -280,7 +280,7 @@ namespace Cydatra.App
                 int rowH = _emailRow.Arrange(innerW);
                 _emailRow.SetBounds(S(CardInset), S(CardInset), innerW, rowH);
 
-                // #20 — a wide action button was louder than the badge; it
+                // A wide action button was louder than the badge; it
                 // narrows to its text, set left under the list.
                 int actW = Math.Min(innerW - S(40) - S(12),
                     Dpi.ToLayout(this,
@@ -363,7 +363,7 @@ namespace Cydatra.App
         }
 
         // The update banner sits inside a card of its own, set off with a
-        // pale fill and a curved edge (#24), so it is recognised as a block
+        // pale fill and a curved edge, so it is recognised as a block
         // rather than running flat across the page.
         private void PaintWaitBox(object sender, PaintEventArgs e)
         {
