@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using BrandX = Cydatra.App.Ui.Brand;
 using Notice = Cydatra.Core.BroadcastNotice;
 
 
@@ -58,8 +57,8 @@ namespace Cydatra.App
 			_hero = BroadcastView.IsHero(notice, _buttonUsable);
 			_offersNeverAgain = !details && notice.OffersNeverAgain;
 			_k = Dpi.Factor(this);
-			_titleFont = BrandX.FontNavBrand;
-			_boldFont = new Font(BrandX.FontBody.FontFamily, BrandX.FontBody.SizeInPoints, FontStyle.Bold);
+			_titleFont = Brand.FontNavBrand;
+			_boldFont = new Font(Brand.FontBody.FontFamily, Brand.FontBody.SizeInPoints, FontStyle.Bold);
 			Build();
 			// Окно строится в пунктах макета и один раз масштабируется под экран.
 			Dpi.ApplyDesignScale(this);
@@ -119,8 +118,8 @@ namespace Cydatra.App
 			MaximizeBox = false;
 			MinimizeBox = false;
 			ShowInTaskbar = false;
-			BackColor = BrandX.Surface;
-			Font = BrandX.FontBody;
+			BackColor = Brand.Surface;
+			Font = Brand.FontBody;
 			KeyPreview = true;
 			SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw
 				| ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
@@ -130,14 +129,14 @@ namespace Cydatra.App
 				Kind = _buttonUsable ? FlatButtonKind.Neutral : FlatButtonKind.Primary,
 				Text = "Закрыть",
 				Height = 38,
-				BackColor = BrandX.Surface,
+				BackColor = Brand.Surface,
 			};
 			_closeButton.Click += delegate { Close(); };
 			Controls.Add(_closeButton);
 
 			if (_buttonUsable)
 			{
-				_actionButton = new FlatButton { Kind = FlatButtonKind.Primary, Text = _notice.Button.Label, Height = 38, BackColor = BrandX.Surface };
+				_actionButton = new FlatButton { Kind = FlatButtonKind.Primary, Text = _notice.Button.Label, Height = 38, BackColor = Brand.Surface };
 				_actionButton.Click += delegate { ActionPressed = true; Close(); };
 				Controls.Add(_actionButton);
 			}
@@ -190,8 +189,8 @@ namespace Cydatra.App
 			// Текст — фрагменты сообщения с жирными участками, перенос через RichTextLayout.
 			using (var probe = System.Drawing.Graphics.FromHwnd(IntPtr.Zero))
 			{
-				_text = RichTextLayout.Build(BroadcastView.Runs(_notice, BrandX.Text),
-					BrandX.FontBody, _boldFont, S(WindowWidth - 2 * Pad), probe);
+				_text = RichTextLayout.Build(BroadcastView.Runs(_notice, Brand.Text),
+					Brand.FontBody, _boldFont, S(WindowWidth - 2 * Pad), probe);
 			}
 			_textAt = new Point(Pad, y);
 			y += D(_text.Height);
@@ -199,10 +198,10 @@ namespace Cydatra.App
 			if (_offersNeverAgain)
 			{
 				y += GapTextCheck;
-				var labelWidth = D(TextRenderer.MeasureText("Больше не показывать", BrandX.FontBody,
+				var labelWidth = D(TextRenderer.MeasureText("Больше не показывать", Brand.FontBody,
 					new Size(int.MaxValue, int.MaxValue),
 					TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding).Width);
-				var rowHeight = System.Math.Max(CheckSide, D(BrandX.FontBody.Height)) + 8;
+				var rowHeight = System.Math.Max(CheckSide, D(Brand.FontBody.Height)) + 8;
 				// Вся строка флажка — зона для мыши (без неё цель — только флажок в 18 пт).
 				_checkRowRect = new Rectangle(Pad - 4, y, CheckSide + GapCheckLabel + labelWidth + 8, rowHeight);
 				_checkRect = new Rectangle(Pad, y + (rowHeight - CheckSide) / 2, CheckSide, CheckSide);
@@ -236,8 +235,8 @@ namespace Cydatra.App
 		protected override void OnPaint(PaintEventArgs e)
 		{
 			var g = e.Graphics;
-			BrandX.PrepareGraphics(g);
-			g.Clear(BrandX.Surface);
+			Brand.PrepareGraphics(g);
+			g.Clear(Brand.Surface);
 
 			Color tone, toneLight;
 			BroadcastView.ToneColors(_notice.Tone, out tone, out toneLight);
@@ -249,7 +248,7 @@ namespace Cydatra.App
 				var head = P(_headRect);
 				head.Width = ClientSize.Width;
 				using (var fill = new LinearGradientBrush(new Rectangle(0, 0, System.Math.Max(1, head.Width), System.Math.Max(1, head.Height)),
-					BrandX.Accent, BrandX.HeroGradientTo, LinearGradientMode.ForwardDiagonal))
+					Brand.Accent, Brand.HeroGradientTo, LinearGradientMode.ForwardDiagonal))
 				{
 					g.FillRectangle(fill, head);
 				}
@@ -268,9 +267,9 @@ namespace Cydatra.App
 			var titleRect = P(_titleRect);
 			TextRenderer.DrawText(g, _notice.Title ?? string.Empty, _titleFont,
 				new Rectangle(titleRect.X, titleRect.Y, titleRect.Width - S(CloseSide), titleRect.Height),
-				_hero ? Color.White : BrandX.Text, TitleFlags);
+				_hero ? Color.White : Brand.Text, TitleFlags);
 
-			RichTextLayout.Paint(g, _text, S(_textAt.X), S(_textAt.Y), BrandX.Text, BrandX.Accent);
+			RichTextLayout.Paint(g, _text, S(_textAt.X), S(_textAt.Y), Brand.Text, Brand.Accent);
 
 			// Флажок «Больше не показывать» — 18 пт, в отмеченном состоянии фирменный цвет и белая
 			// галочка, текст справа от флажка.
@@ -280,14 +279,14 @@ namespace Cydatra.App
 			// Крестик (×) в шапке закрывает окно.
 			var close = P(_closeRect);
 			if (_hoverClose)
-				Brand.FillRounded(g, close, S(8), _hero ? Color.FromArgb(51, 255, 255, 255) : BrandX.Neutral);
+				Brand.FillRounded(g, close, S(8), _hero ? Color.FromArgb(51, 255, 255, 255) : Brand.Neutral);
 			var crossSide = S(CloseGlyph);
 			LineIcons.Draw(g, LineIcons.Glyph.X,
 				new RectangleF(close.X + (close.Width - crossSide) / 2f, close.Y + (close.Height - crossSide) / 2f,
 					crossSide, crossSide),
-				_hero ? Color.White : BrandX.TextMuted);
+				_hero ? Color.White : Brand.TextMuted);
 
-			using (var border = new Pen(BrandX.Mix(BrandX.Border, BrandX.TextFaint, 0.35), 1f))
+			using (var border = new Pen(Brand.Mix(Brand.Border, Brand.TextFaint, 0.35), 1f))
 				g.DrawRectangle(border, 0, 0, Width - 1, Height - 1);
 		}
 
@@ -296,12 +295,12 @@ namespace Cydatra.App
 			var row = P(_checkRowRect);
 			var box = P(_checkRect);
 			if (_hoverCheck)
-				Brand.FillRounded(g, row, S(8), BrandX.Neutral);
+				Brand.FillRounded(g, row, S(8), Brand.Neutral);
 
 			var boxF = new System.Drawing.RectangleF(box.X + 0.5f, box.Y + 0.5f, box.Width - 1f, box.Height - 1f);
 			if (_never)
 			{
-				Brand.FillRounded(g, boxF, S(4), BrandX.Accent);
+				Brand.FillRounded(g, boxF, S(4), Brand.Accent);
 				// Белая галочка по трём вершинам.
 				var galka = boxF.Width / 2f;
 				var galkaX = boxF.X + galka;
@@ -321,13 +320,13 @@ namespace Cydatra.App
 			}
 			else
 			{
-				Brand.FillRounded(g, boxF, S(4), BrandX.Surface);
-				Brand.StrokeRounded(g, boxF, S(4), BrandX.TextFaint, System.Math.Max(1f, _k));
+				Brand.FillRounded(g, boxF, S(4), Brand.Surface);
+				Brand.StrokeRounded(g, boxF, S(4), Brand.TextFaint, System.Math.Max(1f, _k));
 			}
 
-			TextRenderer.DrawText(g, "Больше не показывать", BrandX.FontBody,
+			TextRenderer.DrawText(g, "Больше не показывать", Brand.FontBody,
 				new Rectangle(box.Right + S(8), row.Y, row.Right - box.Right - S(8), row.Height),
-				BrandX.TextMuted, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine
+				Brand.TextMuted, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine
 					| TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
 		}
 
