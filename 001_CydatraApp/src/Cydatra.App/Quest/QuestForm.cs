@@ -2200,7 +2200,7 @@ namespace Cydatra.App
             }
             try
             {
-                BeginInvoke((Delegate)action);
+                BeginInvoke(action);
             }
             catch (ObjectDisposedException)
             {

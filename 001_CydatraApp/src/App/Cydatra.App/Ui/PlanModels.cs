@@ -213,7 +213,7 @@ namespace Cydatra.App
                 facts.Add(traffic);
             }
             if (facts.Count == 0) return sample.Subtitle ?? String.Empty;
-            return String.Join(" · ", (System.Collections.Generic.IEnumerable<string>)facts);
+            return String.Join(" · ", facts);
         }
     }
 

@@ -419,7 +419,7 @@ public sealed class ProfileForm : Form
         {
             if (_autoRenewPopover == null || _view == null) { return; }
             Rectangle anchor = _view.RectangleToScreen(_view.PopoverAnchorBounds);
-            Rectangle workingArea = Screen.FromControl((Control)_view).WorkingArea;
+            Rectangle workingArea = Screen.FromControl(_view).WorkingArea;
             Form owner = TopLevel ? (Form)this : this.TopLevelControl as Form;
             Rectangle window = owner == null ? Rectangle.Empty : owner.Bounds;
             Rectangle area = AutoRenewPopoverArea(workingArea, window, _autoRenewPopover.Size);

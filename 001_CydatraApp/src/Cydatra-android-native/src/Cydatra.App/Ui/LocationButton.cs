@@ -39,7 +39,7 @@ namespace Cydatra.App.Ui
             get
             {
                 string s = Caption + " · " + (_view.Label ?? string.Empty);
-                return _view.Ms.HasValue ? s + " · " + PingText((int)_view.Ms.Value) : s;
+                return _view.Ms.HasValue ? s + " · " + PingText(_view.Ms.Value) : s;
             }
         }
 
@@ -107,9 +107,9 @@ namespace Cydatra.App.Ui
             int labelRight = valueRight;
             if (_view.Ms.HasValue && !_view.Switching)
             {
-                string ping = PingText((int)_view.Ms.Value);
+                string ping = PingText(_view.Ms.Value);
                 int pingWidth = Measure(ping, Font);
-                Color color = PingColor((int)_view.Ms.Value);
+                Color color = PingColor(_view.Ms.Value);
                 int pingLeft = valueRight - pingWidth;
                 DrawText(g, ping, Font, color, pingLeft, valueRight, height);
                 int dot = Scale(DotSize, height);
