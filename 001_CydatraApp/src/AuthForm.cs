@@ -138,9 +138,8 @@ namespace Cydatra.App
                 mode = Mode.Done;
             }
 
-            AuthForm form = new AuthForm(null, null, null, true, mode,
+            return new AuthForm(null, null, null, true, mode,
                 isError ? message : null, isBusy, trialOffer);
-            return form;
         }
 
         #region Построение

@@ -116,7 +116,7 @@ namespace Cydatra.App.Ui
                     Style = "primary"
                 });
             }
-            var doc = new ContentDoc
+            return new ContentDoc
             {
                 Id = CardPrefix + notice.Id,
                 Ver = 1,
@@ -127,7 +127,6 @@ namespace Cydatra.App.Ui
                 Blocks = blocks,
                 Broadcast = notice
             };
-            return doc;
         }
 
         // Заготовки для предпросмотра.
