@@ -177,7 +177,7 @@ namespace Cydatra.App
         /// <summary>Ширина колонки: внутренняя ширина окна минус поля справа и слева.</summary>
         private static int ContentWidth()
         {
-            return 600 - Pad * 2;
+            return WindowWidth - Pad * 2;
         }
 
         // ---------- содержимое ----------
@@ -261,7 +261,7 @@ namespace Cydatra.App
             int captionHeight = S(44);
             int desired = captionHeight + bottom + Padding.Vertical;
             int clamped = Math.Max(S(MinWindowHeight), Math.Min(MaxWindowHeight, desired));
-            ClientSize = new Size(S(600), clamped);
+            ClientSize = new Size(S(WindowWidth), clamped);
         }
 
         private int PlaceCaption(Label caption, int x, int y, int width)
