@@ -64,7 +64,7 @@ namespace Cydatra.App
         }
 
         // A payment confirmation is still being reconciled with the account.
-        private bool _payReconciling
+        private bool PayReconciling
         {
             get { return Volatile.Read(ref _paymentRefreshBusy) != 0; }
         }
