@@ -70,7 +70,7 @@ namespace Cydatra.App
         }
 
         // A payment has just settled: its subscription activation is under way in the payment flow.
-        private bool _payActivationPending
+        private bool PayActivationPending
         {
             get { return _paymentSettle.JustSettled(Environment.TickCount); }
         }

@@ -70,7 +70,7 @@ namespace Cydatra.App
                     if (accessCard != SubscriptionDeniedCard.None) { FailWithSubscriptionDenied(epoch, accessCard, connectAccess, "preconnect"); return; }
                     SetStatusHint(StageProfilesText);
                     if (!_connectionOperations.PublishIfCurrent(epoch, () => SetStatus("Загружаем список серверов..."))) return;
-                    WaitForNonZeroSubRev(SubRevWaitForFetchMs, () => _payActivationPending || PayReconciling);
+                    WaitForNonZeroSubRev(SubRevWaitForFetchMs, () => PayActivationPending || PayReconciling);
                     if (IsStale(epoch)) return;
                     SubscriptionResult subResult = FetchSubscriptionWithPayRetry(subUrl, epoch);
                     if (IsStale(epoch) || subResult == null) return;
