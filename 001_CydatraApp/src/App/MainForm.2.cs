@@ -220,7 +220,7 @@ namespace Cydatra.App
             if (state == ConnectionState.Connected && _selfHeal != null)
             {
                 string _healedTo = _activeProfile == null ? null : _activeProfile.Host;
-                FinishSelfHeal(_selfHeal.OutcomeFor(_healedTo), _connectEpoch, _activeMode);
+                FinishSelfHeal(_selfHeal.OutcomeFor(_healedTo), ConnectEpoch, _activeMode);
             }
             if (_reconnecting)
             {

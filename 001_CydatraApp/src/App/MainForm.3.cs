@@ -785,7 +785,7 @@ namespace Cydatra.App
                 return;
             _locPingTriedUtc = rightNow;
             _locPingBusy = true;
-            int epoch = _connectEpoch;
+            int epoch = ConnectEpoch;
             int networkGen = _locNetworkGen;
             IList<ServerLocation> locations = _loc.Catalog.Locations;
             // Подключённый хост меряется отдельно при обходе туннеля.
@@ -832,7 +832,7 @@ namespace Cydatra.App
                 AppLog.Write("loc_ping fail " + failure.GetType().Name + " src=" + source);
                 return;
             }
-            if (_state != state || _connectEpoch != epoch)
+            if (_state != state || ConnectEpoch != epoch)
             {
                 _locPingTriedUtc = null;
                 AppLog.Write("loc_ping skip: состояние сменилось src=" + source);

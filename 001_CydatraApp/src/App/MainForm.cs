@@ -782,7 +782,7 @@ namespace Cydatra.App
 
         internal bool LaunchedByWindows { get; set; }
 
-        private int _connectEpoch
+        private int ConnectEpoch
         {
             get { return _connectionOperations.Epoch; }
         }

@@ -14,7 +14,7 @@ namespace Cydatra.App
         {
             int accountEpoch = CurrentAccountEpoch();
             string token = _clientToken;
-            int epochAtRequest = _connectEpoch;
+            int epochAtRequest = ConnectEpoch;
             ConnectionMode disconnectMode = _activeMode;
             int disconnectEpoch = AdvanceConnectEpoch(false);
             if (userRequested)
@@ -167,7 +167,7 @@ namespace Cydatra.App
                 }
             }
             // No absorbed core exit may leave a series open just because the state machine refused to drive one.
-            if (!panicRestartOnly && !restoreSession) CloseSelfHealWithoutSeries("failed", _connectEpoch, _activeMode, "core crash without a recovery series");
+            if (!panicRestartOnly && !restoreSession) CloseSelfHealWithoutSeries("failed", ConnectEpoch, _activeMode, "core crash without a recovery series");
             ShowConnectionLost(CoreFailureDiagnosis.Describe(failKind, busyPort, holder == null ? null : holder.Name, restoreSession));
             if (panicRestartOnly)
             {
@@ -253,7 +253,7 @@ namespace Cydatra.App
             try { StopCore(); } catch (Exception) { }
             TunnelDiagnosis tunCrashFault = TunnelCapability.Describe(TunnelGate.Explain(tunCrashTail));
             bool restore = CoreCrashRecoveryPolicy.ShouldRestoreTunSession(was, wasConnecting, tunCrashFault == null || tunCrashFault.Fix == TunnelFixKind.None);
-            if (!restore) CloseSelfHealWithoutSeries("failed", _connectEpoch, _activeMode, "tun crash without a recovery series");
+            if (!restore) CloseSelfHealWithoutSeries("failed", ConnectEpoch, _activeMode, "tun crash without a recovery series");
             ShowConnectionLost(tunCrashFault);
             if (restore) { AppLog.Write("tun_crash_restore"); BeginAutoReconnect(true); }
         }
@@ -283,7 +283,7 @@ namespace Cydatra.App
             AppLog.Write("tun_idle_exit_restart: reused adapter died during attach, restarting the attempt");
             OnUi(delegate
             {
-                if (_connectEpoch != bumped || _state != ConnectionState.Connecting) return; // the user already moved on
+                if (ConnectEpoch != bumped || _state != ConnectionState.Connecting) return; // the user already moved on
                 SetState(ConnectionState.Disconnected, "Отключено");
                 BeginConnect("auto");
             });

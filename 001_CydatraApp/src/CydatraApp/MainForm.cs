@@ -474,7 +474,7 @@ namespace Cydatra.App
             if (!_deviceIdResolution.Begin(onReady))
                 return;
 
-            int resolutionEpoch = _connectEpoch;
+            int resolutionEpoch = ConnectEpoch;
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 string resolved = null;

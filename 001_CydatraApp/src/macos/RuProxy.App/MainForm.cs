@@ -258,12 +258,12 @@ namespace Cydatra.App
             _proxyGuardSawCalm = false;
             try
             {
-                int epoch = _connectEpoch;
+                int epoch = ConnectEpoch;
                 int owner = _connectionOperations.Owner;
                 await _connectionOperations.RunAsync(owner, delegate
                 {
                     // A later attempt owns the proxy settings now.
-                    if (_connectEpoch != epoch || _teardownActive) return;
+                    if (ConnectEpoch != epoch || _teardownActive) return;
                     ProxyGuardTickCore(epoch);
                 }, true);
             }
@@ -400,7 +400,7 @@ namespace Cydatra.App
         {
             if (_demo) return;
             AppLog.Write("repair_network requested by user");
-            CloseSelfHealWithoutSeries("cancelled", _connectEpoch, _activeMode, "repair network requested before a decision");
+            CloseSelfHealWithoutSeries("cancelled", ConnectEpoch, _activeMode, "repair network requested before a decision");
             int repairEpoch = AdvanceConnectEpoch(false);
             CancelAutoReconnect();
             SetState(ConnectionState.Disconnecting, "Возвращаем сетевые настройки…");

@@ -58,7 +58,7 @@ namespace Cydatra.App
             int port = profile.Port;
 
             SessionHealthProbe probe = _healthProbes.Begin(
-                _connectEpoch,
+                ConnectEpoch,
                 dialHost,
                 port,
                 fullTunnel,
@@ -87,7 +87,7 @@ namespace Cydatra.App
 
             OnUi(delegate
             {
-                if (!_healthProbes.Complete(probe, _connectEpoch, _state == ConnectionState.Connected)) return;
+                if (!_healthProbes.Complete(probe, ConnectEpoch, _state == ConnectionState.Connected)) return;
 
                 if (verdict == HealthTickVerdict.Healthy)
                 {
@@ -143,7 +143,7 @@ namespace Cydatra.App
             AppLog.Write("auto_reconnect_start mode=" + _activeMode);
             VlessLink resumeProfile = _activeProfile;
             ConnectionMode resumeMode = _activeMode;
-            int oldEpoch = _connectEpoch;
+            int oldEpoch = ConnectEpoch;
             string oldVerdict = _lastConnectVerdict;
             if (!countsAsLoop)
             {
@@ -251,7 +251,7 @@ namespace Cydatra.App
                 _telemetry.Enqueue(ConnectivityEvents.ReconnectLoop(WithLocation(new ConnectContext
                 {
                     LaunchSeq = _launchSeq,
-                    ConnectSeq = _connectEpoch,
+                    ConnectSeq = ConnectEpoch,
                     Attempt = 1,
                     Mode = _activeMode == ConnectionMode.Browser ? "browser" : "full",
                     ApiBypassOff = ApiBypassGuard.Session.AnyRolledBack,
@@ -285,7 +285,7 @@ namespace Cydatra.App
 
         private void CancelAutoReconnect()
         {
-            if (_reconnecting) FinishSelfHeal("failed", _connectEpoch, _activeMode);
+            if (_reconnecting) FinishSelfHeal("failed", ConnectEpoch, _activeMode);
             if (_reconnectTimer != null) _reconnectTimer.Stop();
             _reconnecting = false;
             _reconnectAttempt = 0;
@@ -411,7 +411,7 @@ namespace Cydatra.App
         private async Task ShutdownAsync()
         {
             _teardownActive = true;
-            CloseSelfHealWithoutSeries("cancelled", _connectEpoch, _activeMode, TunStopReasonShutdown);
+            CloseSelfHealWithoutSeries("cancelled", ConnectEpoch, _activeMode, TunStopReasonShutdown);
             AdvanceConnectEpoch(terminal: true);
             UnsubscribeSystemSignals();
             StopTimers();

@@ -578,7 +578,7 @@ namespace Cydatra.App
             OnUi(() =>
             {
                 if (IsStale(epoch)) return;
-                CloseSelfHealWithoutSeries("failed", _connectEpoch, _activeMode, "sign-in required");
+                CloseSelfHealWithoutSeries("failed", ConnectEpoch, _activeMode, "sign-in required");
                 Disconnect(false);
                 OpenAuthThenConnect(source, _connectByHand);
             });

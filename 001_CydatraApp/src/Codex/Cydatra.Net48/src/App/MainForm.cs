@@ -164,7 +164,7 @@ bool _locPingPendingForce;DateTime? _locReportAtUtc;DateTime? _locReportMuteUnti
 Timer _locFallbackTimer,_locPingSettleTimer;string _locPingSettleSource;string _locCatalogAfterHwid;volatile string _profilesLocation;
 string _locSeedHost,_locSeedWire;int _locNetworkGen,_locPingsNetworkGen;string _locButtonSignature;
 internal static int? PreviewShrink;
-void QueueSessionEndCleanup(bool ended){int lostSeq=_connectEpoch;Cydatra.Core.ConnectionMode lostMode=_activeMode;
+void QueueSessionEndCleanup(bool ended){int lostSeq=ConnectEpoch;Cydatra.Core.ConnectionMode lostMode=_activeMode;
 int epoch=AdvanceConnectEpoch(ended);if(!ended){OnCurrentUi(epoch,new Action(()=>{
 CloseSelfHealWithoutSeries("cancelled",lostSeq,lostMode,"session ending");CancelAutoReconnect();SetState(ConnectionState.Disconnecting,"Отключение…");}));}
 var cleanup=QueueSessionCleanup(TunStopReasonShutdown,true,fast:true);ObserveCleanup(cleanup);if(!ended){cleanup.ContinueWith(delegate{
