@@ -787,7 +787,7 @@ namespace Cydatra.App
             get { return _connectionOperations.Epoch; }
         }
 
-        private int _ownerEpoch
+        private int OwnerEpoch
         {
             get { return _connectionOperations.Owner; }
         }
