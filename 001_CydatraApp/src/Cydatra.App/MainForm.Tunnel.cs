@@ -29,7 +29,7 @@ namespace Cydatra.App
         private int _tunSocksPort;
 
         // The tunnel process of the session being confirmed; null when no capture is attached.
-        private TunProcess _tunPipe
+        private TunProcess TunPipe
         {
             get { return _tunState == TunSessionState.Attached ? _tun : null; }
         }

@@ -491,7 +491,7 @@ namespace Cydatra.App
                 }
                 if (!_connectionOperations.PublishIfCurrent(epoch, () => SetStatus("Проверяем связь...")))
                     return;
-                if (!RunConnectOperation(epoch, () => Cydatra.Core.TunnelNativeHandshake.TryConfirm(_tunPipe, _core, epoch))) return;
+                if (!RunConnectOperation(epoch, () => Cydatra.Core.TunnelNativeHandshake.TryConfirm(TunPipe, _core, epoch))) return;
                 AppLog.Write("connect_verified ok node=" + active.Host + " variant=" + ClientCaps.VariantLabel(active) + " p1=" + verify.ProbeTcpMs.ToString() + "мс p2=" + verify.ProbeTunnelMs.ToString() + "мс total=" + verify.ElapsedMs.ToString() + "мс tried=" + (failover.TriedCount + 1).ToString() + " p2_primary=" + (verify.P2Primary ?? "-") + " p2_fallback=" + (verify.P2Fallback ?? "-") + (verify.ProbeUnavailable ? " probe_unavailable=1" : string.Empty));
                 if (verify.ProbeUnavailable)
                 {
