@@ -32,7 +32,7 @@ namespace Cydatra.App
         private volatile IList<int> _coveredTorrentPorts;
 
         // The connected session's mode is the active mode every other part reads.
-        private ConnectionMode _curConnectedMode
+        private ConnectionMode CurConnectedMode
         {
             get { return _activeMode; }
             set { _activeMode = value; }

@@ -536,7 +536,7 @@ namespace Cydatra.App
                 string caveat = connectedMode == ConnectionMode.Full ? DescribeTunnelCaveat() : null;
                 OnUi(() =>
                 {
-                    _curConnectedMode = connectedMode;
+                    CurConnectedMode = connectedMode;
                     SetState(ConnectionState.Connected, "Подключено");
                     ApplySessionPorts();
                     _tunnelProblem = reason;
