@@ -39,7 +39,7 @@ namespace Cydatra.App
         }
 
         // Why «Весь трафик» fell back to the browser for this session: the mode line's fallback reason.
-        private TunnelDiagnosis _tunnelProblem
+        private TunnelDiagnosis TunnelProblem
         {
             get { return _modeFallbackDiagnosis; }
             set

@@ -539,7 +539,7 @@ namespace Cydatra.App
                     CurConnectedMode = connectedMode;
                     SetState(ConnectionState.Connected, "Подключено");
                     ApplySessionPorts();
-                    _tunnelProblem = reason;
+                    TunnelProblem = reason;
                     SetStatus(caveat == null ? StatusConnectedText(connectedMode) : ConnectedWithCaveatText(caveat), StatusPhase.Ok);
                     UpdateConnectUi();
                     PostTunnelFreezeReport("witness_nonrecoverable", FreezeOriginTunnelWitness, FreezeOutcomeContinued, TunStatusFromWatcher(),
