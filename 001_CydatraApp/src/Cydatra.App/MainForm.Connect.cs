@@ -50,7 +50,7 @@ namespace Cydatra.App
         }
 
         // Countries of the current catalog, by code.
-        private IDictionary<string, ServerLocation> _locationById
+        private IDictionary<string, ServerLocation> LocationById
         {
             get
             {

@@ -188,7 +188,7 @@ namespace Cydatra.App
                         _proxyBlocked = false;
                         _proxyBlockReason = ProxyBlockReason.None;
                         if (attempt == 1) SetStatus("Подключаем " + ConnectTargetName(active) + "...");
-                        else if (_locationById.Count == 0) TrySwitchList();
+                        else if (LocationById.Count == 0) TrySwitchList();
                         UpdateConnectUi();
                     });
                     if (IsStale(epoch)) return;
