@@ -32,14 +32,14 @@ namespace Cydatra.App
         private volatile IList<int> _coveredTorrentPorts;
 
         // The connected session's mode is the active mode every other part reads.
-        private ConnectionMode _curConnectedMode
+        private ConnectionMode CurConnectedMode
         {
             get { return _activeMode; }
             set { _activeMode = value; }
         }
 
         // Why «Весь трафик» fell back to the browser for this session: the mode line's fallback reason.
-        private TunnelDiagnosis _tunnelProblem
+        private TunnelDiagnosis TunnelProblem
         {
             get { return _modeFallbackDiagnosis; }
             set
@@ -50,7 +50,7 @@ namespace Cydatra.App
         }
 
         // Countries of the current catalog, by code.
-        private IDictionary<string, ServerLocation> _locationById
+        private IDictionary<string, ServerLocation> LocationById
         {
             get
             {
@@ -64,13 +64,13 @@ namespace Cydatra.App
         }
 
         // A payment confirmation is still being reconciled with the account.
-        private bool _payReconciling
+        private bool PayReconciling
         {
             get { return Volatile.Read(ref _paymentRefreshBusy) != 0; }
         }
 
         // A payment has just settled: its subscription activation is under way in the payment flow.
-        private bool _payActivationPending
+        private bool PayActivationPending
         {
             get { return _paymentSettle.JustSettled(Environment.TickCount); }
         }

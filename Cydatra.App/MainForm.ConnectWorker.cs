@@ -70,7 +70,7 @@ namespace Cydatra.App
                     if (accessCard != SubscriptionDeniedCard.None) { FailWithSubscriptionDenied(epoch, accessCard, connectAccess, "preconnect"); return; }
                     SetStatusHint(StageProfilesText);
                     if (!_connectionOperations.PublishIfCurrent(epoch, () => SetStatus("Загружаем список серверов..."))) return;
-                    WaitForNonZeroSubRev(SubRevWaitForFetchMs, () => _payActivationPending || _payReconciling);
+                    WaitForNonZeroSubRev(SubRevWaitForFetchMs, () => PayActivationPending || PayReconciling);
                     if (IsStale(epoch)) return;
                     SubscriptionResult subResult = FetchSubscriptionWithPayRetry(subUrl, epoch);
                     if (IsStale(epoch) || subResult == null) return;
@@ -188,7 +188,7 @@ namespace Cydatra.App
                         _proxyBlocked = false;
                         _proxyBlockReason = ProxyBlockReason.None;
                         if (attempt == 1) SetStatus("Подключаем " + ConnectTargetName(active) + "...");
-                        else if (_locationById.Count == 0) TrySwitchList();
+                        else if (LocationById.Count == 0) TrySwitchList();
                         UpdateConnectUi();
                     });
                     if (IsStale(epoch)) return;
@@ -491,7 +491,7 @@ namespace Cydatra.App
                 }
                 if (!_connectionOperations.PublishIfCurrent(epoch, () => SetStatus("Проверяем связь...")))
                     return;
-                if (!RunConnectOperation(epoch, () => Cydatra.Core.TunnelNativeHandshake.TryConfirm(_tunPipe, _core, epoch))) return;
+                if (!RunConnectOperation(epoch, () => Cydatra.Core.TunnelNativeHandshake.TryConfirm(TunPipe, _core, epoch))) return;
                 AppLog.Write("connect_verified ok node=" + active.Host + " variant=" + ClientCaps.VariantLabel(active) + " p1=" + verify.ProbeTcpMs.ToString() + "мс p2=" + verify.ProbeTunnelMs.ToString() + "мс total=" + verify.ElapsedMs.ToString() + "мс tried=" + (failover.TriedCount + 1).ToString() + " p2_primary=" + (verify.P2Primary ?? "-") + " p2_fallback=" + (verify.P2Fallback ?? "-") + (verify.ProbeUnavailable ? " probe_unavailable=1" : string.Empty));
                 if (verify.ProbeUnavailable)
                 {
@@ -536,10 +536,10 @@ namespace Cydatra.App
                 string caveat = connectedMode == ConnectionMode.Full ? DescribeTunnelCaveat() : null;
                 OnUi(() =>
                 {
-                    _curConnectedMode = connectedMode;
+                    CurConnectedMode = connectedMode;
                     SetState(ConnectionState.Connected, "Подключено");
                     ApplySessionPorts();
-                    _tunnelProblem = reason;
+                    TunnelProblem = reason;
                     SetStatus(caveat == null ? StatusConnectedText(connectedMode) : ConnectedWithCaveatText(caveat), StatusPhase.Ok);
                     UpdateConnectUi();
                     PostTunnelFreezeReport("witness_nonrecoverable", FreezeOriginTunnelWitness, FreezeOutcomeContinued, TunStatusFromWatcher(),

@@ -782,12 +782,12 @@ namespace Cydatra.App
 
         internal bool LaunchedByWindows { get; set; }
 
-        private int _connectEpoch
+        private int ConnectEpoch
         {
             get { return _connectionOperations.Epoch; }
         }
 
-        private int _ownerEpoch
+        private int OwnerEpoch
         {
             get { return _connectionOperations.Owner; }
         }
