@@ -104,7 +104,7 @@ namespace Cydatra.App
             KeyPreview = true;
             ClientSize = new Size(S(WindowWidth), S(360));
 
-            // One surface — grey page, white cards (spec §4). No niches,
+            // One surface — grey page, white cards. No niches,
             // no gradients behind the cards.
             _scroll = new ScrollHost { Dock = DockStyle.Fill, BackColor = Brand.Bg };
             Controls.Add(_scroll);

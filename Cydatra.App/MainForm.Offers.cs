@@ -22,7 +22,7 @@ namespace Cydatra.App
                 {
                     AppLog.Write("subscription: subRev=0 — подписка ещё не выпущена панелью, жду номер");
                     pulse.StartKeyPoll(keyPollReason);
-                    // Пока ждём сервер, не показываем «подписка уже оформлена» (P0-4).
+                    // Пока ждём сервер, не показываем «подписка уже оформлена».
                     if (SubActivation.IsOpen(Environment.TickCount))
                         SetStatusHint(StageActivatingText);
                 },

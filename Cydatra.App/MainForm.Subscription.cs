@@ -8,7 +8,7 @@ using Cydatra.Core;
 
 namespace Cydatra.App
 {
-    // Единственное окно Э7.3: вход → подписка → страна → подключение.
+    // Единственное окно: вход → подписка → страна → подключение.
     public sealed partial class MainForm : Form, IMessageFilter
     {
         private void TrackSubEmptyOnce(string message)

@@ -11,7 +11,7 @@ using Cydatra.Core;
 namespace Cydatra.App
 {
     /// <summary>
-    /// The "Telegram proxy" screen (TZ-013 §3) — a child window of the dashboard, opened from
+    /// The "Telegram proxy" screen — a child window of the dashboard, opened from
     /// the status row's fix button or the tray menu. It carries its own copy of the document.
     /// </summary>
     public sealed class TelegramProxyForm : Form
@@ -29,12 +29,12 @@ namespace Cydatra.App
         internal const string SectionTitle = "Прокси для TG";
         internal const string ShortMenuTitle = "Прокси TG";
         internal const string FallbackButton = "Добавить прокси в Telegram";
-        // The button moves on to what the automation is doing (TZ-022 §5.6): the proxy, then VPN.
+        // The button moves on to what the automation is doing: the proxy, then VPN.
         internal const string OpeningText = "Открываем Telegram…";
         internal const string ConnectingText = "Подключаем VPN, чтобы Telegram сразу пошёл через него…";
         internal const string SignInNeededText =
             "Прокси добавлен, но для VPN нужно войти в аккаунт — откройте «Профиль» и войдите.";
-        // Its prefix stays — the site quotes it (TZ-022 §4).
+        // Its prefix stays — the site quotes it.
         internal const string VpnFailedText = "Без VPN Telegram пойдёт напрямую. ";
         internal const string OpenedText = "Готово — Telegram открыт, подтвердите прокси в его окне.";
         internal const string OpenFailedText = "Не удалось открыть Telegram. Добавьте прокси вручную — адрес и порт ниже.";
@@ -42,7 +42,7 @@ namespace Cydatra.App
         internal const string ListenerDownText = "Не удалось запустить локальный прокси: порты 21080–21089 заняты другой программой.";
         internal const string ManualLineFormat = "Вручную: SOCKS5 · сервер 127.0.0.1 · порт {0}";
         internal const string NoDocText = "Инструкция появится в этом разделе";
-        // Native scenario id, not send payload: the site watches it (TZ-013 §2).
+        // Native scenario id, not send payload: the site watches it.
         internal const string FixCalloutId = "fix";
 
         private readonly ContentStore _store;
@@ -58,8 +58,8 @@ namespace Cydatra.App
         private TgOutcomeTone _statusTone;
 
         /// <summary>
-        /// The document is the default TZ-008 §4.10 shape — the same one
-        /// <c>docs/testcases/tz022-telegram-automation.json</c> ships (TZ-022 §10.3).
+        /// The document is the default shape — the same one
+        /// <c>docs/testcases/tz022-telegram-automation.json</c> ships.
         /// </summary>
         internal const string PreviewDocumentJson =
             "{\"rev\":10,\"ttlS\":900,\"feed\":[],\"docs\":{\"tg\":" +
@@ -114,7 +114,7 @@ namespace Cydatra.App
             return form;
         }
 
-        /// <summary>Every situation <c>visual.ps1 check tg</c> proves — built once, here (TZ-022 §10.1).</summary>
+        /// <summary>Every situation <c>visual.ps1 check tg</c> proves — built once, here.</summary>
         internal static TelegramProxyForm CreateForPreview(string demo)
         {
             string mode = (demo ?? string.Empty).Trim().ToLowerInvariant();
@@ -125,7 +125,7 @@ namespace Cydatra.App
                 bool removeButton = mode == "nobutton";
                 if (removeButton)
                 {
-                    // The fallback keeps the screen usable when the host ships no button (TZ-013 §10.1).
+                    // The fallback keeps the screen usable when the host ships no button.
                     body = body.Replace("tg_add_proxy", "tg_remove_proxy");
                 }
                 store.Apply(body, null);
@@ -164,7 +164,7 @@ namespace Cydatra.App
         }
 
         /// <summary>
-        /// The blocks this window shows, in the document's own order (TZ-013 §10.5). Buttons are
+        /// The blocks this window shows, in the document's own order. Buttons are
         /// left out; the <c>fix</c> callout comes out when <paramref name="foreignProxyDetected"/>
         /// is off, so it renders nothing. Testable without a form.
         /// </summary>
@@ -212,7 +212,7 @@ namespace Cydatra.App
 
         /// <summary>
         /// A document cut into the pieces the screen composes — lead, phrase, step tiles, button,
-        /// callouts, notes (TZ-015 §10.2). Pure on purpose: everything a test needs to prove about
+        /// callouts, notes. Pure on purpose: everything a test needs to prove about
         /// the composition stands without a form handle.
         /// </summary>
         internal static TgPage Split(ContentDoc doc, bool foreignProxyDetected)
@@ -255,7 +255,7 @@ namespace Cydatra.App
             }
 
             // Before the button sits the phrase and its parts — usually the text, sometimes the
-            // first step (TZ-015 §10.3); after it: steps, callouts, notes.
+            // first step; after it: steps, callouts, notes.
             int buttonAt = addButton == null ? -1 : visible.IndexOf(addButton);
             int splitFrom;
             int afterFrom;
@@ -441,26 +441,26 @@ namespace Cydatra.App
             }
         }
 
-        /// <summary>Telegram is being opened — the button says exactly that (TZ-022 §5.6).</summary>
+        /// <summary>Telegram is being opened — the button says exactly that.</summary>
         public void ShowOpening()
         {
             SetStatus(OpeningText, TgOutcomeTone.None);
         }
 
-        /// <summary>the proxy is in, the proxy is working, the VPN is on the way (TZ-022 §5.6).</summary>
+        /// <summary>the proxy is in, the proxy is working, the VPN is on the way.</summary>
         public void ShowConnecting()
         {
             SetStatus(ConnectingText, TgOutcomeTone.None);
         }
 
-        /// <summary>Not an error — one account is the whole system (TZ-022 §5.7): the address stays useful.</summary>
+        /// <summary>Not an error — one account is the whole system: the address stays useful.</summary>
         public void ShowSignInNeeded(int port)
         {
             _manualText = ManualLine(port);
             SetStatus(SignInNeededText, TgOutcomeTone.Warn);
         }
 
-        /// <summary>The old line, in front of the reason as far as it fits (TZ-022 §5.8).</summary>
+        /// <summary>The old line, in front of the reason as far as it fits.</summary>
         public void ShowVpnFailure(string reason)
         {
             string text = string.IsNullOrEmpty(reason)
@@ -477,7 +477,7 @@ namespace Cydatra.App
             SetStatus(ResultText(result), tone);
         }
 
-        /// <summary>Whether the button still owes its wording to what the screen is doing (TZ-022 §5.6).</summary>
+        /// <summary>Whether the button still owes its wording to what the screen is doing.</summary>
         internal static bool IsWaitingText(string text)
         {
             return string.Equals(text, OpeningText, StringComparison.Ordinal)
@@ -497,8 +497,8 @@ namespace Cydatra.App
         }
 
         /// <summary>
-        /// The outcome goes under the text — never instead of it — and the address under that
-        /// (TZ-016 §10.1), in a color of their own rather than over the button.
+        /// The outcome goes under the text — never instead of it — and the address under that,
+        /// in a color of their own rather than over the button.
         /// </summary>
         private void ApplyStatus()
         {
@@ -521,7 +521,7 @@ namespace Cydatra.App
 
         /// <summary>
         /// Measures each region at the inner width and grows the window to fit, up to the ceiling;
-        /// everything is scaled with the DPI (TZ-008 §4.7). The regions never overlap.
+        /// everything is scaled with the DPI. The regions never overlap.
         /// </summary>
         private void LayoutContent()
         {
@@ -598,7 +598,7 @@ namespace Cydatra.App
         }
 
         /// <summary>
-        /// Called by the controller when a newer document has been stored (TZ-008 §4.10).
+        /// Called by the controller when a newer document has been stored.
         /// </summary>
         public void ContentUpdated()
         {
@@ -648,12 +648,12 @@ namespace Cydatra.App
         }
     }
 
-    /// <summary>One document, in the parts the screen lays out (TZ-015 §10.2).</summary>
+    /// <summary>One document, in the parts the screen lays out.</summary>
     internal sealed class TgPage
     {
         public bool HasDoc;
         public ContentBlock Lead;
-        /// <summary>The one phrase that sits beside the button — usually the text (TZ-015 §10.3).</summary>
+        /// <summary>The one phrase that sits beside the button — usually the text.</summary>
         public ContentBlock Intro;
         public ContentBlock Steps;
         public readonly List<ContentBlock> Beside = new List<ContentBlock>();
@@ -663,7 +663,7 @@ namespace Cydatra.App
     }
 
     /// <summary>
-    /// Adding the proxy to Telegram Desktop (TZ-013 §3.1) — the local deep link does the work:
+    /// Adding the proxy to Telegram Desktop — the local deep link does the work:
     /// Telegram shows its own confirmation dialog over the formed <c>socks</c> link, which must
     /// match <see cref="TelegramProxyLink.IsAccepted"/>.
     /// </summary>
@@ -674,7 +674,7 @@ namespace Cydatra.App
 
         /// <summary>
         /// Whether the desktop client is there, by Windows' own association for <c>tg:</c>
-        /// naming an open command (TZ-022 §5.3).
+        /// naming an open command.
         /// </summary>
         public static bool IsTelegramDesktopInstalled()
         {
@@ -707,7 +707,7 @@ namespace Cydatra.App
                 return false;
             }
 
-            // Two routes (TZ-022 §5.2): the shell resolves a `tg:` link through Windows' own
+            // Two routes: the shell resolves a `tg:` link through Windows' own
             // protocol handling; `rundll32` makes the same call directly when the first one fails.
             var attempts = new[]
             {
@@ -776,7 +776,7 @@ namespace Cydatra.App
         }
 
         /// <summary>
-        /// The launcher's answer in the browser preview (TZ-022 §10.5): no registry there.
+        /// The launcher's answer in the browser preview: no registry there.
         /// </summary>
         internal static TelegramPresence ForPreview()
         {
@@ -814,7 +814,7 @@ namespace Cydatra.App
         }
 
         /// <summary>
-        /// Read under HKCU alone (TZ-022 §5.3).
+        /// Read under HKCU alone.
         /// </summary>
         internal const string StorePackagesKey =
             @"Software\Classes\Local Settings\Software\Microsoft\Windows\CurrentVersion"
@@ -830,8 +830,8 @@ namespace Cydatra.App
         }
 
         /// <summary>
-        /// The verdict's log word (TZ-022 §5.3): the late lines identify the source, not just the
-        /// flip, and `none` is a word of its own rather than a missing field (§5.1).
+        /// The verdict's log word: the late lines identify the source, not just the
+        /// flip, and `none` is a word of its own rather than a missing field.
         /// </summary>
         internal static string SourceWord(TelegramPresenceSource source)
         {
@@ -855,7 +855,7 @@ namespace Cydatra.App
             }
         }
 
-        /// <summary>The shape of the startup record and the late event (TZ-022 §5.3).</summary>
+        /// <summary>The shape of the startup record and the late event.</summary>
         public static string LogLine(TelegramPresence presence, bool late)
         {
             string words = presence != null && presence.Installed
@@ -886,7 +886,7 @@ namespace Cydatra.App
             new TelegramPresence(TelegramPresenceSource.None);
     }
 
-    /// <summary>Fired when a server document's button is pressed (TZ-008 §4.10).</summary>
+    /// <summary>Fired when a server document's button is pressed.</summary>
     public sealed class ServerDocActionEventArgs : EventArgs
     {
         public ServerDocActionEventArgs(ContentBlock block) { Block = block; }

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 namespace Cydatra.App.Ui
 {
     /// <summary>
-    /// The white list of bordered tiles (SPEC-P4b §4.25): numbered badges +
+    /// The white list of bordered tiles: numbered badges +
     /// step copy. Up to four tiles share ONE row at a wide width — the
     /// content split evenly with a fixed gap; from five tiles (and always
     /// narrower than <see cref="RowMinWidth"/>) the vertical list
@@ -55,7 +55,7 @@ namespace Cydatra.App.Ui
         }
 
         /// <summary>
-        /// The no-list state's calm neutral tile (SPEC-P4b §4.16): a NEUTRAL
+        /// The no-list state's calm neutral tile: a NEUTRAL
         /// badge (never the accent — this setup step is not actionable) + a
         /// muted line. Null hides it; the tiles only answer once every auto
         /// variant failed (T-338b).
@@ -169,7 +169,7 @@ namespace Cydatra.App.Ui
         /// <summary>
         /// Arrange for a client width and return the height the tiles need —
         /// up to four tiles split one row evenly at a wide width, else the vertical
-        /// list at one step column (SPEC-P4b §4.25).
+        /// list at one step column.
         /// </summary>
         public int Arrange(int width)
         {
@@ -282,7 +282,7 @@ namespace Cydatra.App.Ui
             {
                 if (this._emptyText != null && this._emptyBadge.Width > 0)
                 {
-                    // The calm neutral tile (§4.16): a neutral badge (never
+                    // The calm neutral tile: a neutral badge (never
                     // the accent badge — this setup step is not actionable)
                     // + the muted info glyph, the copy muted.
                     Brand.FillRounded(g, new RectangleF(this._emptyBadge.X, this._emptyBadge.Y, this._emptyBadge.Width, this._emptyBadge.Height), this.S(StepTiles.BadgeRadius), Brand.Neutral);

@@ -181,7 +181,7 @@ namespace Cydatra.App.Ui
         /// <summary>
         /// Theme of the Added panel (T-368): the neutral default shows no
         /// icon; <see cref="TgOutcomeTone.Warn"/> marks "В будущем ...",
-        /// a plan not done (§4.17); <see cref="TgOutcomeTone.Success"/>
+        /// a plan not done; <see cref="TgOutcomeTone.Success"/>
         /// marks a confirmed act.
         /// </summary>
         public TgOutcomeTone OutcomeTone
@@ -327,11 +327,11 @@ namespace Cydatra.App.Ui
 
         /// <summary>
         /// Arrange for a client width and return the banner height. Two
-        /// shapes (SPEC-P4b T-344c):
+        /// shapes:
         /// <list type="bullet">
         /// <item><description><b>With content</b> — mark at the left, content beside it, the
         /// button left-aligned under the content.</description></item>
-        /// <item><description><b>Without content</b> (the no-list setup step, §4.16) — the mark
+        /// <item><description><b>Without content</b> (the no-list setup step) — the mark
         /// sits above the button, which stretches to most of the
         /// width, and every status line is horizontally centred.</description></item>
         /// </list>
