@@ -441,7 +441,7 @@ namespace Cydatra.App
         private void BuildTimers()
         {
             _uiTimer = new System.Windows.Forms.Timer();
-            _uiTimer.Interval = StartupRestoreNoticeMs;
+            _uiTimer.Interval = 1000;
             _uiTimer.Tick += delegate { UpdateCounters(); };
             _uiTimer.Tick += delegate { CoreLogTick(); };
 
@@ -453,7 +453,7 @@ namespace Cydatra.App
             _updateTimer.Interval = 5000;
             _updateTimer.Tick += delegate
             {
-                _updateTimer.Interval = QuestRefreshIntervalMs;
+                _updateTimer.Interval = UpdateCheckSchedule.RegularIntervalMs;
                 _updateUplinkNudgeArmed = false;
                 QueueUpdateCheck(UpdateCheckSchedule.SourceFor(_updateFirstCheckDone), false);
             };

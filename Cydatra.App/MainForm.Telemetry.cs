@@ -731,7 +731,7 @@ namespace Cydatra.App
             _updateStartupRetries++;
             if (!_updateUplinkNudgeArmed)
             {
-                _updateTimer.Interval = EndpointProbeTickMs;
+                _updateTimer.Interval = UpdateCheckSchedule.StartupRetryIntervalMs;
             }
             if (UpdateCheckSchedule.ShouldLogRetry(_updateStartupRetries))
             {

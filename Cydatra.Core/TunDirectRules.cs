@@ -10,11 +10,11 @@ namespace Cydatra.Core {
     // Local bound on the number of process names carried to the writer; the rest are dropped
     public const int MaxNames = 256;
 
-    // Empty rules: no interface, no names
-    public static readonly TunDirectRules None = new TunDirectRules(0, null);
-
     private static readonly ReadOnlyCollection<string> NoNames =
         new ReadOnlyCollection<string>(new List<string>());
+
+    // Empty rules: no interface, no names
+    public static readonly TunDirectRules None = new TunDirectRules(0, null);
 
     private readonly ReadOnlyCollection<string> _processNames;
 

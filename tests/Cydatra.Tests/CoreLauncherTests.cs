@@ -33,6 +33,7 @@ namespace Cydatra.Tests
                 string configPath = Path.Combine(dir, "config.json");
                 File.WriteAllText(configPath, XrayConfigBuilder.BuildOnPorts(link, null, ConnectionMode.BrowserOnly,
                     new LocalPortPair(ports[1], ports[2])));
+                Assert.Equal(string.Empty, TunDirectRules.None.JoinNames()); // what a connect outside full tunnel carries
 
                 core.Start(launcher, configPath, Path.Combine(dir, "cydatra-core.log"));
                 Assert.True(StandIn.WaitForPort(ports[2]), "core HTTP inbound listens");
